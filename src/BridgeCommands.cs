@@ -64,7 +64,7 @@ namespace ValPerfMonitor
             if (!p.WorldReady) return new { success = false, error = "not in a world yet (or the world is still loading)" };
             // Seconds under 15 are passed as 0 instead of the raw value. The response reads
             // Suite.Seconds back, so it shows the length actually in use rather than the argument.
-            p.StartTimed(chain: true, CaptureMode.Timing, string.IsNullOrWhiteSpace(label) ? null : label, seconds >= 15 ? seconds : 0);
+            p.StartTimed(fullSuite: true, CaptureMode.Timing, string.IsNullOrWhiteSpace(label) ? null : label, seconds >= 15 ? seconds : 0);
             // StartTimed gives no result here, so success is judged by whether a suite object now
             // exists.
             return new { success = p.Suite != null, label = p.Suite?.Label ?? "", secondsPerMode = p.Suite?.Seconds ?? 0f };
@@ -111,7 +111,7 @@ namespace ValPerfMonitor
         {
             var p = P;
             if (p == null) return new { success = false, error = "monitor not started" };
-            p.StopTest(save: true);
+            p.StopTest(userStop: true);
             return new { success = true };
         }
 
@@ -147,7 +147,7 @@ namespace ValPerfMonitor
             // The capture is read before StopTest so its number can still be reported when no
             // result gets saved.
             int before = p.Results.Count;
-            p.StopTest(save: true);
+            p.StopTest(userStop: true);
             // A result is taken only if StopTest added one to Results. Comparing counts avoids
             // mistaking an earlier capture for this one when nothing was counted, for example
             // during warm-up.
@@ -327,7 +327,7 @@ namespace ValPerfMonitor
             // back during the run.
             string busy = Busy(p, refuse: true);
             if (busy != null) return new { success = false, error = busy };
-            var r = WorldGenCost.Run(mod, points, p.Registry, Plugin.GUID, p.Instrumenter);
+            var r = WorldGenCost.Run(mod, points, p.Registry, Plugin.Guid, p.Instrumenter);
             // The alternative biome check step of the last world load.
             double modSpawnMs = double.NaN;
             var wl = p.Loads?.WorldLoads.LastOrDefault();

@@ -127,8 +127,8 @@ namespace ValPerfMonitor
             // PatchSetChanged compares only this count. A change that leaves the count equal goes
             // unnoticed, and a failed lookup reads as no change.
             LastPatchedMethodCount = patched.Count;
-            _includeUnity = includeUnityCallbacks;
-            _includeGame = includeGame;
+            _includeUnity |= includeUnityCallbacks;
+            _includeGame |= includeGame;
             // Game extras, coroutines and the extra-method list are each scanned only once. A
             // later change to ExtraMethods or IncludeCoroutines therefore takes effect only if
             // that scan has not run yet.

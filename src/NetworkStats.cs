@@ -171,7 +171,7 @@ internal sealed class NetworkStats
                     var name = a.GetName().Name; // resolved here, on the main thread, not in ScanCode
                     // If the registry is absent or throws, the owner is the assembly's simple
                     // name.
-                    try { if (_registry != null) name = _registry.Resolve(a).Name; } catch { }
+                    try { if (_registry != null) name = _registry.Resolve(a, null).Name; } catch { }
                     files.Add((path, name));
                 }
             }
@@ -516,7 +516,7 @@ internal sealed class NetworkStats
         if (asm == null) return "";
         // Handlers declared in the game's assembly are reported as "Valheim".
         if (asm == typeof(ZNet).Assembly) return "Valheim";
-        return _registry.Resolve(asm).Name;
+        return _registry.Resolve(asm, null).Name;
     }
 
     // -------------------- Snapshots for CSV export --------------------

@@ -270,7 +270,7 @@ namespace ValPerfMonitor
                     var s = w.S;
                     string detail = string.IsNullOrEmpty(s.Owner1) ? "" : string.Format(", {0} {1:0.0}", s.Owner1, s.Value1);
                     l.Add(string.Format("  {0:HH:mm:ss}  block {1} {2,-11} {3,6:0} ms  {4}{5}; {6}", w.When, w.Block, w.Mode, s.CorrectedMs, s.Cause, detail, s.Context)
-                          + (string.IsNullOrEmpty(s.TraceFile) ? "" : "  [" + w.Folder + "\\" + Path.GetFileName(s.TraceFile) + "]"));
+                          + (string.IsNullOrEmpty(s.TraceFile) ? "" : "  [" + w.Folder + "/" + s.TraceFile + "]"));
                 }
             }
             l.Add("");

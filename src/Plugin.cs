@@ -334,7 +334,7 @@ public sealed class Plugin : BaseUnityPlugin
         CfgSplitSpawnMs.SettingChanged += (_, _) => SpawnParts.ThresholdMs = CfgSplitSpawnMs.Value;
         AbTest.CheckLeftover(RootFolder, Logger);
         CpuClock.Init(Logger);
-        Net = new NetworkStats(Registry, Logger, attach: false);
+        Net = new NetworkStats(Registry, Logger, join: false);
         Link = new ServerLink(Logger);
         JoinWatch.Attach("valheimmods.ValPerfMonitor.join", Registry, Logger);
         Memory = new MemoryTracker(Registry);
@@ -627,7 +627,7 @@ public sealed class Plugin : BaseUnityPlugin
             {
                 // At least 10 s apart. For example, a setting of 5 gives 10, and 300 stays 300.
                 _nextMemory = clockNow + Mathf.Max(10f, recording ? CfgMemorySeconds.Value : CfgLeakSeconds.Value);
-                Context.Sample(sample: false);
+                Context.Sample(full: false);
                 var memSample = Memory.Take(loaded, SessionSeconds, Context, Counters);
                 Memory.Write(Writer, SessionFolder, memSample);
                 Alarms.CheckLeak(memSample, Memory.Samples);
@@ -662,7 +662,7 @@ public sealed class Plugin : BaseUnityPlugin
             if (Current != null)
             {
                 _heavy = true;
-                Context.Sample(sample: true);
+                Context.Sample(full: true);
                 Current.WriteInterval(SessionSeconds, Context);
             }
         }
@@ -768,7 +768,7 @@ public sealed class Plugin : BaseUnityPlugin
         // Reset per capture, because FinishCapture turns it into a per-minute rate for this
         // capture only.
         MonitorBytes = 0;
-        Context.Sample(sample: true);
+        Context.Sample(full: true);
         // Drops any leftover warm-up end from an earlier capture. If probes are still pending,
         // WarmingUp stays true anyway, and BeginWarmup runs once they are drained.
         _warmupUntil = 0f;      // the first settle counts on what was just attached
@@ -967,7 +967,7 @@ public sealed class Plugin : BaseUnityPlugin
         _heavy = true;
         // The interval, spikes and summary files are written even when no frame was counted. The
         // report and run history are written only when frames were.
-        Context.Sample(sample: true);
+        Context.Sample(full: true);
         c.WriteInterval(SessionSeconds, Context);
         c.WriteSpikes();
         c.WriteSummaries();
@@ -1034,9 +1034,9 @@ public sealed class Plugin : BaseUnityPlugin
             if (alloc) Logger.LogInfo("  " + GarbageConfidence.Explain);
         }
         var logs = LogWatch.ForCapture(c, Registry);
-        if (logs.Errors > 0)
-            Logger.LogInfo($"  Errors in the log during this capture: {logs.Errors} ({logs.PerMinute:0.0} per minute), " +
-                $"most from {logs.Worst}. Details: perf/log_errors or {Path.Combine(SessionFolder, "log_errors.csv")}");
+        if (logs.errors > 0)
+            Logger.LogInfo($"  Errors in the log during this capture: {logs.errors} ({logs.perMinute:0.0} per minute), " +
+                $"most from {logs.worst}. Details: perf/log_errors or {Path.Combine(SessionFolder, "log_errors.csv")}");
         WriteLogErrors();
         if (c.PlayBlock)
         {
@@ -1073,7 +1073,7 @@ public sealed class Plugin : BaseUnityPlugin
         if (ObjectLoads.Objects == 0) return;
         Writer.Write(Path.Combine(SessionFolder, "slow_objects.csv"), ObjectLoads.Csv(100));
         // Only objects whose worst single spawn took at least 10 ms are logged.
-        var slowest = ObjectLoads.Top(5, sortByMax: true).Where(r => r.MaxMs >= 10).ToList();
+        var slowest = ObjectLoads.Top(5, byMax: true).Where(r => r.MaxMs >= 10).ToList();
         if (slowest.Count == 0) return;
         Logger.LogInfo($"  Slowest objects to spawn ({ObjectLoads.Objects} spawned this session; worst single one, average):");
         foreach (var r in slowest)
@@ -1343,7 +1343,7 @@ public sealed class Plugin : BaseUnityPlugin
         if (mc.Errors > 0) Logger.LogInfo($"  {mc.Errors} objects could not be read (skipped).");
         Logger.LogInfo("  Full list: " + file);
         string grew = mc.HasPrevious
-            ? (mc.OwnerGrowth.Count > 0 ? " Grew most since the last census: " + mc.OwnerGrowth[0].Name + " (" + MemoryCensus.Signed(mc.OwnerGrowth[0].Count) + " objects)."
+            ? (mc.OwnerGrowth.Count > 0 ? " Grew most since the last census: " + mc.OwnerGrowth[0].owner + " (" + MemoryCensus.Signed(mc.OwnerGrowth[0].objects) + " objects)."
                                         : " Nothing grew since the last census.")
             : "";
         ShowToast($"Memory census finished: full garbage collection {mc.GcMedianMs.ToString("0", Csv.Inv)} ms, {MemoryCensus.Millions(mc.Objects)} objects." + grew + " Details in the log.", 15f);

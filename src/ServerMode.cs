@@ -399,7 +399,7 @@ namespace ValPerfMonitor
             _started = _secondStart = now;
             _nextPlayers = now + 5f;
             _nextFlush = now + 10f;
-            _nextNetwork = _lastNetworkAt = now + 60f;
+            _nextNetwork = (_lastNetworkAt = now) + 60f;
             _nextSummary = now + SummarySeconds();
             _lastSummaryAt = now;
             // These are the baselines for the first row's and the first frame's collection counts.
@@ -888,15 +888,15 @@ namespace ValPerfMonitor
                 double inSteps = 0;
                 var ownSteps = LoadSteps.Summarize(f.start, f.end);
                 var ownMods = LoadPatches.Summarize(f.start, f.end);
-                foreach (var s in ownSteps) inSteps += s.seconds;
+                foreach (var s in ownSteps) inSteps += s.Seconds;
                 // This is clamped at 0 when the timed steps add up to more than the frame.
                 // Example: a 1,500 ms frame with 1.2 s in steps leaves 0.3 s outside.
                 double outside = Math.Max(0, f.ms / 1000.0 - inSteps);   // between the timed steps: Unity, mods' own Update, coroutines
                 string t = Csv.F(f.time - _started, "0.0"), ms = Csv.F(f.ms, "0");
                 foreach (var s in ownSteps) csv.Append(t).Append(',').Append(ms).Append(',')
-                    .Append(Csv.Q(s.name)).Append(",,").Append(Csv.F(s.seconds, "0.000")).Append('\n');
+                    .Append(Csv.Q(s.Label)).Append(",,").Append(Csv.F(s.Seconds, "0.000")).Append('\n');
                 foreach (var m in ownMods) csv.Append(t).Append(',').Append(ms).Append(',')
-                    .Append(Csv.Q(m.step)).Append(',').Append(Csv.Q(m.mod)).Append(',').Append(Csv.F(m.seconds, "0.000")).Append('\n');
+                    .Append(Csv.Q(m.step)).Append(',').Append(Csv.Q(m.mod)).Append(',').Append(Csv.F(m.selfSeconds, "0.000")).Append('\n');
                 // The frame's time outside the timed steps: the asset clean-up, or Unity, mods'
                 // own Update and coroutines.
                 string phase = f.cleanup == "yes" ? "Outside the timed steps (the game's asset clean-up ran in this frame)" : "Outside the timed steps (Unity, mods' own Update and coroutines)";
@@ -905,14 +905,14 @@ namespace ValPerfMonitor
                 {
                     // These are the steps of at least 50 ms, the first four in the order Summarize
                     // returns them.
-                    var top = ownSteps.Where(s => s.seconds >= 0.05).Take(4);
-                    string named = string.Join(", ", top.Select(s => s.name + " " + s.seconds.ToString("0.0") + " s").ToArray());
+                    var top = ownSteps.Where(s => s.Seconds >= 0.05).Take(4);
+                    string named = string.Join(", ", top.Select(s => s.Label + " " + s.Seconds.ToString("0.0") + " s").ToArray());
                     string outsideWhat = f.cleanup == "yes" ? "the game's asset clean-up ran in this frame (Resources.UnloadUnusedAssets)" : "Unity, mods' own Update and coroutines";
                     _log.LogInfo($"  Frame of {f.ms / 1000f:0.0} s, {f.time:0} s after launch: " + (named.Length > 0 ? named + "; " : "") +
                         $"outside the timed steps {outside:0.0} s ({outsideWhat}).");
-                    var slow = ownMods.Where(m => m.seconds >= 0.05).Take(5).ToList();
+                    var slow = ownMods.Where(m => m.selfSeconds >= 0.05).Take(5).ToList();
                     if (slow.Count > 0)
-                        _log.LogInfo("     mods' patches in it: " + string.Join(", ", slow.Select(m => m.mod + " " + m.seconds.ToString("0.00") + " s (" + m.step + ")").ToArray()));
+                        _log.LogInfo("     mods' patches in it: " + string.Join(", ", slow.Select(m => m.mod + " " + m.selfSeconds.ToString("0.00") + " s (" + m.step + ")").ToArray()));
                 }
             }
             _writer.Write(Path.Combine(_folder, "server_startup_frames.csv"), csv.ToString());

@@ -87,7 +87,7 @@ namespace ValPerfMonitor
         public static void Begin(ManualLogSource log)
         {
             _log = log;
-            var cfg = new ConfigFile(Path.Combine(Paths.ConfigPath, "braterix.ValPerfMonitor.cfg"), true);
+            var cfg = new ConfigFile(Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg"), true);
             string modsText = cfg.Bind<string>(Section, ModsKey, "", ModsHelp).Value;
             // Values outside 0–20 are clamped by the range.
             int slowest = cfg.Bind(Section, SlowestKey, 0, new ConfigDescription(SlowestHelp, new AcceptableValueRange<int>(0, 20))).Value;
@@ -98,7 +98,7 @@ namespace ValPerfMonitor
             if (slowest > 0)
                 foreach (string g in SlowestLastTime(slowest)) _wanted.Add(Norm(g));
             // The monitor itself is never split.
-            _wanted.Remove(Norm("braterix.ValPerfMonitor"));
+            _wanted.Remove(Norm(Plugin.Guid));
             _wanted.Remove(Norm("ValPerfMonitor"));
             // With nothing wanted the split stays inactive: no Harmony instance, no load handler,
             // and Finish returns at once.
@@ -149,7 +149,7 @@ namespace ValPerfMonitor
                 // the CSV also carries the monitor's own entries
                 return File.ReadAllLines(last).Skip(1).Select(SplitCsv).Where(c => c.Count >= 3 && c[2].Length > 0)
                            .Select(c => c[2])
-                           .Where(g => !string.Equals(g, "braterix.ValPerfMonitor", StringComparison.OrdinalIgnoreCase) && !string.Equals(g, "__braterix.ValPerfMonitor.Early", StringComparison.OrdinalIgnoreCase))
+                           .Where(g => !string.Equals(g, Plugin.Guid, StringComparison.OrdinalIgnoreCase) && !string.Equals(g, EarlyStart.Guid, StringComparison.OrdinalIgnoreCase))
                            .Take(n).ToList();
             }
             catch (Exception ex)

@@ -1,0 +1,19 @@
+// Stand-in for BepInEx's BepInEx.Logging.LogLevel: the severity of a log event, a flags enum so a
+// listener can take a set of levels.
+using System;
+
+namespace BepInEx.Logging
+{
+    [Flags]
+    public enum LogLevel
+    {
+        None = 0,
+        Fatal = 1,
+        Error = 2,
+        Warning = 4,
+        Message = 8,
+        Info = 16,
+        Debug = 32,
+        All = Fatal | Error | Warning | Message | Info | Debug
+    }
+}

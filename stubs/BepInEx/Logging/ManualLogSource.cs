@@ -1,0 +1,35 @@
+// Stand-in for BepInEx's BepInEx.Logging.ManualLogSource: a named source code logs through
+// (Logger.CreateLogSource registers it so its events reach the listeners).
+using System;
+
+namespace BepInEx.Logging
+{
+    public class ManualLogSource : ILogSource
+    {
+        public string SourceName { get; }
+        public event EventHandler<LogEventArgs> LogEvent;
+
+        public ManualLogSource(string sourceName)
+        {
+            SourceName = sourceName;
+        }
+
+        public void Log(LogLevel level, object data)
+        {
+            LogEvent?.Invoke(this, new LogEventArgs(data, level, this));
+        }
+
+        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
+        public void LogError(object data) => Log(LogLevel.Error, data);
+        public void LogWarning(object data) => Log(LogLevel.Warning, data);
+        public void LogMessage(object data) => Log(LogLevel.Message, data);
+        public void LogInfo(object data) => Log(LogLevel.Info, data);
+        public void LogDebug(object data) => Log(LogLevel.Debug, data);
+
+        // Unregisters the source: its events no longer reach the listeners.
+        public void Dispose()
+        {
+            Logger.RemoveSource(this);
+        }
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Valheim's Room: one room of a dungeon, part of a location.
+using UnityEngine;
+
+public partial class Room : MonoBehaviour
+{
+    public int m_size = 8;
+}
