@@ -69,18 +69,23 @@ namespace Host
             return 0;
         }
 
-        /// <summary>The game folder: BepInEx with the plug-ins and the monitor's patcher, copied from payload/.</summary>
+        /// <summary>
+        /// The game folder: BepInEx with the plug-ins and the monitor's patcher, copied from payload/ into a new
+        /// folder; in one laid out before, only what is still installed is brought up to date.
+        /// </summary>
         static void LayOut(string game)
         {
             var payload = Path.Combine(AppContext.BaseDirectory, "payload");
+            bool fresh = !Directory.Exists(Path.Combine(game, "BepInEx", "plugins"));
             var plugins = Path.Combine(game, "BepInEx", "plugins");
             var patchers = Path.Combine(game, "BepInEx", "patchers", "ValPerfMonitor");
             Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
             foreach (var (from, to) in new[] { ("plugins", plugins), ("patchers", patchers) })
             {
-                Directory.CreateDirectory(to);
+                if (fresh) Directory.CreateDirectory(to);
                 foreach (var dll in Directory.GetFiles(Path.Combine(payload, from), "*.dll"))
-                    File.Copy(dll, Path.Combine(to, Path.GetFileName(dll)), true);
+                    if (fresh || File.Exists(Path.Combine(to, Path.GetFileName(dll))))
+                        File.Copy(dll, Path.Combine(to, Path.GetFileName(dll)), true);
             }
         }
 
