@@ -65,8 +65,8 @@ namespace ValPerfMonitor
         private static readonly AccessTools.FieldRef<ZNetScene, Dictionary<ZDO, ZNetView>> Instances =
             Safe(() => AccessTools.FieldRefAccess<ZNetScene, Dictionary<ZDO, ZNetView>>("m_instances"));
         /// <summary>
-        /// Maps a patched method's stack frame back to the game method (HarmonyX has it; null when this
-        /// Harmony lacks it, and such frames are then passed over).
+        /// Maps a patched method's stack frame back to the game method (HarmonyX has it; when this Harmony
+        /// lacks it, the copy is matched to a patched method by its name).
         /// </summary>
         private static readonly MethodInfo OriginalFromFrame =
             Safe(() => AccessTools.Method(typeof(Harmony), "GetOriginalMethodFromStackframe", new[] { typeof(StackFrame) }));
@@ -84,6 +84,8 @@ namespace ValPerfMonitor
         private readonly ManualLogSource _log;
         private readonly Dictionary<int, Row> _rows = new Dictionary<int, Row>();
         private readonly List<MethodBase> _patched = new List<MethodBase>();
+        // Patched copies seen in call stacks, by name, and the method each is a copy of (null: not known).
+        private readonly Dictionary<string, MethodBase> _copies = new Dictionary<string, MethodBase>();
         private readonly Assembly _self = typeof(UploadWatch).Assembly;
         private readonly Assembly _game = typeof(ZNet).Assembly;
         private readonly long _startTicks;
@@ -441,6 +443,8 @@ namespace ValPerfMonitor
                 if (type == typeof(ZDO) || type.DeclaringType == typeof(ZDO) || asm == _self || Plumbing(asm)) continue;
                 if (first == null)
                 {
+                    // The engine only calls into the code that changed it; it changes no objects itself.
+                    if (IsEngine(asm)) continue;
                     first = m;
                     firstAt = i;
                     // Mod or library code that changed the object itself.
@@ -455,24 +459,60 @@ namespace ValPerfMonitor
             return first == null ? null : "game: " + Instrumenter.Describe(first);
         }
 
-        private static MethodBase Original(StackFrame frame)
+        private MethodBase Original(StackFrame frame)
         {
             MethodBase m = null;
             try { m = frame.GetMethod(); } catch { }
+            if (m == null || m.DeclaringType != null) return m;
             // A Harmony-patched method runs as a generated copy with no declaring type; HarmonyX maps it back.
-            if ((m == null || m.DeclaringType == null) && OriginalFromFrame != null)
+            if (OriginalFromFrame != null)
             {
-                try { m = OriginalFromFrame.Invoke(null, new object[] { frame }) as MethodBase ?? m; } catch { }
+                try { if (OriginalFromFrame.Invoke(null, new object[] { frame }) is MethodBase o && o.DeclaringType != null) return o; } catch { }
             }
-            return m;
+            return FromCopyName(m.Name);
+        }
+
+        /// <summary>
+        /// Without HarmonyX's mapping, the patched method whose copy this is, found by name: the copy's name
+        /// holds the original's type and method name ("Type.Method_Patch1", "DMD&lt;Type::Method&gt;").
+        /// Null when none matches.
+        /// </summary>
+        private MethodBase FromCopyName(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return null;
+            if (_copies.TryGetValue(name, out var known)) return known;
+            MethodBase found = null;
+            int best = 0;
+            try
+            {
+                foreach (var original in Harmony.GetAllPatchedMethods())
+                {
+                    var t = original?.DeclaringType;
+                    if (t == null) continue;
+                    foreach (var key in new[] { t.Name + "." + original.Name, t.Name + "::" + original.Name })
+                    {
+                        // The longest whole-name match wins: "Character.UpdateAI" over "Character.Update".
+                        int at = name.IndexOf(key, StringComparison.Ordinal);
+                        int end = at + key.Length;
+                        if (at < 0 || key.Length <= best || (end < name.Length && char.IsLetterOrDigit(name[end]))) continue;
+                        found = original;
+                        best = key.Length;
+                    }
+                }
+            }
+            catch { }
+            return _copies[name] = found;
         }
 
         private bool IsGame(Assembly asm)
         {
-            if (asm == _game) return true;
+            return asm == _game || asm.GetName().Name.StartsWith("assembly_", StringComparison.Ordinal) || IsEngine(asm);
+        }
+
+        private static bool IsEngine(Assembly asm)
+        {
             string name = asm.GetName().Name;
-            return name.StartsWith("assembly_", StringComparison.Ordinal) || name.StartsWith("UnityEngine", StringComparison.Ordinal)
-                || name.StartsWith("Unity.", StringComparison.Ordinal);
+            return name.StartsWith("UnityEngine", StringComparison.Ordinal) || name.StartsWith("Unity.", StringComparison.Ordinal);
         }
 
         private static bool Plumbing(Assembly asm)

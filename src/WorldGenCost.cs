@@ -63,6 +63,7 @@ namespace ValPerfMonitor
         private const string GeneratorType = "WorldGenerator";
         private static readonly string[] FallbackCalls = { "GetBiome", "GetBiomeHeight" };
         private const int WarmupPoints = 2000;
+        private const int Passes = 3;
 
         // The check's grid: points per side, metres between them, and the radius beyond which points are
         // skipped (infinite: none are).
@@ -495,17 +496,23 @@ namespace ValPerfMonitor
         // ---- Timing ----
 
         /// <summary>
-        /// Microseconds per point over all the points, after a short warm-up. A new loop is built for each
+        /// Microseconds per point over all the points: the fastest of three passes after a short warm-up, so a
+        /// just-in-time compile or a collection in one pass does not count. A new loop is built for each
         /// timing, so it calls the methods as they are patched right now.
         /// </summary>
         private static double TimePoints(List<MethodInfo> calls, object generator, float[] xs, float[] zs)
         {
             var loop = BuildLoop(calls);
             loop(generator, xs, zs, Math.Min(WarmupPoints, xs.Length));
-            var watch = Stopwatch.StartNew();
-            loop(generator, xs, zs, xs.Length);
-            watch.Stop();
-            return watch.Elapsed.TotalMilliseconds * 1000.0 / xs.Length;
+            double best = double.MaxValue;
+            for (int pass = 0; pass < Passes; pass++)
+            {
+                var watch = Stopwatch.StartNew();
+                loop(generator, xs, zs, xs.Length);
+                watch.Stop();
+                best = Math.Min(best, watch.Elapsed.TotalMilliseconds * 1000.0 / xs.Length);
+            }
+            return best;
         }
 
         // How each argument of each call is filled, or null when some argument cannot be.

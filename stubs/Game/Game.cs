@@ -36,6 +36,16 @@ public partial class Game : MonoBehaviour
         if (instance == this) instance = null;
     }
 
+    // Closing the game from the world saves it, as a logout does.
+    private void OnApplicationQuit()
+    {
+        if (m_shuttingDown) return;
+        m_shuttingDown = true;
+        if (Player.m_localPlayer != null) m_spawnPoint = Player.m_localPlayer.transform.position;
+        SavePlayerProfile();
+        ZNet.instance?.Shutdown();
+    }
+
     private void Update()
     {
         if (m_shuttingDown) { UpdateShutdown(); return; }

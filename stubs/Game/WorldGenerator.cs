@@ -33,6 +33,9 @@ public partial class WorldGenerator
     }
 
 
+    /// <summary>No generator until the next world is set up (a client waits for the server's).</summary>
+    public static void Deinitialize() => instance = null;
+
     /// <summary>The coarse biome grid over the whole world.</summary>
     public void Pregenerate()
     {

@@ -30,7 +30,12 @@ public partial class ZNet : MonoBehaviour
         instance = this;
         // A client is whoever was given a server to join (Net/: SetServerHost); all else is the server.
         m_isServer = !HasServerHost();
-        if (!m_isServer) Game.m_spawnPoint = Vector3.zero;   // a client comes in at the start
+        if (!m_isServer)
+        {
+            // A client has no world until the server names it: no generator, it comes in at the start.
+            WorldGenerator.Deinitialize();
+            Game.m_spawnPoint = Vector3.zero;
+        }
         m_zdoMan = new ZDOMan();
         if (IsServer()) LoadWorld();
         StartNetwork();

@@ -12,7 +12,7 @@ using UnityEngine;
 public partial class ZNetScene : MonoBehaviour
 {
     /// <summary>A kind of vegetation (or creature) zones get when they are generated.</summary>
-    internal sealed class Vegetation
+    internal sealed partial class Vegetation
     {
         public string m_prefab;
         public Heightmap.Biome m_biome;

@@ -3,7 +3,9 @@
 // Nothing is rendered. Each frame runs the OnGUI passes Layout, a mouse pass (only when a click is
 // pending) and Repaint; the Repaint pass records the text of every label, button, toggle, field, box and
 // window (a horizontal group on one line). In the mouse pass the first enabled button or toggle whose
-// text contains the pending click text is the one clicked.
+// text contains the pending click text is the one clicked; if the Layout pass just before saw an
+// enabled control whose whole text is the click text, the first such control is clicked instead (so
+// "click Timing" hits the Timing button, not an earlier card that mentions Timing).
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -16,6 +18,8 @@ namespace UnityEngine
         internal static string pendingClick;
         internal static string screenText = "";
         static string clickThisPass;
+        static string clickLooking;     // the pending click text while the Layout pass looks for a whole-text match
+        static bool clickExact;         // a whole-text match was seen: only such a control is clicked
         static readonly StringBuilder text = new StringBuilder();
         static readonly List<string> line = new List<string>();
         static int horizontalDepth;
@@ -27,11 +31,15 @@ namespace UnityEngine
 
         internal static void RunPasses(List<MonoBehaviour> all)
         {
+            string click = pendingClick;
+            pendingClick = null;
+            clickLooking = click;
+            clickExact = false;
             Pass(all, EventType.Layout);
-            if (pendingClick != null)
+            clickLooking = null;
+            if (click != null)
             {
-                clickThisPass = pendingClick;
-                pendingClick = null;
+                clickThisPass = click;
                 Input.held.Add(KeyCode.Mouse0);
                 Pass(all, EventType.MouseUp);
                 Input.held.Remove(KeyCode.Mouse0);
@@ -110,10 +118,17 @@ namespace UnityEngine
         // True once, for the first clickable control in the mouse pass whose text matches.
         internal static bool Clicked(string s)
         {
+            if (clickLooking != null && s != null && Event.current != null && Event.current.type == EventType.Layout
+                && GUI.enabled && string.Equals(Plain(s).Trim(), clickLooking.Trim(), StringComparison.OrdinalIgnoreCase))
+                clickExact = true;
             if (clickThisPass == null || Event.current == null || Event.current.type != EventType.MouseUp || !GUI.enabled)
                 return false;
             if (clickThisPass.Length == 0 || s == null) return false;
-            if (s.IndexOf(clickThisPass, StringComparison.OrdinalIgnoreCase) < 0
+            if (clickExact)
+            {
+                if (!string.Equals(Plain(s).Trim(), clickThisPass.Trim(), StringComparison.OrdinalIgnoreCase)) return false;
+            }
+            else if (s.IndexOf(clickThisPass, StringComparison.OrdinalIgnoreCase) < 0
                 && Plain(s).IndexOf(clickThisPass, StringComparison.OrdinalIgnoreCase) < 0) return false;
             clickThisPass = null;
             GUI.changed = true;

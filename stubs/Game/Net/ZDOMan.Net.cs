@@ -106,8 +106,8 @@ public partial class ZDOMan
             if (peer.m_peer.IsReady()) SendZDOs(peer, false);
     }
 
-    /// <summary>Who runs the objects near a peer: ownerless ones in its area become the peer's, the peer's
-    /// own ones it has left behind become nobody's.</summary>
+    /// <summary>Who runs the objects near a peer: the ones in its area that nobody near runs become the
+    /// peer's, the peer's own ones it has left behind become nobody's.</summary>
     public void ReleaseNearbyZDOS(Vector3 refPosition, long uid)
     {
         Vector2s zone = ZoneSystem.GetZone(refPosition);
@@ -120,8 +120,30 @@ public partial class ZDOMan
             Vector2s s = zdo.GetSector();
             bool inArea = System.Math.Abs(s.x - zone.x) <= area && System.Math.Abs(s.y - zone.y) <= area;
             if (zdo.GetOwner() == uid) { if (!inArea) zdo.SetOwner(0L); }
-            else if (!zdo.HasOwner() && inArea) zdo.SetOwner(uid);
+            else if (inArea && (!zdo.HasOwner() || !IsInPeerActiveArea(s, zdo.GetOwner()))) zdo.SetOwner(uid);
         }
+    }
+
+    /// <summary>Whether the zone is within the active area of the peer (or this server) with that id.</summary>
+    private bool IsInPeerActiveArea(Vector2s sector, long uid)
+    {
+        ZNet znet = ZNet.instance;
+        if (znet == null) return false;
+        Vector3 refPos;
+        if (uid == GetSessionID())
+        {
+            if (znet.IsDedicated()) return false;   // a dedicated server runs nothing of its own near anyone
+            refPos = znet.GetReferencePosition();
+        }
+        else
+        {
+            ZNetPeer peer = znet.GetPeer(uid);
+            if (peer == null || !peer.IsReady()) return false;
+            refPos = peer.m_refPos;
+        }
+        Vector2s zone = ZoneSystem.GetZone(refPos);
+        int area = ZoneSystem.instance != null ? ZoneSystem.instance.m_activeArea : 2;
+        return System.Math.Abs(sector.x - zone.x) <= area && System.Math.Abs(sector.y - zone.y) <= area;
     }
 
     // -------------------- Sending --------------------
@@ -158,8 +180,8 @@ public partial class ZDOMan
         return true;
     }
 
-    /// <summary>What the peer lacks: a client's own objects; on the server the objects near the peer it
-    /// does not own. Nearest first.</summary>
+    /// <summary>What the peer lacks: a client's own objects; on the server the objects near the peer
+    /// (the ones it runs only when they have just been handed to it). Nearest first.</summary>
     private void CollectToSend(ZDOPeer peer, List<ZDO> toSend)
     {
         toSend.Clear();
@@ -170,8 +192,9 @@ public partial class ZDOMan
             int area = ZoneSystem.instance != null ? ZoneSystem.instance.m_activeArea : 2;
             m_tempNearSend.Clear();
             FindSectorObjects(ZoneSystem.GetZone(refPos), area + 1, m_tempNearSend);
+            // What the peer runs itself comes from it; it is only told when it has been given it.
             foreach (ZDO zdo in m_tempNearSend)
-                if (zdo.GetOwner() != uid && Lacks(peer, zdo)) toSend.Add(zdo);
+                if (zdo.GetOwner() != uid ? Lacks(peer, zdo) : LacksOwner(peer, zdo)) toSend.Add(zdo);
             toSend.Sort((a, b) => (a.GetPosition() - refPos).sqrMagnitude.CompareTo((b.GetPosition() - refPos).sqrMagnitude));
         }
         else
@@ -181,6 +204,9 @@ public partial class ZDOMan
                 if (zdo.GetOwner() == me && Lacks(peer, zdo)) toSend.Add(zdo);
         }
     }
+
+    private static bool LacksOwner(ZDOPeer peer, ZDO zdo)
+        => !peer.m_zdos.TryGetValue(zdo.m_uid, out var known) || known.owner < zdo.m_ownerRevision;
 
     private static bool Lacks(ZDOPeer peer, ZDO zdo)
         => !peer.m_zdos.TryGetValue(zdo.m_uid, out var known) || known.owner < zdo.m_ownerRevision || known.data < zdo.m_dataRevision;

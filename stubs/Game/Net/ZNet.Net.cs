@@ -174,7 +174,7 @@ public partial class ZNet
         }
         foreach (ZNetPeer peer in m_peers.ToArray())
         {
-            if (peer.m_rpc.Update(dt) == ZRpc.ErrorCode.Success) continue;
+            if (peer.m_rpc.Update(dt) == ZRpc.ErrorCode.Success || !m_peers.Contains(peer)) continue;
             Debug.Log("ZNet: lost the connection to " + (peer.m_playerName.Length > 0 ? peer.m_playerName : peer.m_socket.GetEndPointString()));
             if (peer.m_server) m_connectionStatus = ConnectionStatus.ErrorDisconnected;
             RemovePeer(peer);

@@ -138,7 +138,8 @@ public partial class ZRpc : IDisposable
     /// dropped connection or one silent for m_timeout seconds as Disconnected.</summary>
     public ErrorCode Update(float dt)
     {
-        if (!IsConnected()) return ErrorCode.Disconnected;
+        if (m_socket == null) return ErrorCode.Disconnected;
+        // What arrived before a connection closed is still handled (a "Disconnect" says goodbye).
         for (ZPackage pkg = m_socket.Recv(); pkg != null; pkg = m_socket.Recv())
         {
             m_recvPackages++;
@@ -151,9 +152,8 @@ public partial class ZRpc : IDisposable
             {
                 Debug.LogError("ZRpc: error handling a package: " + e);
             }
-            // A handler may have closed the connection.
-            if (!IsConnected()) return ErrorCode.Disconnected;
         }
+        if (!IsConnected()) return ErrorCode.Disconnected;
         UpdatePing(dt);
         return m_timeSinceLastPing > m_timeout ? ErrorCode.Disconnected : ErrorCode.Success;
     }
