@@ -7,8 +7,10 @@ using BepInEx.Logging;
 
 namespace ValPerfMonitor.Preloader
 {
-    // Collects every BepInEx log event from the preloader phase until the chainloader has created
-    // all plug-ins, with the time each came, for the plug-in's per-mod startup times (LoadTimes).
+    // Collects the loader's own log events (source "BepInEx") from the preloader phase until the
+    // chainloader has created all plug-ins, with the time each came, for the plug-in's per-mod
+    // startup times (LoadTimes). A mod's load runs to the loader's next event, so what the mods
+    // log themselves is left out: it would cut their load short.
     //
     // AppDomain data "ValPerfMonitor.LoadEvents" holds a List<string>, one line per event:
     // "Stopwatch ticks<TAB>UTC ticks<TAB>text". A "Loading [Name Version]" line gets the plug-in's
@@ -42,7 +44,7 @@ namespace ValPerfMonitor.Preloader
 
         public void LogEvent(object sender, LogEventArgs eventArgs)
         {
-            if (_done || eventArgs == null) return;
+            if (_done || eventArgs == null || eventArgs.Source?.SourceName != "BepInEx") return;
             // Taken first, so the time is when the event came, not when it was written down.
             long ticks = Stopwatch.GetTimestamp();
             long utc = DateTime.UtcNow.Ticks;

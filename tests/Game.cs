@@ -28,7 +28,9 @@ namespace ValPerfMonitor.Tests
         {
             var psi = new ProcessStartInfo("dotnet", $"\"{HostDll}\" --game \"{Dir}\" {args}")
             {
-                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false
+                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
+                // The game's saves (Unity's user data folder) go into the game folder too, so tests don't share worlds.
+                Environment = { ["XDG_CONFIG_HOME"] = Dir }
             };
             var output = new StringBuilder();
             using var p = Process.Start(psi);

@@ -30,7 +30,7 @@ namespace SampleMod
         void Awake()
         {
             _patchMs = Config.Bind("Parts", "Patch cost ms", 0.3f, "Time the patch on Game.Update spends each frame (0 = no patch)");
-            _garbageKb = Config.Bind("Parts", "Patch garbage KB", 4, "Garbage the patch makes each frame");
+            _garbageKb = Config.Bind("Parts", "Patch garbage KB", 4, "Garbage the patch makes each frame (0 = none)");
             _update = Config.Bind("Parts", "Update", true, "Own Update does some work");
             _coroutine = Config.Bind("Parts", "Coroutine", true, "A coroutine does some work each frame");
             _rpc = Config.Bind("Parts", "Routed RPC", true, "Send a routed RPC every second in a world");
@@ -66,6 +66,7 @@ namespace SampleMod
         static void GameUpdatePostfix()
         {
             Spin(_patchMs.Value);
+            if (_garbageKb.Value <= 0) return;   // 0 = no garbage at all
             _kept.Add(new byte[_garbageKb.Value * 1024]);
             if (_kept.Count > 16) _kept.Clear();
         }

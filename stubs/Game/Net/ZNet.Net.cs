@@ -212,7 +212,6 @@ public partial class ZNet
         {
             ZNetPeer server = GetServerPeer();
             if (server == null) return;
-            if (!server.IsReady()) return;
             server.m_rpc.Invoke("RefPos", GetReferencePosition(), true);
             // The server learns which object is this client's player once it has spawned.
             Player player = Player.m_localPlayer;
@@ -403,7 +402,8 @@ public partial class ZNet
         return null;
     }
 
-    /// <summary>A client's connection to its server, or null (on the server, or before connecting).</summary>
+    /// <summary>A client's connection to its server once the server has accepted it (its world is known
+    /// then), or null (on the server, before connecting, or while the join is under way).</summary>
     public ZNetPeer GetServerPeer()
     {
         if (IsServer()) return null;
