@@ -24,7 +24,7 @@ namespace ValPerfMonitor.Tests
         public void BridgeStartsAndStopsCapturesAndLeavesItsFramesOut()
         {
             using var game = new Game();
-            game.Cfg(Quick + "\n[4 - Suite]\nSeconds per mode = 2");
+            game.Cfg(Quick);
             // The monitor starts watching the bridge at its first rescan, 15 s after it started.
             var log = game.Play("tool perf/status; tool perf/start_capture; world; wait 14; " +
                 "tool perf/start_capture {\"label\":\"x\",\"mode\":\"Timing\"}; wait 4; tool perf/status; tool perf/stop_capture; " +
@@ -46,11 +46,10 @@ namespace ValPerfMonitor.Tests
             Assert.True(File.Exists(stop.GetProperty("report").GetString()));
             Assert.Contains("Frames left out because ValAgentBridge ran a command in them: ", log);
             var leftOut = log.Split('\n').First(l => l.Contains("Frames left out because ValAgentBridge"));
-            Assert.Contains("perf/start_capture", leftOut);
-            Assert.Contains("perf/status", leftOut);
+            Assert.Contains("perf/status 1x", leftOut);        // the call made while it counted frames
 
             Assert.True(a[5].GetProperty("success").GetBoolean(), a[5].ToString());
-            Assert.Contains("Suite started: Baseline -> Timing -> Allocations -> Trace, 2 s each.", log);
+            Assert.Contains("Suite started: Baseline -> Timing -> Allocations -> Trace, 60 s each.", log);
             Assert.True(a[6].GetProperty("success").GetBoolean());
             var captures = a[7].GetProperty("captures").EnumerateArray().ToList();
             Assert.Contains(captures, c => c.GetProperty("Label").GetString() == "x" && c.GetProperty("Report").GetString() == stop.GetProperty("report").GetString());

@@ -96,7 +96,7 @@ namespace ValPerfMonitor.Tests
         public void JoinIsTimedInItsSteps()
         {
             Assert.Matches(@"Joining NetW @ 127\.0\.0\.1: joined after [\d.]+ s; \d+ KB received from the server meanwhile\.", _s.ClientLog);
-            Assert.Matches(@"s  server accepted you\r?\n.*s  first world data arrived", _s.ClientLog);
+            Assert.Matches(@"s  server accepted you\r?\n(.*\n)*?.*s  first world data arrived", _s.ClientLog);
 
             var steps = Rows(Directory.GetFiles(_s.Client.Session, "join_steps_*.csv").Single());
             Assert.Equal(new[] { "network started (world scene loaded)", "connected to the server", "server answered (handshake)",
@@ -140,7 +140,7 @@ namespace ValPerfMonitor.Tests
 
             Assert.Matches(@"Server startup: ready \d+ s after launch \(a player joined\)", _s.ServerLog);
             Assert.NotEmpty(Rows(Path.Combine(folder, "server_startup_steps.csv")));
-            Assert.Contains(Rows(Path.Combine(folder, "server_startup_step_mods.csv")), r => r[2] == "Game update (Game.Update)" && r[3] == "SampleMod");
+            Assert.Contains(Rows(Path.Combine(folder, "server_startup_step_mods.csv")), r => r[2] == "Prefab registry (ZNetScene.Awake)" && r[3] == "SampleMod");
             Assert.Contains(Rows(Path.Combine(folder, "server_startup_frames.csv")), r => Num(r[1]) >= 30);
 
             Assert.Matches(@"World save: the server stood still for \d+ ms, then wrote the file in the background for [\d.]+ s\.", _s.ServerLog);

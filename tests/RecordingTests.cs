@@ -8,24 +8,14 @@ namespace ValPerfMonitor.Tests
 {
     /// <summary>Recording in a world, played through the host: the launch capture, probes, Trace and
     /// Allocations captures with their spikes, load times and memory checks.</summary>
-    public class RecordingTests : System.IDisposable
+    public class RecordingTests
     {
         // Short settle and warm-ups, and frames counted even when the test machine is busy.
         const string Quick = "[2 - Measuring]\nWorld settle (seconds) = 1\nWarm-up after hooking (seconds) = 1\n" +
             "Warm-up after mode switch (seconds) = 0.5\nExclude frames where monitor used more than ms = 50";
 
-        // A new world for each test, so neither other tests' saves of the default world nor what an earlier
-        // run spawned meet it. Saves go to the user's folder, not the game folder: removed at the end.
-        readonly string World = "rec" + System.Guid.NewGuid().ToString("N").Substring(0, 8);
-
-        public void Dispose()
-        {
-            string config = System.Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-            if (string.IsNullOrEmpty(config)) config = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), ".config");
-            string worlds = Path.Combine(config, "unity3d", "IronGate", "Valheim", "worlds_local");
-            if (Directory.Exists(worlds))
-                foreach (string f in Directory.GetFiles(worlds, World + ".*")) File.Delete(f);
-        }
+        // The world each test makes anew (saves stay in the test's own game folder).
+        const string World = "RecordingTests";
 
         /// <summary>
         /// J2 and J3: once the world has settled the launch recording starts with the run label; the

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -29,9 +28,8 @@ namespace ValPerfMonitor.Tests
         public void SpawnsAndFirstOpensAreTimed()
         {
             using var game = new Game();
-            using var world = new OwnWorld();
             game.Cfg(NoLaunchRecording + "\n[2 - Measuring]\nSplit slow spawns into parts = true\nSplit spawns slower than ms = 2");
-            var log = game.Play($"world {world.Name}; wait 5; open map; spawn SampleCrate 3; wait 3; spawn SampleCrate 2; wait 2; " +
+            var log = game.Play("world; wait 5; open map; spawn SampleCrate 3; wait 3; spawn SampleCrate 2; wait 2; " +
                                 "open inventory; open container; open crafting; open build; frames 5; open inventory; frames 5; " +
                                 "tool perf/slow_objects; tool perf/objects; tool perf/first_opens");
 
@@ -60,10 +58,9 @@ namespace ValPerfMonitor.Tests
         public void TimelineCleanupAndLeavingTheWorldDuringATest()
         {
             using var game = new Game();
-            using var world = new OwnWorld();
             // Every frame is over 10 ms (60 FPS), so every counted frame is in spikes.csv with its cause.
             game.Cfg(Quick + "\n[3 - Logging]\nFrame spike threshold ms = 10\n[4 - Suite]\nSeconds per mode = 5");
-            var log = game.Play($"world {world.Name}; wait 4; teleport 300 -200; wait 2; cleanup; wait 2; key F11 LeftShift; wait 2; logout; frames 3; screen");
+            var log = game.Play("world; wait 4; teleport 300 -200; wait 2; cleanup; wait 2; key F11 LeftShift; wait 2; logout; frames 3; screen");
 
             var events = File.ReadAllLines(Path.Combine(game.Session, "events.csv")).Skip(1).Select(l => l.Split(',')).ToList();
             Assert.Equal(new[] { "login", "teleport", "asset cleanup", "logout" }, events.Select(e => e[2]).Where(k => k != "bridge"));
@@ -90,10 +87,9 @@ namespace ValPerfMonitor.Tests
         public void PathfindingLinksNearTheLimitWarnAndLiveMemoryIsRead()
         {
             using var game = new Game();
-            using var world = new OwnWorld();
             game.Cfg(NoLaunchRecording + "\n[3 - Logging]\nLeak check every (seconds) when not recording = 10");
             // The tiles around the player are built when it arrives; walls placed later count once they are built again.
-            var log = game.Play($"world {world.Name}; wait 2; teleport 1000 1000; wait 3; spawn wood_wall 25000; wait 1; " +
+            var log = game.Play("world; wait 2; teleport 1000 1000; wait 3; spawn wood_wall 25000; wait 1; " +
                                 "teleport 3000 3000; wait 2; teleport 1000 1000; wait 25; tool perf/alarms");
 
             var rows = File.ReadAllLines(Path.Combine(game.Session, "pathfinding.csv")).Skip(1).Select(l => l.Split(',')).ToList();
@@ -116,14 +112,13 @@ namespace ValPerfMonitor.Tests
         public void CrashWhileHookingSkipsThatMethodNextLaunch()
         {
             using var game = new Game();
-            using var world = new OwnWorld();
             game.Cfg("[2 - Measuring]\nWorld settle (seconds) = 1\nHooking budget ms per frame = 0.01\nFast hooking budget ms per frame = 0.01");
             string crumb = Path.Combine(game.Root, "hooking-in-progress.txt");
-            string killer = KillWhileHooking(game, $"world {world.Name}\nwait 30\nquit\n", crumb);
+            string killer = KillWhileHooking(game, "world\nwait 30\nquit\n", crumb);
             Assert.StartsWith("P ", killer);
             string key = killer.Substring(2);
 
-            var log = game.Play($"world {world.Name}; wait 5");
+            var log = game.Play("world; wait 5");
             Assert.Contains("The game closed unexpectedly last time while hooking: " + key + ". That method will be skipped from now on", log);
             Assert.Contains(key, File.ReadAllLines(Path.Combine(game.Root, "skip-methods.txt")));
             Assert.Matches(@"Measuring \d+ methods: .*, 1 skipped as unsafe", log);
@@ -139,10 +134,9 @@ namespace ValPerfMonitor.Tests
         public void FullPlayRecordingRunsItsBlocks()
         {
             using var game = new Game();
-            using var world = new OwnWorld();
             game.Cfg(NoLaunchRecording + "\n" + Quick + "\n[8 - Full play recording]\nTiming minutes = 0.06\nAllocations minutes = 0.06\n" +
                      "Trace minutes = 0.06\nMemory census every (minutes) = 0.05");
-            var log = game.Play($"world {world.Name}; wait 3; tool perf/start_play; wait 22; tool perf/play_summary; tool perf/stop");
+            var log = game.Play("world; wait 3; tool perf/start_play; wait 22; tool perf/play_summary; tool perf/stop");
 
             Assert.Matches(@"Full play recording started: Timing [\d.]+ min -> Allocations [\d.]+ min -> Trace [\d.]+ min, memory census every", log);
             var blocks = File.ReadAllLines(Path.Combine(game.Session, "play_blocks.csv")).Skip(1).Select(l => l.Split(',')).ToList();
@@ -165,9 +159,8 @@ namespace ValPerfMonitor.Tests
         public void ObjectCostsAndMemoryCensus()
         {
             using var game = new Game();
-            using var world = new OwnWorld();
             game.Cfg(Quick);
-            var log = game.Play($"world {world.Name}; wait 6; tool perf/object_costs {{\"seconds\":5}}; wait 13; tool perf/object_costs_result; screen; " +
+            var log = game.Play("world; wait 6; tool perf/object_costs {\"seconds\":5}; wait 13; tool perf/object_costs_result; screen; " +
                                 "tool perf/memory_census; wait 4; tool perf/memory_census_result; screen");
 
             var costs = File.ReadAllLines(Path.Combine(game.Session, "object_costs.csv"));
@@ -194,7 +187,8 @@ namespace ValPerfMonitor.Tests
             string host = typeof(WorldTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "HostDll").Value;
             var psi = new ProcessStartInfo("dotnet", $"\"{host}\" --game \"{game.Dir}\"")
             {
-                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false
+                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
+                Environment = { ["XDG_CONFIG_HOME"] = game.Dir }   // saves in the game folder, as Game.Play keeps them
             };
             using var p = Process.Start(psi);
             p.OutputDataReceived += (_, _) => { };
@@ -227,21 +221,6 @@ namespace ValPerfMonitor.Tests
                 return reader.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => l.TrimEnd('\r')).ToArray();
             }
             catch (IOException) { return Array.Empty<string>(); }
-        }
-
-        /// <summary>A world of the test's own: the game keeps worlds in the player's save folder, shared by
-        /// every game folder, so it is deleted afterwards.</summary>
-        sealed class OwnWorld : IDisposable
-        {
-            public readonly string Name = "WorldTests" + Guid.NewGuid().ToString("N").Substring(0, 8);
-
-            public void Dispose()
-            {
-                var dir = Path.Combine(UnityEngine.Application.persistentDataPath, "worlds_local");
-                if (!Directory.Exists(dir)) return;
-                foreach (var f in Directory.GetFiles(dir, Name + ".*"))
-                    try { File.Delete(f); } catch (IOException) { }
-            }
         }
     }
 }

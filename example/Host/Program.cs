@@ -40,7 +40,8 @@ namespace Host
             PreloaderRunner.Run();
             Chainloader.Start();
             GameHost.Boot();
-            if (server) GameHost.StartServer(world, port);
+            // As in the game, the server's world loads after the first frame, when the plug-ins have started.
+            if (server) { EngineLoop.Frame(); GameHost.StartServer(world, port); }
 
             var input = new BlockingCollection<string>();
             new Thread(() =>

@@ -60,6 +60,7 @@ public partial class ZDO
 
     public void SetRotation(Quaternion rot)
     {
+        if (m_rotation.Equals(rot)) return;
         m_rotation = rot;
         IncreaseDataRevision();
     }

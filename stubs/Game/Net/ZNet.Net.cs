@@ -408,7 +408,7 @@ public partial class ZNet
     {
         if (IsServer()) return null;
         foreach (ZNetPeer peer in m_peers)
-            if (peer.m_server) return peer;
+            if (peer.m_server) return peer.IsReady() ? peer : null;
         return null;
     }
 
