@@ -68,6 +68,7 @@ namespace ValPerfMonitor.Tests
             var top = upload[0];
             Assert.True(Num(top[2]) > 0 && Num(top[3]) > 0 && Num(top[5]) > 0, string.Join(",", top));
             Assert.Matches(@"^(game|[\w ]+): \S+ \d+%", top[9]);
+            Assert.Contains(upload, r => r[0] == "SampleCrate" && r[9].StartsWith("SampleMod: SlowAwake.Update"));   // the sample mod's crates change
             Assert.Contains("  What filled the upload (", _s.ClientLog);
             Assert.Matches(@"KB/s  " + Regex.Escape(top[0]) + @".*: \d+ sent/s, \d+ changes/s; changed by ", _s.ClientLog);
             Assert.Contains("Full list: upload.csv in the session folder.", _s.ClientLog);
@@ -204,7 +205,7 @@ namespace ValPerfMonitor.Tests
                 {
                     using var server = new ServerHost(Server, port);
                     server.WaitFor("ZNet: server listening on 127.0.0.1:" + port, 120);
-                    ClientLog = Client.Play($"connect 127.0.0.1:{port}; wait 14; screen; tool perf/connection; logout; wait 2", timeoutSeconds: 180);
+                    ClientLog = Client.Play($"connect 127.0.0.1:{port}; wait 6; spawn SampleCrate 2; wait 8; screen; tool perf/connection; logout; wait 2", timeoutSeconds: 180);
                     ServerLog = server.Finish("save; wait 2", 120);
                 }
                 catch

@@ -40,7 +40,7 @@ namespace SampleMod
             _burstKey = Config.Bind("Parts", "Log burst key", new KeyboardShortcut(KeyCode.F9), "");
             _awakeMs = Config.Bind("Parts", "Slow Awake ms", 30f, "Awake time of the component added to the slow prefab (0 = not added)");
             _slowPrefab = Config.Bind("Parts", "Slow prefab", "SampleCrate", "Prefab the slow component is added to");
-            _crateChanges = Config.Bind("Parts", "Crate changes", true, "The slow component changes its object's data every second (what a client uploads)");
+            _crateChanges = Config.Bind("Parts", "Crate changes", true, "The slow component changes its object's data ten times a second (what a client uploads)");
             var worldGen = Config.Bind("Parts", "World generator patch", true, "Patch the world generator's per-point biome call");
             var startMs = Config.Bind("Parts", "Slow start ms", 300, "Time spent loading at start");
 
@@ -127,7 +127,7 @@ namespace SampleMod
             {
                 var view = GetComponent<ZNetView>();
                 if (!_crateChanges.Value || view == null || !view.IsOwner() || Time.time < _nextChange) return;
-                _nextChange = Time.time + 1f;
+                _nextChange = Time.time + 0.1f;
                 view.GetZDO().Set("SampleMod_ticks", ++_ticks);
             }
         }
