@@ -91,7 +91,7 @@ namespace ValPerfMonitor.Tests
         public void ServerNetworkFirstRowRatesMatchTheRun()
         {
             using var game = new Game();
-            game.Play("wait 15", "--server --port " + FreePort());
+            game.Play("wait 15", "--server --port " + Game.FreePort());
             string folder = Directory.GetDirectories(game.Root, "server_*").Single();
             var first = File.ReadAllLines(Path.Combine(folder, "server_network.csv")).Skip(1)
                             .Select(l => l.Split(',')).First(r => r[3] == "SampleMod_Ping");
@@ -122,15 +122,6 @@ namespace ValPerfMonitor.Tests
             var paths = Regex.Matches(summary, @"\[([^\]\r\n]+\.speedscope\.json)\]").Select(m => m.Groups[1].Value).ToList();
             Assert.NotEmpty(paths);
             Assert.All(paths, p => Assert.True(File.Exists(Path.Combine(game.Session, p)), p + " does not exist"));
-        }
-
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
 
         /// <summary>A mod's component that only appears once play is under way.</summary>

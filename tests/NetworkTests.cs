@@ -194,7 +194,7 @@ namespace ValPerfMonitor.Tests
 
             public ServerAndClient()
             {
-                int port = FreePort();
+                int port = Game.FreePort();
                 // The summary only on quit; frames over 30 ms count as slow, so the world's first
                 // loading frames are split up in the startup report.
                 Server.Cfg("[7 - Dedicated server]\nLog summary every (minutes) = 0\nSlow frame ms = 30");
@@ -203,7 +203,7 @@ namespace ValPerfMonitor.Tests
                     "Warm-up after hooking (seconds) = 1\n[3 - Logging]\nInterval seconds = 2");
                 try
                 {
-                    using var server = new ServerHost(Server, port);
+                    using var server = Server.Start("--server --world NetW --port " + port);
                     server.WaitFor("ZNet: server listening on 127.0.0.1:" + port, 120);
                     ClientLog = Client.Play($"connect 127.0.0.1:{port}; wait 6; spawn SampleCrate 2; wait 8; screen; tool perf/connection; logout; wait 2", timeoutSeconds: 180);
                     ServerLog = server.Finish("save; wait 2", 120);
@@ -219,65 +219,6 @@ namespace ValPerfMonitor.Tests
             {
                 Server.Dispose();
                 Client.Dispose();
-            }
-
-            static int FreePort()
-            {
-                var l = new TcpListener(IPAddress.Loopback, 0);
-                l.Start();
-                int port = ((IPEndPoint)l.LocalEndpoint).Port;
-                l.Stop();
-                return port;
-            }
-        }
-
-        /// <summary>A dedicated server host that runs while the client plays: its commands come at the end.</summary>
-        sealed class ServerHost : IDisposable
-        {
-            static readonly string HostDll = typeof(Game).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "HostDll").Value;
-            readonly Process _p;
-            readonly StringBuilder _out = new StringBuilder();
-
-            public ServerHost(Game game, int port)
-            {
-                var psi = new ProcessStartInfo("dotnet", $"\"{HostDll}\" --game \"{game.Dir}\" --server --world NetW --port {port}")
-                {
-                    RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
-                    Environment = { ["XDG_CONFIG_HOME"] = game.Dir }   // the world file in the game folder, as Game.Play does
-                };
-                _p = Process.Start(psi);
-                _p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_out) _out.AppendLine(e.Data); };
-                _p.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (_out) _out.AppendLine(e.Data); };
-                _p.BeginOutputReadLine();
-                _p.BeginErrorReadLine();
-            }
-
-            string Output { get { lock (_out) return _out.ToString(); } }
-
-            public void WaitFor(string text, int seconds)
-            {
-                var clock = Stopwatch.StartNew();
-                while (!Output.Contains(text))
-                {
-                    if (_p.HasExited || clock.Elapsed.TotalSeconds > seconds) throw new TimeoutException("the server never logged '" + text + "':\n" + Output);
-                    Thread.Sleep(100);
-                }
-            }
-
-            /// <summary>Gives the server its last commands and quit, and returns all it printed.</summary>
-            public string Finish(string commands, int seconds)
-            {
-                _p.StandardInput.Write(commands.Replace("; ", "\n") + "\nquit\n");
-                _p.StandardInput.Close();
-                if (!_p.WaitForExit(seconds * 1000)) throw new TimeoutException("server still running:\n" + Output);
-                _p.WaitForExit();
-                return Output;
-            }
-
-            public void Dispose()
-            {
-                try { if (!_p.HasExited) _p.Kill(true); } catch (InvalidOperationException) { }
-                _p.Dispose();
             }
         }
 

@@ -86,32 +86,9 @@ namespace ValPerfMonitor.Tests
         // output (stdin stays open, so it would otherwise run on).
         private static void PlayUntilKilled(Game game, params string[] markers)
         {
-            string hostDll = typeof(Game).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "HostDll").Value;
-            var psi = new ProcessStartInfo("dotnet", $"\"{hostDll}\" --game \"{game.Dir}\"")
-            {
-                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false
-            };
-            var output = new StringBuilder();
-            using var p = Process.Start(psi);
-            p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
-            p.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
-            p.BeginOutputReadLine();
-            p.BeginErrorReadLine();
-            var clock = Stopwatch.StartNew();
-            while (true)
-            {
-                string text;
-                lock (output) text = output.ToString();
-                if (markers.All(text.Contains)) break;
-                if (p.HasExited || clock.Elapsed.TotalSeconds > 120)
-                {
-                    try { p.Kill(true); } catch (InvalidOperationException) { }
-                    throw new TimeoutException("the host did not get that far:\n" + text);
-                }
-                Thread.Sleep(100);
-            }
-            p.Kill(true);
-            p.WaitForExit();
+            using var host = game.Start();
+            foreach (var marker in markers) host.WaitFor(marker);
+            host.Kill();
         }
     }
 }

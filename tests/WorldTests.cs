@@ -184,29 +184,13 @@ namespace ValPerfMonitor.Tests
         /// <summary>Runs the host until the crumb names a few methods, kills it there, and returns the crumb's last line.</summary>
         static string KillWhileHooking(Game game, string commands, string crumb)
         {
-            string host = typeof(WorldTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "HostDll").Value;
-            var psi = new ProcessStartInfo("dotnet", $"\"{host}\" --game \"{game.Dir}\"")
+            using (var host = game.Start())
             {
-                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
-                Environment = { ["XDG_CONFIG_HOME"] = game.Dir }   // saves in the game folder, as Game.Play keeps them
-            };
-            using var p = Process.Start(psi);
-            p.OutputDataReceived += (_, _) => { };
-            p.ErrorDataReceived += (_, _) => { };
-            p.BeginOutputReadLine();
-            p.BeginErrorReadLine();
-            p.StandardInput.Write(commands);
-            p.StandardInput.Close();
-            var clock = Stopwatch.StartNew();
-            try
-            {
-                while (clock.Elapsed.TotalSeconds < 60 && !p.HasExited)
-                {
-                    if (Lines(crumb).Length >= 3) { p.Kill(true); p.WaitForExit(); break; }
-                    Thread.Sleep(2);
-                }
+                host.Send(commands);
+                var clock = Stopwatch.StartNew();
+                while (clock.Elapsed.TotalSeconds < 60 && !host.Exited && Lines(crumb).Length < 3) Thread.Sleep(2);
+                if (!host.Exited) host.Kill();
             }
-            finally { if (!p.HasExited) p.Kill(true); }
             var lines = Lines(crumb);
             Assert.True(lines.Length >= 3, "the host was not caught while hooking");
             return lines.Last(l => l.Length > 2);
