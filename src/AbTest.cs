@@ -468,23 +468,7 @@ namespace ValPerfMonitor
                 // If it's still on, it needs no putting back
                 try { var info = Harmony.GetPatchInfo(r.Original); if (info != null && All(info).Any(x => x.PatchMethod == p.PatchMethod)) continue; }
                 catch { }
-                // Priority, before and after are copied so the patch takes the same place among
-                // the method's other patches as before.
-                var method = new HarmonyMethod(p.PatchMethod) { priority = p.priority, before = p.before, after = p.after, debug = p.debug };
-                try
-                {
-                    // The patch goes back under its own owner id. It stays attributed to its mod,
-                    // and a later unpatch by owner finds it.
-                    var harmony = new Harmony(p.owner);
-                    switch (r.Type)
-                    {
-                        case HarmonyPatchType.Prefix: harmony.Patch(r.Original, prefix: method); break;
-                        case HarmonyPatchType.Postfix: harmony.Patch(r.Original, postfix: method); break;
-                        case HarmonyPatchType.Transpiler: harmony.Patch(r.Original, transpiler: method); break;
-                        case HarmonyPatchType.Finalizer: harmony.Patch(r.Original, finalizer: method); break;
-                        case HarmonyPatchType.ILManipulator: harmony.Patch(r.Original, ilmanipulator: method); break;
-                    }
-                }
+                try { PatchBack(r.Original, r.Type, p); }
                 catch (Exception e) { restoreFailures++; _log.LogError("A/B test: could not put back " + Instrumenter.Describe(p.PatchMethod) + " on " + Instrumenter.Describe(r.Original) + ": " + e.Message); }
             }
             // Only objects this test switched off are switched back on.
@@ -503,7 +487,26 @@ namespace ValPerfMonitor
                 { try { File.Delete(_crumbPath); } catch { } }
         }
 
-        static IEnumerable<Patch> All(Patches info)
+        /// <summary>Puts a patch back as it was.</summary>
+        internal static void PatchBack(MethodBase original, HarmonyPatchType type, Patch p)
+        {
+            // Priority, before and after are copied so the patch takes the same place among
+            // the method's other patches as before.
+            var method = new HarmonyMethod(p.PatchMethod) { priority = p.priority, before = p.before, after = p.after, debug = p.debug };
+            // The patch goes back under its own owner id. It stays attributed to its mod,
+            // and a later unpatch by owner finds it.
+            var harmony = new Harmony(p.owner);
+            switch (type)
+            {
+                case HarmonyPatchType.Prefix: harmony.Patch(original, prefix: method); break;
+                case HarmonyPatchType.Postfix: harmony.Patch(original, postfix: method); break;
+                case HarmonyPatchType.Transpiler: harmony.Patch(original, transpiler: method); break;
+                case HarmonyPatchType.Finalizer: harmony.Patch(original, finalizer: method); break;
+                case HarmonyPatchType.ILManipulator: harmony.Patch(original, ilmanipulator: method); break;
+            }
+        }
+
+        internal static IEnumerable<Patch> All(Patches info)
         {
             return info.Prefixes.Concat(info.Postfixes).Concat(info.Transpilers).Concat(info.Finalizers).Concat(info.ILManipulators);
         }

@@ -232,7 +232,7 @@ namespace ValPerfMonitor
                 try
                 {
                     var info = Harmony.GetPatchInfo(original);
-                    if (info != null) list.AddRange(All(info).Select(p => (MethodBase)p.PatchMethod).Where(m => m != null));
+                    if (info != null) list.AddRange(AbTest.All(info).Select(p => (MethodBase)p.PatchMethod).Where(m => m != null));
                 }
                 catch { }
             }
@@ -251,21 +251,12 @@ namespace ValPerfMonitor
                 {
                     // If it's still on, it needs no putting back.
                     var info = Harmony.GetPatchInfo(r.Original);
-                    if (info != null && All(info).Any(x => x.PatchMethod == p.PatchMethod && x.owner == p.owner)) { r.Off = false; continue; }
+                    if (info != null && AbTest.All(info).Any(x => x.PatchMethod == p.PatchMethod && x.owner == p.owner)) { r.Off = false; continue; }
                 }
                 catch { }
-                var method = new HarmonyMethod(p.PatchMethod) { priority = p.priority, before = p.before, after = p.after, debug = p.debug };
                 try
                 {
-                    var harmony = new Harmony(p.owner);
-                    switch (r.Type)
-                    {
-                        case HarmonyPatchType.Prefix: harmony.Patch(r.Original, prefix: method); break;
-                        case HarmonyPatchType.Postfix: harmony.Patch(r.Original, postfix: method); break;
-                        case HarmonyPatchType.Transpiler: harmony.Patch(r.Original, transpiler: method); break;
-                        case HarmonyPatchType.Finalizer: harmony.Patch(r.Original, finalizer: method); break;
-                        case HarmonyPatchType.ILManipulator: harmony.Patch(r.Original, ilmanipulator: method); break;
-                    }
+                    AbTest.PatchBack(r.Original, r.Type, p);
                     r.Off = false;
                 }
                 catch (Exception e)
@@ -275,11 +266,6 @@ namespace ValPerfMonitor
                 }
             }
             return failed;
-        }
-
-        private static IEnumerable<Patch> All(Patches info)
-        {
-            return info.Prefixes.Concat(info.Postfixes).Concat(info.Transpilers).Concat(info.Finalizers).Concat(info.ILManipulators);
         }
 
         private static object Instance(Type type)
