@@ -418,7 +418,9 @@ namespace UnityEngine
         }
         public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.LayoutTextField(text);
 
-        public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => value;
+        // Nobody drags it; the value shown is kept within the slider's ends.
+        public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) =>
+            Mathf.Clamp(value, Math.Min(leftValue, rightValue), Math.Max(leftValue, rightValue));
 
         public static void Space(float pixels) => IMGUI.layoutY += pixels;
         public static void FlexibleSpace() { }
