@@ -26,6 +26,14 @@ namespace ValPerfMonitor.Tests
             return this;
         }
 
+        /// <summary>Writes the sample mod's settings (section [Parts]) before a start.</summary>
+        public Game SampleModCfg(string lines)
+        {
+            Directory.CreateDirectory(Path.Combine(Dir, "BepInEx", "config"));
+            File.AppendAllText(Path.Combine(Dir, "BepInEx", "config", "example.SampleMod.cfg"), "[Parts]\n" + lines + "\n");
+            return this;
+        }
+
         /// <summary>Runs the host with these commands on stdin and returns what it printed.</summary>
         public string Play(string commands, string args = "", int timeoutSeconds = 300)
         {

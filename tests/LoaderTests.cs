@@ -15,7 +15,7 @@ namespace ValPerfMonitor.Tests
         {
             using var game = new Game();
             game.Cfg("[1 - General]\nRecord on launch = false\nLive overlay = Full\n[2 - Measuring]\nWorld settle (seconds) = 1");
-            SampleModCfg(game, "Slow start ms = 0");
+            game.SampleModCfg("Slow start ms = 0");
             // With recording on, "Capture 1 started" comes about 2 s after entering the world.
             var log = game.Play("screen; world; wait 6; screen");
 
@@ -38,7 +38,7 @@ namespace ValPerfMonitor.Tests
         {
             using var game = new Game();
             game.Cfg("[1 - General]\nRecord on launch = false\n[3 - Logging]\nLog flood: lines per second = 100");
-            SampleModCfg(game, "Slow start ms = 0\nLog burst lines = 450");
+            game.SampleModCfg("Slow start ms = 0\nLog burst lines = 450");
             var log = game.Play("world; wait 2; key F9; wait 2; screen; tool perf/log_errors");
 
             // A burst may straddle two seconds, so the count per second is not fixed; one side is over 100 either way.
@@ -78,14 +78,6 @@ namespace ValPerfMonitor.Tests
                 Assert.Equal(30, watch.Errors);
             }
             finally { LogWatch.FloodThreshold = saved; }
-        }
-
-        // Settings of the sample mod (section [Parts]), written before a start.
-        static void SampleModCfg(Game game, string lines)
-        {
-            string dir = Path.Combine(game.Dir, "BepInEx", "config");
-            Directory.CreateDirectory(dir);
-            File.AppendAllText(Path.Combine(dir, "example.SampleMod.cfg"), "[Parts]\n" + lines + "\n");
         }
     }
 }

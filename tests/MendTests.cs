@@ -115,7 +115,7 @@ namespace ValPerfMonitor.Tests
                      "[3 - Logging]\nFrame spike threshold ms = 100\n" +
                      "[8 - Full play recording]\nFull play recording on launch = true\nTiming minutes = 0\nAllocations minutes = 0\n" +
                      "Trace minutes = 0.3\nMemory census every (minutes) = 0");
-            File.WriteAllText(Path.Combine(game.Dir, "BepInEx", "config", "example.SampleMod.cfg"), "[Parts]\nSlow Awake ms = 150\n");
+            game.SampleModCfg("Slow Awake ms = 150");
             game.Play("world; wait 6; spawn SampleCrate; wait 2; spawn SampleCrate; wait 2; spawn SampleCrate; wait 8");
 
             string summary = File.ReadAllText(Path.Combine(game.Session, "play_summary.txt"));

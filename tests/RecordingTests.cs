@@ -31,7 +31,7 @@ namespace ValPerfMonitor.Tests
                 "\nHooking budget ms per frame = 0.01\nFast hooking budget ms per frame = 0.01" +   // the first round takes the larger
                 "\nExtra methods to measure = SampleMod.SampleModPlugin:Spin, ZDOMan:FindSectorObjects, No.Such:Type" +
                 "\n[3 - Logging]\nInterval seconds = 2");
-            SampleModCfg(game, "Slow start ms = 0");
+            game.SampleModCfg("Slow start ms = 0");
             var log = game.Play($"world {World}; wait 9");
 
             Assert.Contains("Capture 1 started: Timing (launch).", log);
@@ -79,7 +79,7 @@ namespace ValPerfMonitor.Tests
         {
             using var game = new Game();
             game.Cfg("[1 - General]\nRecord on launch = false\n" + Quick + "\n[3 - Logging]\nFrame spike threshold ms = 40");
-            SampleModCfg(game, "Slow start ms = 0\nPatch garbage KB = 8\nSlow Awake ms = 8");
+            game.SampleModCfg("Slow start ms = 0\nPatch garbage KB = 8\nSlow Awake ms = 8");
             var log = game.Play($"wait 1; world {World}; wait 6; tool perf/start_capture {{\"label\":\"t\",\"mode\":\"Trace\"}}; wait 3; " +
                 "spawn SampleCrate 12; wait 1; tool perf/stop_capture; tool perf/start_capture {\"mode\":\"Allocations\"}; wait 4; tool perf/stop_capture");
 
@@ -132,7 +132,7 @@ namespace ValPerfMonitor.Tests
         {
             using var game = new Game();
             game.Cfg("[1 - General]\nRecord on launch = false\n[3 - Logging]\nLeak check every (seconds) when not recording = 10");
-            SampleModCfg(game, "Slow start ms = 0");
+            game.SampleModCfg("Slow start ms = 0");
             // The first memory check comes 30 s into the session.
             var log = game.Play($"wait 1; world {World}; wait 31; key F11; click Load times; screen; key F11; logout; wait 1; tool perf/load_times");
             string session = Path.GetFileName(game.Session);
@@ -247,14 +247,6 @@ namespace ValPerfMonitor.Tests
             int i = System.Array.IndexOf(header, name);
             Assert.True(i >= 0, "column " + name);
             return i;
-        }
-
-        // Settings of the sample mod (section [Parts]), written before a start.
-        static void SampleModCfg(Game game, string lines)
-        {
-            string dir = Path.Combine(game.Dir, "BepInEx", "config");
-            Directory.CreateDirectory(dir);
-            File.AppendAllText(Path.Combine(dir, "example.SampleMod.cfg"), "[Parts]\n" + lines + "\n");
         }
     }
 }

@@ -49,7 +49,7 @@ namespace ValPerfMonitor.Tests
         {
             using var game = new Game();
             game.Cfg("[3 - Logging]\nDays to keep past session logs = 14");
-            File.WriteAllText(Path.Combine(game.Dir, "BepInEx", "config", "example.SampleMod.cfg"), "[Parts]\nSlow start ms = 2500\n");
+            game.SampleModCfg("Slow start ms = 2500");
             string folder = Path.Combine(game.Root, "session_logs");
             Directory.CreateDirectory(folder);
             string old = Path.Combine(folder, "2020-01-01_00-00-00.log");

@@ -42,7 +42,7 @@ namespace SampleMod
             _slowPrefab = Config.Bind("Parts", "Slow prefab", "SampleCrate", "Prefab the slow component is added to");
             _crateChanges = Config.Bind("Parts", "Crate changes", true, "The slow component changes its object's data ten times a second (what a client uploads)");
             var worldGen = Config.Bind("Parts", "World generator patch", true, "Patch the world generator's per-point biome call");
-            var startMs = Config.Bind("Parts", "Slow start ms", 300, "Time spent loading at start");
+            var startMs = Config.Bind("Parts", "Slow start ms", 1000, "Time spent loading at start");
 
             LoadTables(startMs.Value);
             var harmony = new Harmony(Guid);
