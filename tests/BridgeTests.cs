@@ -11,8 +11,7 @@ namespace ValPerfMonitor.Tests
     {
         // No launch recording (tools that refuse while one runs), short settle and warm-ups, frames
         // counted even when the test machine is busy.
-        const string Quick = "[1 - General]\nRecord on launch = false\n[2 - Measuring]\nWorld settle (seconds) = 1\n" +
-            "Warm-up after hooking (seconds) = 1\nWarm-up after mode switch (seconds) = 0.5\nExclude frames where monitor used more than ms = 50";
+        const string Quick = "[1 - General]\nRecord on launch = false\n" + Game.Quick;
 
         /// <summary>
         /// J34: perf/status and perf/start_capture answer with the tool's own error outside a world; in one,

@@ -15,6 +15,10 @@ namespace ValPerfMonitor.Tests
     {
         static readonly string HostDll = typeof(Game).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "HostDll").Value;
 
+        /// <summary>Short settle and warm-ups, and frames counted even when the test machine is busy.</summary>
+        public const string Quick = "[2 - Measuring]\nWorld settle (seconds) = 1\nWarm-up after hooking (seconds) = 1\n" +
+            "Warm-up after mode switch (seconds) = 0.5\nExclude frames where monitor used more than ms = 50";
+
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "vpm-" + Guid.NewGuid().ToString("N").Substring(0, 8));
         public string Root => Path.Combine(Dir, "BepInEx", "ValPerfMonitor");
 

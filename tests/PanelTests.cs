@@ -11,9 +11,6 @@ namespace ValPerfMonitor.Tests
     /// <summary>The test panel (F11), its keys and the live overlay, played through the host.</summary>
     public class PanelTests
     {
-        // Short settle and warm-ups, and frames counted even when the test machine is busy.
-        const string Quick = "[2 - Measuring]\nWorld settle (seconds) = 1\nWarm-up after hooking (seconds) = 1\n" +
-            "Warm-up after mode switch (seconds) = 0.5\nExclude frames where monitor used more than ms = 50";
 
         static string Presses(string key, int n) => string.Join("; ", Enumerable.Repeat("key " + key, n));
 
@@ -27,7 +24,7 @@ namespace ValPerfMonitor.Tests
         public void PanelOpensWithTabsBlocksInputAndRecordsUntilStop()
         {
             using var game = new Game();
-            game.Cfg(Quick);
+            game.Cfg(Game.Quick);
             var log = game.Play("world; wait 10; key F11; screen; click Live view; screen; click Load times; screen; " +
                 Presses("W", 30) + "; click Run a test; click Continuous recording; click Trace; click Start; " +
                 Presses("W", 30) + "; key F11 LeftControl; wait 2; key F11; click Stop & save; screen; key F11; screen");
@@ -60,7 +57,7 @@ namespace ValPerfMonitor.Tests
         public void SuiteRunsEveryModeAndResultsTabListsAndOpensThem()
         {
             using var game = new Game();
-            game.Cfg("[1 - General]\nRecord on launch = false\n" + Quick + "\n[4 - Suite]\nSeconds per mode = 2");
+            game.Cfg("[1 - General]\nRecord on launch = false\n" + Game.Quick + "\n[4 - Suite]\nSeconds per mode = 2");
             var log = game.Play("world; wait 8; key F11 LeftShift; wait 25; screen; key F11; click Results; screen; " +
                 "click Open comparison; click Open logs folder; click report");
 
@@ -90,7 +87,7 @@ namespace ValPerfMonitor.Tests
         {
             using var game = new Game();
             // 15 s is the panel's shortest step: its slider snaps the value to 15 s steps.
-            game.Cfg("[1 - General]\nRecord on launch = false\n" + Quick + "\n[4 - Suite]\nSingle test seconds = 15");
+            game.Cfg("[1 - General]\nRecord on launch = false\n" + Game.Quick + "\n[4 - Suite]\nSingle test seconds = 15");
             var log = game.Play("world; wait 8; key F11; click Single test; click Allocations; screen; click Start; wait 2; screen; wait 25; screen");
             var screens = Screens(log);
 
@@ -118,7 +115,7 @@ namespace ValPerfMonitor.Tests
         public void OverlayCyclesAndSavesItsSettings()
         {
             using var game = new Game();
-            game.Cfg("[1 - General]\nRecord on launch = false\n" + Quick + "\n[5 - Overlay]\nPosition X = 333\nPosition Y = 222");
+            game.Cfg("[1 - General]\nRecord on launch = false\n" + Game.Quick + "\n[5 - Overlay]\nPosition X = 333\nPosition Y = 222");
             var log = game.Play("world; wait 8; key F11 LeftAlt; wait 3; screen; key F11 LeftAlt; screen; key F11 LeftAlt; screen; key F11 LeftAlt");
             var screens = Screens(log);
             const string Footer = "F11 test panel · Alt+F11 overlay size/off";

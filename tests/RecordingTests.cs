@@ -10,9 +10,6 @@ namespace ValPerfMonitor.Tests
     /// Allocations captures with their spikes, load times and memory checks.</summary>
     public class RecordingTests
     {
-        // Short settle and warm-ups, and frames counted even when the test machine is busy.
-        const string Quick = "[2 - Measuring]\nWorld settle (seconds) = 1\nWarm-up after hooking (seconds) = 1\n" +
-            "Warm-up after mode switch (seconds) = 0.5\nExclude frames where monitor used more than ms = 50";
 
         // The world each test makes anew (saves stay in the test's own game folder).
         const string World = "RecordingTests";
@@ -27,7 +24,7 @@ namespace ValPerfMonitor.Tests
         public void LaunchRecordingMeasuresTheConfiguredMethodsAndSavesItsFiles()
         {
             using var game = new Game();
-            game.Cfg("[1 - General]\nRun label = launch\nExcluded mod GUIDs = valagentbridge\n" + Quick +
+            game.Cfg("[1 - General]\nRun label = launch\nExcluded mod GUIDs = valagentbridge\n" + Game.Quick +
                 "\nHooking budget ms per frame = 0.01\nFast hooking budget ms per frame = 0.01" +   // the first round takes the larger
                 "\nExtra methods to measure = SampleMod.SampleModPlugin:Spin, ZDOMan:FindSectorObjects, No.Such:Type" +
                 "\n[3 - Logging]\nInterval seconds = 2");
@@ -78,7 +75,7 @@ namespace ValPerfMonitor.Tests
         public void TraceNamesSpikeFlameGraphsAndAllocationsGivesGarbagePerMethod()
         {
             using var game = new Game();
-            game.Cfg("[1 - General]\nRecord on launch = false\n" + Quick + "\n[3 - Logging]\nFrame spike threshold ms = 40");
+            game.Cfg("[1 - General]\nRecord on launch = false\n" + Game.Quick + "\n[3 - Logging]\nFrame spike threshold ms = 40");
             game.SampleModCfg("Slow start ms = 0\nPatch garbage KB = 8\nSlow Awake ms = 8");
             var log = game.Play($"wait 1; world {World}; wait 6; tool perf/start_capture {{\"label\":\"t\",\"mode\":\"Trace\"}}; wait 3; " +
                 "spawn SampleCrate 12; wait 1; tool perf/stop_capture; tool perf/start_capture {\"mode\":\"Allocations\"}; wait 4; tool perf/stop_capture");

@@ -13,9 +13,6 @@ namespace ValPerfMonitor.Tests
     /// costs and the memory census.</summary>
     public class WorldTests
     {
-        // Short settle and warm-ups, and frames counted even when the test machine is busy.
-        const string Quick = "[2 - Measuring]\nWorld settle (seconds) = 1\nWarm-up after hooking (seconds) = 1\n" +
-            "Warm-up after mode switch (seconds) = 0.5\nExclude frames where monitor used more than ms = 50";
         const string NoLaunchRecording = "[1 - General]\nRecord on launch = false";
 
         /// <summary>
@@ -59,7 +56,7 @@ namespace ValPerfMonitor.Tests
         {
             using var game = new Game();
             // Every frame is over 10 ms (60 FPS), so every counted frame is in spikes.csv with its cause.
-            game.Cfg(Quick + "\n[3 - Logging]\nFrame spike threshold ms = 10\n[4 - Suite]\nSeconds per mode = 5");
+            game.Cfg(Game.Quick + "\n[3 - Logging]\nFrame spike threshold ms = 10\n[4 - Suite]\nSeconds per mode = 5");
             var log = game.Play("world; wait 4; teleport 300 -200; wait 2; cleanup; wait 2; key F11 LeftShift; wait 2; logout; frames 3; screen");
 
             var events = File.ReadAllLines(Path.Combine(game.Session, "events.csv")).Skip(1).Select(l => l.Split(',')).ToList();
@@ -134,7 +131,7 @@ namespace ValPerfMonitor.Tests
         public void FullPlayRecordingRunsItsBlocks()
         {
             using var game = new Game();
-            game.Cfg(NoLaunchRecording + "\n" + Quick + "\n[8 - Full play recording]\nTiming minutes = 0.06\nAllocations minutes = 0.06\n" +
+            game.Cfg(NoLaunchRecording + "\n" + Game.Quick + "\n[8 - Full play recording]\nTiming minutes = 0.06\nAllocations minutes = 0.06\n" +
                      "Trace minutes = 0.06\nMemory census every (minutes) = 0.05");
             var log = game.Play("world; wait 3; tool perf/start_play; wait 22; tool perf/play_summary; tool perf/stop");
 
@@ -159,7 +156,7 @@ namespace ValPerfMonitor.Tests
         public void ObjectCostsAndMemoryCensus()
         {
             using var game = new Game();
-            game.Cfg(Quick);
+            game.Cfg(Game.Quick);
             var log = game.Play("world; wait 6; tool perf/object_costs {\"seconds\":5}; wait 13; tool perf/object_costs_result; screen; " +
                                 "tool perf/memory_census; wait 4; tool perf/memory_census_result; screen");
 
