@@ -64,7 +64,7 @@ namespace ValPerfMonitor
             var likely = stack.Count > 0 ? LogWatch.FirstMod(stack, registry) : null;
 
             // Without a stack, the most recent error from a mod is taken as the likely one.
-            if (likely == null && detail.Contains("It crashed:"))
+            if (likely == null)
             {
                 var errs = Section(lines, "Last errors in the log");
                 // Only errors whose source exactly matches a visible plugin's name count here, and

@@ -38,6 +38,16 @@ namespace ValPerfMonitor.Tests
             return this;
         }
 
+        /// <summary>Lays the plug-ins out without the monitor's patcher; the host then adds none.</summary>
+        public Game WithoutPatcher()
+        {
+            string to = Path.Combine(Dir, "BepInEx", "plugins");
+            Directory.CreateDirectory(to);
+            foreach (var dll in Directory.GetFiles(Path.Combine(Path.GetDirectoryName(HostDll), "payload", "plugins")))
+                File.Copy(dll, Path.Combine(to, Path.GetFileName(dll)));
+            return this;
+        }
+
         /// <summary>Runs the host with these commands on stdin and returns what it printed.</summary>
         public string Play(string commands, string args = "", int timeoutSeconds = 300)
         {

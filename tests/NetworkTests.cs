@@ -122,7 +122,7 @@ namespace ValPerfMonitor.Tests
         /// J36: the dedicated server's logging: server.csv, server_players.csv with the player,
         /// server_network.csv and server_network_summary.csv per message name and mod, the startup
         /// report ("Server startup: ready" and its files), the world-save line after `save`, and the
-        /// summary in the log on quit.
+        /// summary in the log on quit; the monitor's patcher, missing, is installed from the embedded copy.
         /// </summary>
         [Fact]
         public void ServerLogsPlayersNetworkStartupSavesAndSummary()
@@ -148,6 +148,8 @@ namespace ValPerfMonitor.Tests
             var quit = _s.ServerLog.Substring(_s.ServerLog.IndexOf("ZNet: shutting down", StringComparison.Ordinal));
             Assert.Matches(@"Server, last \d+ (s|min): [\d.]+ players, \d+ FPS, worst frame \d+ ms, .* 1 world saves", quit);
             Assert.Matches(@"Busiest network messages: .*SampleMod_Ping \([\d.]+/s, SampleMod\)", quit);
+            Assert.Contains("The monitor's patcher was missing, so it was installed at ", _s.ServerLog);
+            Assert.True(File.Exists(Path.Combine(_s.Server.Dir, "BepInEx", "patchers", "ValPerfMonitor", "ValPerfMonitor.Preloader.dll")));
         }
 
         /// <summary>The rules the network jobs rest on, called directly (no hosts).</summary>
@@ -197,7 +199,7 @@ namespace ValPerfMonitor.Tests
                 int port = Game.FreePort();
                 // The summary only on quit; frames over 30 ms count as slow, so the world's first
                 // loading frames are split up in the startup report.
-                Server.Cfg("[7 - Dedicated server]\nLog summary every (minutes) = 0\nSlow frame ms = 30");
+                Server.WithoutPatcher().Cfg("[7 - Dedicated server]\nLog summary every (minutes) = 0\nSlow frame ms = 30");
                 // Short settle and warm-up, network rows every 2 s, the full HUD (it has the server line).
                 Client.Cfg("[1 - General]\nLive overlay = Full\n[2 - Measuring]\nWorld settle (seconds) = 1\n" +
                     "Warm-up after hooking (seconds) = 1\n[3 - Logging]\nInterval seconds = 2");

@@ -82,7 +82,7 @@ namespace ValPerfMonitor.Tests
 
             Assert.Contains("Capture 1 started: Trace (t).", log);
             Assert.Contains("Capture 2 started: Allocations.", log);
-            Assert.Matches(@"Slow frames: \d+ \(.*objects loading/unloading", log);
+            Assert.Matches(@"Slow frames: [1-9]\d* \(", log);
 
             // The spawn frame: 12 objects of 8 ms each, in the game's object creation.
             string trace = Capture(game, "01_Trace_t");

@@ -15,7 +15,8 @@ namespace ValPerfMonitor.Tests
         /// <summary>
         /// J29: a host killed mid-session (as a crash ends it) leaves the marker; the next start's
         /// preloader saves the log with "_not-closed" and hands the detail on; the plug-in warns
-        /// with the last errors and shows the toast; a normal close removes the marker.
+        /// with the last errors, names the likely mod in last_crash.txt and the toast; a normal close
+        /// removes the marker.
         /// </summary>
         [Fact]
         public void SessionKilledMidwayIsReportedAtTheNextStart()
@@ -31,7 +32,9 @@ namespace ValPerfMonitor.Tests
             Assert.Contains("Last session did not close normally", log);                // the plug-in's warning
             Assert.Contains("No crash trace was found", log);
             Assert.Matches(@"Last errors in the log\r?\n\s+\[Error\s+:SampleMod\]", log);
-            Assert.Contains("Last session didn't close normally", log);                 // the toast (screen)
+            Assert.Contains("Last session didn't close normally (likely involved: SampleMod)", log);   // the toast (screen)
+            Assert.Contains("Most likely involved: SampleMod (the first mod in the last errors)",
+                            File.ReadAllText(Path.Combine(game.Root, "last_crash.txt")));
             var saved = Directory.GetFiles(Path.Combine(game.Root, "session_logs"), "*_not-closed.log");
             Assert.Single(saved);
             Assert.Contains("[Error  :SampleMod]", File.ReadAllText(saved[0]));
