@@ -166,14 +166,18 @@ namespace ValPerfMonitor
 
         public double MeasuredSeconds => Stats.TotRawSum / 1000.0;
 
+        // Network messages are counted from the moment the capture is made, warm-up and left-out
+        // frames included, so their rates are divided by the time since then.
+        public double NetSeconds => (DateTime.Now - Started).TotalSeconds;
+
         public void WriteInterval(double sessionSeconds, GameContext ctx)
         {
             var s = Stats;
 
             Net.SampleConnection();
-            // For the first interval, dt is this interval's raw frame time converted to seconds
-            // (5000 ms gives 5 s). After that it is the session-clock gap since the last interval.
-            var dt = _lastIntervalAt < 0 ? s.IvRawSum / 1000 : sessionSeconds - _lastIntervalAt;
+            // For the first interval, dt is the time since the capture was made. After that it is
+            // the session-clock gap since the last interval.
+            var dt = _lastIntervalAt < 0 ? NetSeconds : sessionSeconds - _lastIntervalAt;
             _lastIntervalAt = sessionSeconds;
             var netRows = Net.IntervalRows(DateTime.Now.ToString("HH:mm:ss", Csv.Inv) + "," + Csv.F(sessionSeconds, "0.0") + ",", dt);
             // Network rows are written before the frame check, so they appear even for intervals
@@ -330,7 +334,7 @@ namespace ValPerfMonitor
         {
             if (Mode == CaptureMode.Baseline) return;
 
-            _writer.Write(Path.Combine(Folder, "summary_network.csv"), Net.SummaryCsv(MeasuredSeconds));
+            _writer.Write(Path.Combine(Folder, "summary_network.csv"), Net.SummaryCsv(NetSeconds));
 
             long frames = Math.Max(1, Stats.TotFrames);
             string unit = Stats.Unit.ToLowerInvariant();

@@ -115,7 +115,7 @@ namespace ValPerfMonitor
                 {
                     // Our own transpilers are ignored. The seen set keeps a rescan from counting
                     // the same transpiler on the same target twice.
-                    if(p.owner == _harmony.Id || p.PatchMethod == null) continue;
+                    if(p.owner == _harmony.Id || p.PatchMethod == null || p.PatchMethod.DeclaringType?.Assembly == _self) continue;
                     has = true;
                     if(_seenTranspilers.Add((p.PatchMethod, target)))
                         _registry.Resolve(p.PatchMethod.DeclaringType?.Assembly, p.owner).Transpilers++;

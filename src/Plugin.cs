@@ -1062,7 +1062,7 @@ public sealed class Plugin : BaseUnityPlugin
             var topNet = c.Net.Top(3).ToList();
             if (topNet.Count > 0)
                 Logger.LogInfo("  Busiest network messages: " + string.Join(", ", topNet.Select(e =>
-                    $"{e.Name} ({(e.SentCalls + e.RecvCalls) / Math.Max(1.0, c.MeasuredSeconds):0.0}/s" +
+                    $"{e.Name} ({(e.SentCalls + e.RecvCalls) / Math.Max(1.0, c.NetSeconds):0.0}/s" +
                     (e.Owner.Length > 0 ? ", " + e.Owner : "") + ")")));
         }
     }

@@ -230,7 +230,7 @@ namespace ValPerfMonitor
             }
             j.Append("],");
             // Network (per second, per message)
-            var net = c.Net; double netSec = Math.Max(0.001, c.MeasuredSeconds);
+            var net = c.Net; double netSec = Math.Max(0.001, c.NetSeconds);
             // This is the mean of the per-second samples, in KB. It is NaN when nothing was
             // sampled.
             P(j, "netOutKbs", net.TotSamples > 0 ? net.TotOutBytesSec / net.TotSamples / 1024.0 : double.NaN);

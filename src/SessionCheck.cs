@@ -64,7 +64,7 @@ namespace ValPerfMonitor
             var likely = stack.Count > 0 ? LogWatch.FirstMod(stack, registry) : null;
 
             // Without a stack, the most recent error from a mod is taken as the likely one.
-            if (likely == null)
+            if (likely == null && detail.Contains("It crashed:"))
             {
                 var errs = Section(lines, "Last errors in the log");
                 // Only errors whose source exactly matches a visible plugin's name count here, and
@@ -79,8 +79,8 @@ namespace ValPerfMonitor
             {
                 detail += "\nMost likely involved: " + likely + " (the first mod in the "
                     + (stack.Count > 0 ? "crash's code" : "last errors") + "). That is where it happened, not always the cause.\n";
-                try { File.WriteAllText(Path.Combine(Root, CrashFile), detail); } catch { }
             }
+            try { File.WriteAllText(Path.Combine(Root, CrashFile), detail); } catch { }
 
             LastCrash = detail;
             LikelyMod = likely;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
-using System.Reflection.Emit;
 using System.Text;
 using System.Threading;
 using BepInEx.Logging;
@@ -17,9 +16,8 @@ namespace ValPerfMonitor
     /// changed them, found from a sample of call stacks.
     ///
     /// Patched under its own Harmony id: ZDOMan.SendZDOs (objects packed while it runs are what is sent),
-    /// ZDO.Serialize(ZPackage) or a parameterless ZDO packer returning bytes (one object packed: its prefab
-    /// and the bytes of its data; the few bytes of id, revisions and owner the sender adds around each object
-    /// are not counted), the ZDO's Set, SetPosition and SetRotation
+    /// ZDO.Serialize(ZPackage) (one object packed: its prefab and the bytes of its data; the few bytes of id,
+    /// revisions and owner the sender adds around each object are not counted), the ZDO's Set, SetPosition and SetRotation
     /// methods and IncreaseDataRevision (a change: the outermost of them, when the object's data revision went
     /// up, so writing the same value again is not one; the small IncreaseDataRevision may be inlined into the
     /// setters, and a setter into its caller, so each catches what the other misses), and ZDOMan.RPC_ZDOData
@@ -58,18 +56,9 @@ namespace ValPerfMonitor
         /// <summary>How far out from the changing code a mod's frame is looked for.</summary>
         private const int MaxFramesOut = 16;
 
-        private static readonly Type[] PackArgs = { typeof(ZPackage) };
         private static readonly string[] ChangeNames = { "Set", "SetPosition", "SetRotation", "IncreaseDataRevision" };
-        /// <summary>The object's data revision (a field or property of the game's ZDO); null when this game has none, and every outermost setter call then counts.</summary>
-        private static readonly Func<ZDO, long> Revision = RevisionReader();
         private static readonly AccessTools.FieldRef<ZNetScene, Dictionary<ZDO, ZNetView>> Instances =
             Safe(() => AccessTools.FieldRefAccess<ZNetScene, Dictionary<ZDO, ZNetView>>("m_instances"));
-        /// <summary>
-        /// Maps a patched method's stack frame back to the game method (HarmonyX has it; when this Harmony
-        /// lacks it, the copy is matched to a patched method by its name).
-        /// </summary>
-        private static readonly MethodInfo OriginalFromFrame =
-            Safe(() => AccessTools.Method(typeof(Harmony), "GetOriginalMethodFromStackframe", new[] { typeof(StackFrame) }));
 
         private static T Safe<T>(Func<T> f) where T : class { try { return f(); } catch { return null; } }
 
@@ -84,8 +73,6 @@ namespace ValPerfMonitor
         private readonly ManualLogSource _log;
         private readonly Dictionary<int, Row> _rows = new Dictionary<int, Row>();
         private readonly List<MethodBase> _patched = new List<MethodBase>();
-        // Patched copies seen in call stacks, by name, and the method each is a copy of (null: not known).
-        private readonly Dictionary<string, MethodBase> _copies = new Dictionary<string, MethodBase>();
         private readonly Assembly _self = typeof(UploadWatch).Assembly;
         private readonly Assembly _game = typeof(ZNet).Assembly;
         private readonly long _startTicks;
@@ -120,48 +107,17 @@ namespace ValPerfMonitor
             _sending = _receiving = _changing = 0;
             _current = w;
 
-            // The object's packer: Serialize(ZPackage) writes it into the package; a game build without it
-            // packs it with a parameterless ...Serialize that returns its bytes.
-            bool sends = w.Hook(Find(typeof(ZDOMan), "SendZDOs", null), nameof(SendEnter), null, nameof(SendLeave));
-            var pack = Find(typeof(ZDO), "Serialize", PackArgs);
-            if (pack != null) sends &= w.Hook(pack, nameof(PackEnter), nameof(PackDone), null);
-            else sends &= BytePackers().Count(m => w.Hook(m, null, nameof(PackedBytes), null)) > 0;
-            w.Hook(Find(typeof(ZDOMan), "RPC_ZDOData", null), nameof(ReceiveEnter), null, nameof(ReceiveLeave));
-
-            var change = new List<MethodBase>();
-            try
-            {
-                change.AddRange(AccessTools.GetDeclaredMethods(typeof(ZDO)).Where(m => ChangeNames.Contains(m.Name)
-                    && !m.IsStatic && !m.IsAbstract && !m.ContainsGenericParameters));
-            }
-            catch { }
-            int changes = change.Count(m => w.Hook(m, nameof(ChangeEnter), null, nameof(ChangeLeave)));
-
-            if (!sends) log.LogWarning("Upload watch: ZDOMan.SendZDOs or the ZDO's packing (Serialize) has changed in this game version; what is sent is not counted.");
-            if (changes == 0) log.LogWarning("Upload watch: no ZDO change method found in this game version; changes are not counted.");
+            w.Hook(AccessTools.Method(typeof(ZDOMan), "SendZDOs"), nameof(SendEnter), null, nameof(SendLeave));
+            w.Hook(AccessTools.Method(typeof(ZDO), "Serialize", new[] { typeof(ZPackage) }), nameof(PackEnter), nameof(PackDone), null);
+            w.Hook(AccessTools.Method(typeof(ZDOMan), "RPC_ZDOData"), nameof(ReceiveEnter), null, nameof(ReceiveLeave));
+            foreach (var m in AccessTools.GetDeclaredMethods(typeof(ZDO)).Where(m => ChangeNames.Contains(m.Name) && !m.IsStatic))
+                w.Hook(m, nameof(ChangeEnter), null, nameof(ChangeLeave));
             log.LogDebug("Upload watch on: " + w._patched.Count + " game methods patched.");
             return w;
         }
 
-        private static List<MethodInfo> BytePackers()
+        private void Hook(MethodBase method, string prefix, string postfix, string finalizer)
         {
-            try
-            {
-                return AccessTools.GetDeclaredMethods(typeof(ZDO)).Where(m => !m.IsStatic && !m.IsAbstract && m.ReturnType == typeof(byte[])
-                    && m.GetParameters().Length == 0 && m.Name.EndsWith("Serialize", StringComparison.Ordinal)).ToList();
-            }
-            catch { return new List<MethodInfo>(); }
-        }
-
-        private static MethodBase Find(Type type, string name, Type[] args)
-        {
-            try { return AccessTools.Method(type, name, args); }
-            catch { return null; }
-        }
-
-        private bool Hook(MethodBase method, string prefix, string postfix, string finalizer)
-        {
-            if (method == null) return false;
             try
             {
                 _harmony.Patch(method,
@@ -169,12 +125,10 @@ namespace ValPerfMonitor
                     postfix: postfix == null ? null : new HarmonyMethod(typeof(UploadWatch), postfix),
                     finalizer: finalizer == null ? null : new HarmonyMethod(typeof(UploadWatch), finalizer));
                 _patched.Add(method);
-                return true;
             }
             catch (Exception e)
             {
                 _log.LogWarning("Upload watch: could not patch " + Instrumenter.Describe(method) + ": " + e.Message);
-                return false;
             }
         }
 
@@ -333,34 +287,17 @@ namespace ValPerfMonitor
             catch { }
         }
 
-        // The parameterless packer: the object's bytes are what it returns.
-        private static void PackedBytes(ZDO __instance, byte[] __result)
-        {
-            var w = _current;
-            if (w == null || _sending == 0 || !OnMain || __instance == null) return;
-            try
-            {
-                var r = w.RowFor(__instance.GetPrefab());
-                r.Sent++;
-                r.SentBytes += __result?.Length ?? 0;
-            }
-            catch { }
-        }
-
         // A change: the outermost change method, when the revision went up in it; never while the server's data
         // is read in. The revision before is kept in __state.
-        private static void ChangeEnter(ZDO __instance, out long __state)
+        private static void ChangeEnter(ZDO __instance, out uint __state)
         {
             __state = 0;
             if (!OnMain) return;
             _changing++;
-            if (_changing == 1 && Revision != null && __instance != null)
-            {
-                try { __state = Revision(__instance); } catch { }
-            }
+            if (_changing == 1 && __instance != null) __state = __instance.m_dataRevision;
         }
 
-        private static void ChangeLeave(ZDO __instance, long __state)
+        private static void ChangeLeave(ZDO __instance, uint __state)
         {
             if (!OnMain || _changing == 0) return;
             _changing--;
@@ -368,41 +305,12 @@ namespace ValPerfMonitor
             if (w == null || _changing != 0 || _receiving > 0 || __instance == null) return;
             try
             {
-                if (Revision != null && Revision(__instance) == __state) return;
+                if (__instance.m_dataRevision == __state) return;
                 var r = w.RowFor(__instance.GetPrefab());
                 r.Changes++;
                 if (r.Changes == 1 || r.Changes % SampleEvery == 0) w.Sample(r);
             }
             catch { }
-        }
-
-        /// <summary>Reads the data revision, whatever integer type the game keeps it in.</summary>
-        private static Func<ZDO, long> RevisionReader()
-        {
-            try
-            {
-                FieldInfo field = null;
-                MethodInfo getter = null;
-                try { field = AccessTools.Field(typeof(ZDO), "m_dataRevision"); } catch { }
-                if (field == null || field.IsStatic)
-                {
-                    field = null;
-                    getter = AccessTools.Property(typeof(ZDO), "DataRevision")?.GetGetMethod(true);
-                    if (getter == null || getter.IsStatic) return null;
-                }
-                Type type = field != null ? field.FieldType : getter.ReturnType;
-                if (type == null || !type.IsPrimitive || type == typeof(bool) || type == typeof(float) || type == typeof(double)) return null;
-                var dm = new DynamicMethod("ValPerfMonitor_ZdoRevision", typeof(long), new[] { typeof(ZDO) }, typeof(ZDO), true);
-                var il = dm.GetILGenerator();
-                il.Emit(OpCodes.Ldarg_0);
-                if (getter != null) il.Emit(OpCodes.Callvirt, getter);
-                else il.Emit(OpCodes.Ldfld, field);
-                bool unsigned = type == typeof(uint) || type == typeof(ulong) || type == typeof(ushort) || type == typeof(byte) || type == typeof(char);
-                il.Emit(unsigned ? OpCodes.Conv_U8 : OpCodes.Conv_I8);
-                il.Emit(OpCodes.Ret);
-                return (Func<ZDO, long>)dm.CreateDelegate(typeof(Func<ZDO, long>));
-            }
-            catch { return null; }
         }
 
         /// <summary>
@@ -459,49 +367,10 @@ namespace ValPerfMonitor
             return first == null ? null : "game: " + Instrumenter.Describe(first);
         }
 
-        private MethodBase Original(StackFrame frame)
+        // A Harmony-patched method runs as a generated copy; Harmony maps its frame back to the method.
+        private static MethodBase Original(StackFrame frame)
         {
-            MethodBase m = null;
-            try { m = frame.GetMethod(); } catch { }
-            if (m == null || m.DeclaringType != null) return m;
-            // A Harmony-patched method runs as a generated copy with no declaring type; HarmonyX maps it back.
-            if (OriginalFromFrame != null)
-            {
-                try { if (OriginalFromFrame.Invoke(null, new object[] { frame }) is MethodBase o && o.DeclaringType != null) return o; } catch { }
-            }
-            return FromCopyName(m.Name);
-        }
-
-        /// <summary>
-        /// Without HarmonyX's mapping, the patched method whose copy this is, found by name: the copy's name
-        /// holds the original's type and method name ("Type.Method_Patch1", "DMD&lt;Type::Method&gt;").
-        /// Null when none matches.
-        /// </summary>
-        private MethodBase FromCopyName(string name)
-        {
-            if (string.IsNullOrEmpty(name)) return null;
-            if (_copies.TryGetValue(name, out var known)) return known;
-            MethodBase found = null;
-            int best = 0;
-            try
-            {
-                foreach (var original in Harmony.GetAllPatchedMethods())
-                {
-                    var t = original?.DeclaringType;
-                    if (t == null) continue;
-                    foreach (var key in new[] { t.Name + "." + original.Name, t.Name + "::" + original.Name })
-                    {
-                        // The longest whole-name match wins: "Character.UpdateAI" over "Character.Update".
-                        int at = name.IndexOf(key, StringComparison.Ordinal);
-                        int end = at + key.Length;
-                        if (at < 0 || key.Length <= best || (end < name.Length && char.IsLetterOrDigit(name[end]))) continue;
-                        found = original;
-                        best = key.Length;
-                    }
-                }
-            }
-            catch { }
-            return _copies[name] = found;
+            try { return Harmony.GetOriginalMethodFromStackframe(frame); } catch { return null; }
         }
 
         private bool IsGame(Assembly asm)

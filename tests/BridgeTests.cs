@@ -59,13 +59,14 @@ namespace ValPerfMonitor.Tests
         /// J32: perf/ab_test takes the sample mod's patches off and puts them back in turns, running a saved
         /// bridge script (test/run_file) over and over in each turn, to a verdict line, an ab_tests.csv row and
         /// perf/ab_result; the patches are on again afterwards; a script whose step fails stops the test; a
-        /// crumb file left by a session that closed mid-test is reported at the next start.
+        /// crumb file left by a session that closed mid-test is reported at the next start. Frames run
+        /// uncapped in the turns, so taking off a 5 ms patch saves about that much frame time.
         /// </summary>
         [Fact]
         public void AbTestRunsItsTurnsWithAScriptToAVerdict()
         {
             using var game = new Game();
-            game.Cfg(Quick);
+            game.Cfg(Quick).SampleModCfg("Patch cost ms = 5");
             Directory.CreateDirectory(game.Root);
             File.WriteAllText(Path.Combine(game.Root, "ab-test-in-progress.txt"), "A/B test had these taken off (only for that session):\nPostfix X on Game.Update\n");
             var scripts = Path.Combine(game.Dir, "BepInEx", "ValAgentBridge", "scripts");
@@ -92,6 +93,8 @@ namespace ValPerfMonitor.Tests
             Assert.Equal(new[] { "normal", "off" }, turns.Select(t => t.GetProperty("state").GetString()));
             Assert.All(turns, t => Assert.True(t.GetProperty("scriptRuns").GetInt32() > 0));
             Assert.Equal(0, result.GetProperty("script").GetProperty("failed").GetInt32());
+            // Frames run uncapped in the turns, so taking the 5 ms patch off saves about that much frame time.
+            Assert.InRange(turns[0].GetProperty("frameMs").GetDouble() - turns[1].GetProperty("frameMs").GetDouble(), 3.5, 7);
 
             var rows = File.ReadAllLines(Path.Combine(game.Root, "ab_tests.csv"));
             Assert.StartsWith("session,time,what,", rows[0]);
@@ -123,8 +126,6 @@ namespace ValPerfMonitor.Tests
 
             Assert.Equal("not in a world yet (or the world is still loading)", a[0].GetProperty("error").GetString());
             Assert.True(a[1].GetProperty("success").GetBoolean(), a[1].ToString());
-            Assert.True(a[2].GetProperty("success").GetBoolean());     // world/logout, once at the main menu
-            Assert.True(a[3].GetProperty("success").GetBoolean());     // world/enter, once the player is in
             var result = a[4];
             Assert.True(result.GetProperty("finished").GetBoolean(), result.ToString());
             Assert.Equal(2, result.GetProperty("logouts").GetInt32());

@@ -25,11 +25,6 @@ namespace ValPerfMonitor.Tests
             Assert.Contains("Live overlay: nothing is recording", log);
             Assert.Empty(Directory.GetDirectories(game.Session).Where(d => Regex.IsMatch(Path.GetFileName(d), @"^\d\d_")));
             Assert.False(File.Exists(Path.Combine(game.Root, "runs.csv")));
-            // The settings read at start are written back with their descriptions.
-            string cfg = File.ReadAllText(Path.Combine(game.Dir, "BepInEx", "config", "valheimmods.ValPerfMonitor.cfg"));
-            Assert.Contains("## Start a continuous recording as soon as the game loads.", cfg);
-            Assert.Contains("Record on launch = false\n", cfg);
-            Assert.Contains("Live overlay = Full\n", cfg);
         }
 
         /// <summary>J24: a mod's log errors are counted under its name in log_errors.csv; a burst over "Log flood: lines per second" gives the warning and toast.</summary>

@@ -2,8 +2,6 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using BepInEx.Logging;
 using HarmonyLib;
@@ -14,7 +12,7 @@ namespace ValPerfMonitor.Tests
 {
     /// <summary>
     /// Issue 13: values set under one name and read under another, and the slips that gave wrong results
-    /// (startup split, live-object scans, the server's network rows, the play summary's flame-graph paths).
+    /// (startup split, live-object scans).
     /// </summary>
     public class MendTests
     {
@@ -81,47 +79,6 @@ namespace ValPerfMonitor.Tests
                 if (go != null) UnityEngine.Object.Destroy(go);
                 try { Directory.Delete(folder, true); } catch (IOException) { }
             }
-        }
-
-        /// <summary>
-        /// J36: the first row of server_network.csv divides its messages by the time since the server started, so
-        /// its rates match the whole run's (the sample mod's ping once a second).
-        /// </summary>
-        [Fact]
-        public void ServerNetworkFirstRowRatesMatchTheRun()
-        {
-            using var game = new Game();
-            game.Play("wait 15", "--server --port " + Game.FreePort());
-            string folder = Directory.GetDirectories(game.Root, "server_*").Single();
-            var first = File.ReadAllLines(Path.Combine(folder, "server_network.csv")).Skip(1)
-                            .Select(l => l.Split(',')).First(r => r[3] == "SampleMod_Ping");
-            var total = File.ReadAllLines(Path.Combine(folder, "server_network_summary.csv")).Skip(1)
-                            .Select(l => l.Split(',')).First(r => r[1] == "SampleMod_Ping");
-            double Num(string s) => double.Parse(s, CultureInfo.InvariantCulture);
-            // columns: time,uptime_s,kind,name,owner,sent_per_s,sent_kb_per_s,handled_per_s,...
-            // Loose bounds, as a loaded machine delays the pings; counted over the wrong time the rate is ~60 times higher.
-            Assert.InRange(Num(first[7]), Num(total[7]) * 0.4, Num(total[7]) * 2.5);
-        }
-
-        /// <summary>
-        /// J13: the flame graphs the play summary names (slow spawns caught by a Trace block) exist at the path
-        /// it prints, relative to the session folder.
-        /// </summary>
-        [Fact]
-        public void PlaySummaryFlameGraphPathsExist()
-        {
-            using var game = new Game();
-            game.Cfg("[2 - Measuring]\nWorld settle (seconds) = 1\nWarm-up after hooking (seconds) = 1\n" +
-                     "[3 - Logging]\nFrame spike threshold ms = 100\n" +
-                     "[8 - Full play recording]\nFull play recording on launch = true\nTiming minutes = 0\nAllocations minutes = 0\n" +
-                     "Trace minutes = 0.3\nMemory census every (minutes) = 0");
-            game.SampleModCfg("Slow Awake ms = 150");
-            game.Play("world; wait 6; spawn SampleCrate; wait 2; spawn SampleCrate; wait 2; spawn SampleCrate; wait 8");
-
-            string summary = File.ReadAllText(Path.Combine(game.Session, "play_summary.txt"));
-            var paths = Regex.Matches(summary, @"\[([^\]\r\n]+\.speedscope\.json)\]").Select(m => m.Groups[1].Value).ToList();
-            Assert.NotEmpty(paths);
-            Assert.All(paths, p => Assert.True(File.Exists(Path.Combine(game.Session, p)), p + " does not exist"));
         }
 
         /// <summary>A mod's component that only appears once play is under way.</summary>

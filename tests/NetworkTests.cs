@@ -1,15 +1,10 @@
 using System;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using System.Threading;
 using Xunit;
 
 namespace ValPerfMonitor.Tests
@@ -29,7 +24,8 @@ namespace ValPerfMonitor.Tests
         /// <summary>
         /// J21: the network messages of a capture on the client, per name and per mod: the sample
         /// mod's routed RPC under SampleMod and the game's world data under Valheim, in network.csv
-        /// (per interval), summary_network.csv (the capture's totals) and the report.
+        /// (per interval), summary_network.csv (the capture's totals) and the report, each divided by
+        /// the time they were counted over: from the capture's start, warm-up included.
         /// </summary>
         [Fact]
         public void CaptureCountsNetworkMessagesPerNameAndMod()
@@ -45,14 +41,21 @@ namespace ValPerfMonitor.Tests
             Assert.Equal(new[] { "routed", "SampleMod" }, new[] { ping[0], ping[2] });
             Assert.True(Num(ping[3]) > 0 && Num(ping[6]) > Num(ping[3]), "sent by this client, handled here and from the server");
             Assert.Contains(summary, r => r[1] == "ZDOData" && r[2] == "Valheim" && Num(r[3]) > 0);
-            Assert.Contains("\"n\":\"SampleMod_Ping\",\"o\":\"SampleMod\"", File.ReadAllText(Path.Combine(capture, "report.html")));
+            // The RPC goes once a second; the first 2 s interval is mostly warm-up, and the totals span more than the counted frames.
+            Assert.InRange(Num(rows.First(r => r[3] == "SampleMod_Ping")[5]), 0.3, 1.6);
+            Assert.InRange(Num(ping[4]), 0.6, 1.5);
+            double measured = Num(Rows(Path.Combine(_s.Client.Root, "runs.csv")).Single()[5]);
+            Assert.True(Num(ping[3]) / Num(ping[4]) > measured + 0.5, $"{ping[3]} sent at {ping[4]}/s over {measured} s counted");
+            var report = Regex.Match(File.ReadAllText(Path.Combine(capture, "report.html")), "\"n\":\"SampleMod_Ping\",\"o\":\"SampleMod\",\"s\":([\\d.]+)");
+            Assert.True(report.Success);
+            Assert.InRange(Num(report.Groups[1].Value), Num(ping[4]) * 0.95, Num(ping[4]) * 1.05);
         }
 
         /// <summary>
         /// J22 (and issue 10's UploadWatch): the connection watch while joined: connection.csv rows
         /// with the network and the in-game ping; the full HUD's server line; perf/connection with the
         /// upload list; on logout upload.csv (prefabs with sent per second, KB/s, changes per second and
-        /// changed-by), the "What filled the upload" log lines and a server_visits.csv row.
+        /// changed-by), the "What filled the upload" log lines, Harmony's copies freed, and a server_visits.csv row.
         /// </summary>
         [Fact]
         public void ConnectionWatchWritesPingsUploadAndTheVisit()
@@ -72,6 +75,8 @@ namespace ValPerfMonitor.Tests
             Assert.Contains("  What filled the upload (", _s.ClientLog);
             Assert.Matches(@"KB/s  " + Regex.Escape(top[0]) + @".*: \d+ sent/s, \d+ changes/s; changed by ", _s.ClientLog);
             Assert.Contains("Full list: upload.csv in the session folder.", _s.ClientLog);
+            Assert.Matches(@"Freed Harmony's copies of [1-9]\d* methods the upload watch was on", _s.ClientLog);
+            Assert.DoesNotContain("Harmony is not as expected", _s.ClientLog);
 
             var tool = JsonDocument.Parse(_s.ClientLog.Split('\n').Single(l => l.StartsWith("{\"success\":true,\"connected\":true"))).RootElement;
             Assert.Equal("NetW @ 127.0.0.1", tool.GetProperty("server").GetString());
@@ -138,6 +143,10 @@ namespace ValPerfMonitor.Tests
             var summary = Rows(Path.Combine(folder, "server_network_summary.csv"));
             Assert.Contains(summary, r => r[0] == "routed" && r[1] == "SampleMod_Ping" && r[2] == "SampleMod" && Num(r[6]) > 0);
             Assert.Contains(summary, r => r[1] == "PeerInfo" && r[2] == "Valheim" && Num(r[3]) == 1 && Num(r[6]) == 1);
+            // The first row divides by the time since the server started, so its rate matches the whole run's (counted
+            // over the wrong time it is ~60 times higher; loose bounds, as a loaded machine delays the pings).
+            double firstPing = Num(net.First(r => r[3] == "SampleMod_Ping")[7]), allPing = Num(summary.First(r => r[1] == "SampleMod_Ping")[7]);
+            Assert.InRange(firstPing, allPing * 0.4, allPing * 2.5);
 
             Assert.Matches(@"Server startup: ready \d+ s after launch \(a player joined\)", _s.ServerLog);
             Assert.NotEmpty(Rows(Path.Combine(folder, "server_startup_steps.csv")));
@@ -158,14 +167,17 @@ namespace ValPerfMonitor.Tests
             /// <summary>
             /// J22, UploadWatch's rule for a change: a setter call that raises the object's data revision is one
             /// change however many change methods it runs through; writing the same value again is none; the
-            /// first change's call stack names the code that made it; Stop takes the patches off.
+            /// first change's call stack names the code that made it; Stop takes the patches off and frees Harmony's copies.
             /// </summary>
             [Fact]
             public void UploadWatchCountsEachRealChangeOnceAndStopsCleanly()
             {
                 var zdo = new ZDO(new ZDOID(7L, 1u), UnityEngine.Vector3.zero);
                 zdo.SetPrefab(4242);
-                var watch = UploadWatch.Start("test.uploadwatch", null, new BepInEx.Logging.ManualLogSource("uploadtest"));
+                var log = new BepInEx.Logging.ManualLogSource("uploadtest");
+                var lines = new StringBuilder();
+                log.LogEvent += (_, e) => lines.AppendLine(e.Data.ToString());
+                var watch = UploadWatch.Start("test.uploadwatch", null, log);
                 try
                 {
                     zdo.Set("health", 5f);                                   // Set(string) > Set(int) > IncreaseDataRevision
@@ -183,6 +195,8 @@ namespace ValPerfMonitor.Tests
                     UploadWatch.ChangedByText(row, 3));
                 Assert.StartsWith(UploadWatch.CsvHeader + "4242,0,0.0,0.00,2,", watch.Csv());
                 Assert.DoesNotContain(HarmonyLib.Harmony.GetAllPatchedMethods(), m => HarmonyLib.Harmony.GetPatchInfo(m).Owners.Contains("test.uploadwatch"));
+                Assert.Matches(@"Freed Harmony's copies of \d+ methods the upload watch was on", lines.ToString());
+                Assert.DoesNotContain("Harmony is not as expected", lines.ToString());
             }
         }
 

@@ -109,14 +109,15 @@ namespace ValPerfMonitor.Tests
 
         /// <summary>
         /// J8: Alt+F11 cycles the live overlay Off → Compact (starting a Timing recording) → Full → Off,
-        /// each saved in the cfg; the HUD is drawn at the position from the cfg, which stays saved.
+        /// each saved in the cfg; the HUD starts at the position from the cfg, and where the player drags
+        /// it is saved once the mouse is let go and is where it is at the next start.
         /// </summary>
         [Fact]
         public void OverlayCyclesAndSavesItsSettings()
         {
             using var game = new Game();
             game.Cfg("[1 - General]\nRecord on launch = false\n" + Game.Quick + "\n[5 - Overlay]\nPosition X = 333\nPosition Y = 222");
-            var log = game.Play("world; wait 8; key F11 LeftAlt; wait 3; screen; key F11 LeftAlt; screen; key F11 LeftAlt; screen; key F11 LeftAlt");
+            var log = game.Play("world; wait 8; key F11 LeftAlt; wait 3; screen; key F11 LeftAlt; screen; drag 40 25; key F11 LeftAlt; screen; key F11 LeftAlt");
             var screens = Screens(log);
             const string Footer = "F11 test panel · Alt+F11 overlay size/off";
 
@@ -126,8 +127,15 @@ namespace ValPerfMonitor.Tests
             int off = screens.FindIndex(s => s.Contains("Live overlay: Off") && !s.Contains(Footer));
             Assert.True(compact >= 0 && full > compact && off > full, string.Join("\n----\n", screens));
 
-            string cfg = File.ReadAllText(Path.Combine(game.Dir, "BepInEx", "config", "valheimmods.ValPerfMonitor.cfg"));
+            string cfgPath = Path.Combine(game.Dir, "BepInEx", "config", "valheimmods.ValPerfMonitor.cfg");
+            string cfg = File.ReadAllText(cfgPath);
             Assert.Matches(@"\nLive overlay = Compact\r?\n", cfg);     // the fourth press, saved
+            Assert.Matches(@"\nPosition X = 373\r?\n", cfg);
+            Assert.Matches(@"\nPosition Y = 247\r?\n", cfg);
+
+            // The next start has it where it was left: dragged back as far, it is at 333, 222 again.
+            game.Play("world; wait 8; key F11 LeftControl; wait 2; drag -40 -25");
+            cfg = File.ReadAllText(cfgPath);
             Assert.Matches(@"\nPosition X = 333\r?\n", cfg);
             Assert.Matches(@"\nPosition Y = 222\r?\n", cfg);
         }

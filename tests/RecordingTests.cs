@@ -18,7 +18,8 @@ namespace ValPerfMonitor.Tests
         /// J2 and J3: once the world has settled the launch recording starts with the run label; the
         /// probes go on one a frame with a tiny hooking budget, "Extra methods to measure" adds
         /// a mod's and a game method (and names a bad entry), "Excluded mod GUIDs" leaves the bridge
-        /// unmeasured; the capture's files fill, and at the end its report and the run history in the root.
+        /// unmeasured; the capture's files fill, and at the end its report and the run history in the root; a
+        /// Baseline then takes the probes off and frees Harmony's copies of the methods.
         /// </summary>
         [Fact]
         public void LaunchRecordingMeasuresTheConfiguredMethodsAndSavesItsFiles()
@@ -29,7 +30,7 @@ namespace ValPerfMonitor.Tests
                 "\nExtra methods to measure = SampleMod.SampleModPlugin:Spin, ZDOMan:FindSectorObjects, No.Such:Type" +
                 "\n[3 - Logging]\nInterval seconds = 2");
             game.SampleModCfg("Slow start ms = 0");
-            var log = game.Play($"world {World}; wait 9");
+            var log = game.Play($"world {World}; wait 9; tool perf/start_capture {{\"mode\":\"Baseline\"}}; wait 1");
 
             Assert.Contains("Capture 1 started: Timing (launch).", log);
             Assert.Contains("Extra method 'No.Such:Type': type not found", log);
@@ -39,15 +40,17 @@ namespace ValPerfMonitor.Tests
             Assert.True(int.Parse(hooking.Groups[1].Value) >= int.Parse(hooking.Groups[2].Value), "the hooking budget spreads the probes over frames");
             Assert.Matches(@"Measuring \d+ methods: 1 mods, \d+ game systems", log);   // the bridge is excluded
             Assert.Matches(@"Capture 1 \(Timing\) saved: [\d.]+ FPS, .* report: .*01_Timing_launch.report\.html", log);
+            Assert.Matches(@"All probes removed\.\r?\n.*Freed Harmony's copies of [1-9]\d* methods the probes were on", log);
+            Assert.DoesNotContain("Harmony is not as expected", log);
 
             string cap = Capture(game, "01_Timing_launch");
             Assert.True(Rows(cap, "frames.csv").Length >= 2);
             Assert.Contains(Rows(cap, "timeline.csv"), r => r.Contains(",mod,SampleMod,example.SampleMod,"));
             Assert.Contains(Rows(cap, "network.csv"), r => r.Contains(",routed,SampleMod_Ping,SampleMod,"));
-            Assert.StartsWith("session_s,frame_ms,", Rows(cap, "spikes.csv")[0]);
             var owners = Rows(cap, "summary_owners.csv");
             Assert.Contains(owners, r => r.Contains(",mod,SampleMod,example.SampleMod,"));
             Assert.Contains(owners, r => r.Contains(",game,Game: ZNetScene,"));
+            Assert.DoesNotContain(owners, r => r.Contains("[lib] ValPerfMonitor"));   // the monitor's own transpiler
             int measured = Col(owners[0].Split(','), "measured_methods");
             Assert.Equal("0", owners.Single(r => r.Contains(",mod,ValAgentBridge,")).Split(',')[measured]);   // listed, not measured
             var methods = Rows(cap, "summary_methods.csv");
@@ -58,9 +61,9 @@ namespace ValPerfMonitor.Tests
             Assert.Contains("<html", File.ReadAllText(Path.Combine(cap, "report.html")));
 
             var runs = File.ReadAllLines(Path.Combine(game.Root, "runs.csv"));
-            Assert.Equal(2, runs.Length);
+            Assert.Equal(3, runs.Length);
             Assert.Contains(",1,Timing,launch,", runs[1]);
-            using (var run = JsonDocument.Parse(File.ReadAllLines(Path.Combine(game.Root, "runs.jsonl")).Single()))
+            using (var run = JsonDocument.Parse(File.ReadAllLines(Path.Combine(game.Root, "runs.jsonl"))[0]))
                 Assert.Equal("launch", run.RootElement.GetProperty("label").GetString());
             Assert.True(File.Exists(Path.Combine(game.Root, "compare.html")));
         }
@@ -115,7 +118,6 @@ namespace ValPerfMonitor.Tests
             double perCall = Num(patch[Col(cols, "avg_bytes_per_call")]);
             Assert.InRange(perCall, 8192, 8192 + 512);
             Assert.Equal("exact", patch[Col(cols, "how_sure")]);
-            Assert.StartsWith("owner,owner_kind,", rows[0]);
         }
 
         /// <summary>

@@ -1,11 +1,7 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Text;
 using System.Text.Json;
-using System.Threading;
 using Xunit;
 
 namespace ValPerfMonitor.Tests
@@ -13,10 +9,10 @@ namespace ValPerfMonitor.Tests
     public class SessionTests
     {
         /// <summary>
-        /// J29: a host killed mid-session (as a crash ends it) leaves the marker; the next start's
-        /// preloader saves the log with "_not-closed" and hands the detail on; the plug-in warns
-        /// with the last errors, names the likely mod in last_crash.txt and the toast; a normal close
-        /// removes the marker.
+        /// J29: a host killed mid-session leaves the marker; the next start's preloader saves the log
+        /// with "_not-closed" and hands the detail on; the plug-in warns with the last errors in
+        /// last_crash.txt and the toast, naming no mod, as it did not crash; a normal close removes the
+        /// marker. One killed again that Unity's log says crashed names the mod of the last errors.
         /// </summary>
         [Fact]
         public void SessionKilledMidwayIsReportedAtTheNextStart()
@@ -32,13 +28,24 @@ namespace ValPerfMonitor.Tests
             Assert.Contains("Last session did not close normally", log);                // the plug-in's warning
             Assert.Contains("No crash trace was found", log);
             Assert.Matches(@"Last errors in the log\r?\n\s+\[Error\s+:SampleMod\]", log);
-            Assert.Contains("Last session didn't close normally (likely involved: SampleMod)", log);   // the toast (screen)
-            Assert.Contains("Most likely involved: SampleMod (the first mod in the last errors)",
-                            File.ReadAllText(Path.Combine(game.Root, "last_crash.txt")));
+            Assert.Contains("Last session didn't close normally. Details: ", log);   // the toast (screen)
+            string crashFile = Path.Combine(game.Root, "last_crash.txt");
+            Assert.Matches(@"Last errors in the log\r?\n\s+\[Error\s+:SampleMod\]", File.ReadAllText(crashFile));
+            Assert.DoesNotContain("Most likely involved", File.ReadAllText(crashFile));
             var saved = Directory.GetFiles(Path.Combine(game.Root, "session_logs"), "*_not-closed.log");
             Assert.Single(saved);
             Assert.Contains("[Error  :SampleMod]", File.ReadAllText(saved[0]));
             Assert.False(File.Exists(marker), "a normal close removes the session marker");
+
+            // Unity's log of that run (no managed frames) says it crashed.
+            PlayUntilKilled(game, "Found ", "[Error  :SampleMod]");
+            string unity = Path.Combine(game.Dir, "unity3d", "IronGate", "Valheim", "Player-prev.log");
+            Directory.CreateDirectory(Path.GetDirectoryName(unity));
+            File.WriteAllText(unity, "Crash!!!\n");
+            log = game.Play("wait 4; screen");
+            Assert.Contains("The last session did not close normally (it crashed)", log);
+            Assert.Contains("Last session didn't close normally (likely involved: SampleMod)", log);
+            Assert.Contains("Most likely involved: SampleMod (the first mod in the last errors)", File.ReadAllText(crashFile));
         }
 
         /// <summary>

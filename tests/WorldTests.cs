@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -124,16 +124,18 @@ namespace ValPerfMonitor.Tests
 
         /// <summary>
         /// J13: perf/start_play with blocks of a few seconds runs Timing, Allocations and Trace in turn
-        /// with a memory census between them; play_blocks.csv has a row per block, play_summary.txt and
-        /// perf/play_summary the summary.
+        /// with a memory census between them; play_blocks.csv has a row per block, play_summary.txt (with the
+        /// flame graphs of slow spawns the Trace block caught, at the paths it prints) and perf/play_summary the summary.
         /// </summary>
         [Fact]
         public void FullPlayRecordingRunsItsBlocks()
         {
             using var game = new Game();
-            game.Cfg(NoLaunchRecording + "\n" + Game.Quick + "\n[8 - Full play recording]\nTiming minutes = 0.06\nAllocations minutes = 0.06\n" +
-                     "Trace minutes = 0.06\nMemory census every (minutes) = 0.05");
-            var log = game.Play("world; wait 3; tool perf/start_play; wait 22; tool perf/play_summary; tool perf/stop");
+            game.Cfg(NoLaunchRecording + "\n" + Game.Quick + "\n[3 - Logging]\nFrame spike threshold ms = 100\n[8 - Full play recording]\n" +
+                     "Timing minutes = 0.06\nAllocations minutes = 0.06\nTrace minutes = 0.06\nMemory census every (minutes) = 0.05");
+            game.SampleModCfg("Slow Awake ms = 150");
+            var log = game.Play("world; wait 3; tool perf/start_play; " + string.Concat(Enumerable.Repeat("wait 2; spawn SampleCrate; ", 11)) +
+                                "tool perf/play_summary; tool perf/stop");
 
             Assert.Matches(@"Full play recording started: Timing [\d.]+ min -> Allocations [\d.]+ min -> Trace [\d.]+ min, memory census every", log);
             var blocks = File.ReadAllLines(Path.Combine(game.Session, "play_blocks.csv")).Skip(1).Select(l => l.Split(',')).ToList();
@@ -142,6 +144,9 @@ namespace ValPerfMonitor.Tests
             var summary = File.ReadAllText(Path.Combine(game.Session, "play_summary.txt"));
             Assert.Contains("Heaviest mods", summary);
             Assert.Contains("SampleMod", summary);
+            var paths = Regex.Matches(summary, @"\[([^\]\r\n]+\.speedscope\.json)\]").Select(m => m.Groups[1].Value).ToList();
+            Assert.NotEmpty(paths);
+            Assert.All(paths, p => Assert.True(File.Exists(Path.Combine(game.Session, p)), p + " does not exist"));
             Assert.Matches(@"""success"":true,""status"":""Full play recording: .*""blocks"":(?:[3-9]|\d\d)", log);
             Assert.Contains("Full play recording ended (stopped):", log);
         }

@@ -107,6 +107,10 @@ namespace Host
                     EngineLoop.Click(line.Substring(6));
                     Frames(null, 0, 2);
                     break;
+                case "drag":
+                    EngineLoop.Drag(Num(1), Num(2));
+                    Frames(null, 0, 2);
+                    break;
                 case "screen": Console.WriteLine(EngineLoop.ScreenText); break;
                 case "world": GameHost.StartWorld(Arg(1)); break;
                 case "connect":

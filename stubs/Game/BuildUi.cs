@@ -43,8 +43,6 @@ public partial class BuildUi : MonoBehaviour
         m_visible = true;
     }
 
-    public void CloseBuildMenu() => m_visible = false;
-
     private void Update()
     {
         if (m_visible && Input.GetKeyDown(KeyCode.Escape)) m_visible = false;

@@ -7,7 +7,6 @@ public partial class Container : MonoBehaviour
 {
     public string m_name = "Chest";
     public int m_width = 5;
-    public int m_height = 2;
     public List<string> m_items = new List<string>();
     private ZNetView m_nview;
 

@@ -36,6 +36,4 @@ public partial class DungeonDB : MonoBehaviour
     {
         if (instance == this) instance = null;
     }
-
-    public Room GetRoom(int hash) => m_roomByHash.TryGetValue(hash, out Room room) ? room : null;
 }

@@ -50,8 +50,6 @@ public partial class FejdStartup : MonoBehaviour
         return m_objectDBPrefab;
     }
 
-    public List<string> GetWorldList() => m_worlds;
-
     /// <summary>Starts a local world (single player: this game is the server, nobody can join).</summary>
     public void OnWorldStart(string worldName)
     {

@@ -55,6 +55,7 @@ public partial class Game : MonoBehaviour
     private void UpdateRespawn()
     {
         if (m_playerSpawned || ZNet.instance == null || ZNet.instance.IsDedicated()) return;
+        if (!ZNet.instance.IsServer() && (ZDOMan.instance == null || !ZDOMan.instance.m_gotData)) return;
         ZoneSystem zs = ZoneSystem.instance;
         if (zs == null || WorldGenerator.instance == null || !zs.IsZoneLoaded(m_spawnPoint)) return;
         Vector3 p = m_spawnPoint;

@@ -1,8 +1,7 @@
 // Stand-in for Valheim's Localization: the game's texts by $token for the chosen language, built
-// when the language is set up (SetupLanguage) and used to turn $tokens in texts into words.
+// when the language is set up (SetupLanguage).
 using System.Collections.Generic;
 using System.Globalization;
-using System.Text;
 
 public partial class Localization
 {
@@ -11,12 +10,10 @@ public partial class Localization
     public static Localization instance => m_instance ??= new Localization();
 
     private readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
-    private string m_language = "English";
 
     /// <summary>Loads the texts of a language. Only English is here.</summary>
     public bool SetupLanguage(string language)
     {
-        m_language = language;
         m_translations.Clear();
         string[] groups = { "item", "piece", "enemy", "location", "biome", "menu", "msg", "hud" };
         string[] words =
@@ -33,20 +30,5 @@ public partial class Localization
             foreach (string word in words)
                 m_translations["$" + group + "_" + word] = text.ToTitleCase(word.Replace('_', ' '));
         return language == "English";
-    }
-
-    public string GetSelectedLanguage() => m_language;
-
-    /// <summary>The text with every known $token replaced.</summary>
-    public string Localize(string text)
-    {
-        if (string.IsNullOrEmpty(text) || text.IndexOf('$') < 0) return text;
-        var sb = new StringBuilder();
-        foreach (string part in text.Split(' '))
-        {
-            if (sb.Length > 0) sb.Append(' ');
-            sb.Append(part.StartsWith("$") && m_translations.TryGetValue(part, out string t) ? t : part);
-        }
-        return sb.ToString();
     }
 }

@@ -8,7 +8,6 @@ public partial class Piece : MonoBehaviour
     private static readonly List<Piece> s_allPieces = new List<Piece>();
 
     public string m_name = "";
-    public string m_category = "Building";
 
     private void Awake()
     {

@@ -3,5 +3,4 @@ using UnityEngine;
 
 public partial class Room : MonoBehaviour
 {
-    public int m_size = 8;
 }

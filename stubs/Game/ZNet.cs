@@ -38,6 +38,8 @@ public partial class ZNet : MonoBehaviour
         }
         m_zdoMan = new ZDOMan();
         if (IsServer()) LoadWorld();
+        // A dedicated server has no vsync: the game caps it at 30 FPS once its world is loaded.
+        if (IsDedicated()) Application.targetFrameRate = 30;
         StartNetwork();
     }
 

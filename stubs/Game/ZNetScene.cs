@@ -105,8 +105,6 @@ public partial class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject go) ? go : null;
 
-    public int GetPrefabHash(GameObject go) => go.name.Replace("(Clone)", "").GetStableHashCode();
-
     // ---- objects ----
 
     /// <summary>The object of a ZDO, made from its prefab at the ZDO's place.</summary>

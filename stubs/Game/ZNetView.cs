@@ -46,11 +46,6 @@ public partial class ZNetView : MonoBehaviour
 
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
 
-    public void ClaimOwnership()
-    {
-        if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID());
-    }
-
     public string GetPrefabName() => gameObject.name.Replace("(Clone)", "").Trim();
 
     // ---- routed calls to this object ----

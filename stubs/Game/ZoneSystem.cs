@@ -91,8 +91,6 @@ public partial class ZoneSystem : MonoBehaviour
         return m_zones.ContainsKey(zone) && (m_generatedZones.Contains(zone) || !ZNet.instance.IsServer());
     }
 
-    public bool IsZoneGenerated(Vector2s zone) => m_generatedZones.Contains(zone);
-
     /// <summary>The ground height at a point: the loaded terrain's, else the generator's.</summary>
     public float GetGroundHeight(Vector3 p)
     {

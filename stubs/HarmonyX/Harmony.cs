@@ -1,5 +1,6 @@
 // Stand-in for HarmonyX's Harmony: one patching owner (its id); patching and unpatching are done by Lib.Harmony.
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Reflection;
 
 namespace HarmonyLib
@@ -43,5 +44,8 @@ namespace HarmonyLib
 
         /// <summary>Every method Lib.Harmony has patched in this process (also ones whose patches are all gone).</summary>
         public static IEnumerable<MethodBase> GetAllPatchedMethods() => Backend.GetAllPatchedMethods();
+
+        /// <summary>The method a stack frame runs, or for a patched copy the method it is a copy of.</summary>
+        public static MethodBase GetOriginalMethodFromStackframe(StackFrame frame) => Backend.GetOriginalMethodFromStackframe(frame);
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for Unity's asset types (ScriptableObject, Texture, Texture2D, Material, Mesh, AudioClip,
-// Shader) and Resources: finding live objects, instance ids and the asset clean-up.
+// Stand-in for Unity's asset types (ScriptableObject, Texture, Texture2D, Material, Mesh, AudioClip)
+// and Resources: finding live objects, instance ids and the asset clean-up.
 using System;
 using System.Collections.Generic;
 
@@ -26,17 +26,8 @@ namespace UnityEngine
         }
     }
 
-    public class Shader : Object
-    {
-        public static Shader Find(string name) => new Shader { name = name };
-    }
-
     public class Material : Object
     {
-        public Material(Shader shader) { this.shader = shader; }
-        public Material(Material source) { shader = source.shader; color = source.color; name = source.name; }
-        public Shader shader { get; set; }
-        public Color color { get; set; } = Color.white;
     }
 
     public class Texture : Object
@@ -59,36 +50,16 @@ namespace UnityEngine
             pixels = new Color[Math.Max(0, width * height)];
         }
 
-        public static Texture2D whiteTexture { get; } = MakeWhite();
-
-        static Texture2D MakeWhite()
-        {
-            var t = new Texture2D(4, 4);
-            for (int i = 0; i < t.pixels.Length; i++) t.pixels[i] = Color.white;
-            return t;
-        }
-
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color; }
-        public Color GetPixel(int x, int y) => x >= 0 && y >= 0 && x < width && y < height ? pixels[y * width + x] : Color.clear;
-        public void SetPixels(Color[] colors) { if (colors.Length == pixels.Length) pixels = (Color[])colors.Clone(); }
-        public Color[] GetPixels() => (Color[])pixels.Clone();
         public void Apply() { }
     }
 
     public class Mesh : Object
     {
-        public Vector3[] vertices { get; set; } = new Vector3[0];
-        public int[] triangles { get; set; } = new int[0];
-        public int vertexCount => vertices.Length;
     }
 
-    // No audio device: clips hold their length only.
     public class AudioClip : Object
     {
-        public float length { get; set; }
-        public int samples { get; set; }
-        public int channels { get; set; } = 1;
-        public int frequency { get; set; } = 44100;
     }
 
     public static class Resources
@@ -113,11 +84,6 @@ namespace UnityEngine
         public static Object InstanceIDToObject(int instanceID)
             => Object.live.TryGetValue(instanceID, out Object o) ? o : null;
 
-        // No asset files here: nothing can be loaded from Resources folders.
-        public static T Load<T>(string path) where T : Object => null;
-
-        public static Object Load(string path) => null;
-
         // Done a few frames later; the managed heap is collected as Unity does.
         public static AsyncOperation UnloadUnusedAssets()
             => new AsyncOperation(3, () => GC.Collect());
@@ -126,5 +92,5 @@ namespace UnityEngine
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGBA32 = 4 }
 }

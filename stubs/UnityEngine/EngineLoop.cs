@@ -1,5 +1,5 @@
 // The stand-in engine's own driver (no Unity counterpart): the host calls Init once, then Frame in a
-// loop; PressKey and Click feed input; ScreenText reads what OnGUI drew; Quit ends the run.
+// loop; PressKey, Click and Drag feed input; ScreenText reads what OnGUI drew; Quit ends the run.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -50,10 +50,17 @@ namespace UnityEngine
 
         public static void Click(string text) => IMGUI.pendingClick = text;
 
+        // The player drags a window by its title area: mouse button 0 held this frame, released the next.
+        public static void Drag(float dx, float dy)
+        {
+            PressKey(KeyCode.Mouse0);
+            IMGUI.pendingDrag = new Vector2(dx, dy);
+        }
+
         public static string ScreenText => IMGUI.screenText;
 
         // One whole frame: time, input, Start, FixedUpdate, Update, coroutines, LateUpdate, OnGUI,
-        // end-of-frame coroutines; paced to Application.targetFrameRate (<= 0: 60).
+        // end-of-frame coroutines; paced as Unity does (see Pace).
         public static void Frame()
         {
             Pace();
@@ -116,13 +123,14 @@ namespace UnityEngine
                 if (o) o.DestroyNow();
         }
 
-        // Frames are due at steady intervals; a late frame is made up by the next ones (at most one
-        // interval of catching up), so the average rate is the target even though sleeps are coarse.
+        // Vsync (not in batch mode) paces to 60/n, else Application.targetFrameRate > 0 to it, else
+        // frames are not paced. Frames are due at steady intervals; a late frame is made up by the next
+        // ones (at most one interval of catching up), so the average rate is the target even though
+        // sleeps are coarse.
         static void Pace()
         {
-            if (lastFrameStart < 0) { nextDue = -1; return; }
-            int fps = Application.targetFrameRate > 0 ? Application.targetFrameRate : 60;
-            if (QualitySettings.vSyncCount > 0 && !Application.isBatchMode) fps = Math.Max(1, 60 / QualitySettings.vSyncCount);
+            int fps = QualitySettings.vSyncCount > 0 && !Application.isBatchMode ? Math.Max(1, 60 / QualitySettings.vSyncCount) : Application.targetFrameRate;
+            if (lastFrameStart < 0 || fps <= 0) { nextDue = -1; return; }
             double interval = 1.0 / fps, now = Time.Now;
             nextDue = nextDue < 0 ? lastFrameStart + interval : Math.Max(nextDue + interval, now - interval);
             double left = nextDue - now;

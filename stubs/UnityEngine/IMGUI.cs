@@ -1,7 +1,8 @@
 // Stand-in for Unity's immediate-mode GUI (GUI, GUILayout, GUILayoutUtility, GUILayoutOption, GUIStyle,
 // GUIStyleState, GUIContent, GUISkin, RectOffset, Event, EventType, TextAnchor, FontStyle, TextClipping).
 // Nothing is rendered. Each frame runs the OnGUI passes Layout, a mouse pass (only when a click is
-// pending) and Repaint; the Repaint pass records the text of every label, button, toggle, field, box and
+// pending), a MouseDrag pass (only when a drag is pending: the first window calling GUI.DragWindow
+// moves by it) and Repaint; the Repaint pass records the text of every label, button, toggle, field and
 // window (a horizontal group on one line). In the mouse pass the first enabled button or toggle whose
 // text contains the pending click text is the one clicked; if the Layout pass just before saw an
 // enabled control whose whole text is the click text, the first such control is clicked instead (so
@@ -16,6 +17,8 @@ namespace UnityEngine
     internal static class IMGUI
     {
         internal static string pendingClick;
+        internal static Vector2? pendingDrag, dragThisPass;
+        internal static Vector2 dragged;    // what GUI.DragWindow moved the window being drawn by
         internal static string screenText = "";
         static string clickThisPass;
         static string clickLooking;     // the pending click text while the Layout pass looks for a whole-text match
@@ -45,6 +48,10 @@ namespace UnityEngine
                 Input.held.Remove(KeyCode.Mouse0);
                 clickThisPass = null;
             }
+            dragThisPass = pendingDrag;
+            pendingDrag = null;
+            if (dragThisPass != null) Pass(all, EventType.MouseDrag);
+            dragThisPass = null;
             text.Clear();
             lastAbsText = null;
             Pass(all, EventType.Repaint);
@@ -139,10 +146,7 @@ namespace UnityEngine
 
     public enum EventType
     {
-        MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6,
-        Repaint = 7, Layout = 8, DragUpdated = 9, DragPerform = 10, Ignore = 11, Used = 12,
-        ValidateCommand = 13, ExecuteCommand = 14, DragExited = 15, ContextClick = 16,
-        MouseEnterWindow = 20, MouseLeaveWindow = 21
+        MouseUp = 1, MouseDrag = 3, Repaint = 7, Layout = 8, Ignore = 11, Used = 12
     }
 
     public sealed class Event
@@ -150,25 +154,15 @@ namespace UnityEngine
         public static Event current { get; set; } = new Event { type = EventType.Ignore };
 
         public EventType type { get; set; }
-        public EventType rawType => type;
-        public Vector2 mousePosition { get; set; }
-        public int button { get; set; }
-        public KeyCode keyCode { get; set; }
-        public char character { get; set; }
-        public bool shift { get; set; }
-        public bool control { get; set; }
-        public bool alt { get; set; }
-        public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseDrag || type == EventType.MouseMove;
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
 
         public void Use() => type = EventType.Used;
     }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { MiddleLeft, MiddleCenter, MiddleRight }
 
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FontStyle { Normal, Bold }
 
-    public enum TextClipping { Overflow, Clip }
+    public enum TextClipping { Clip }
 
     public class RectOffset
     {
@@ -198,15 +192,12 @@ namespace UnityEngine
         {
             if (other == null) return;
             name = other.name;
-            normal = other.normal.Copy(); hover = other.hover.Copy(); active = other.active.Copy(); focused = other.focused.Copy();
-            onNormal = other.onNormal.Copy(); onHover = other.onHover.Copy(); onActive = other.onActive.Copy(); onFocused = other.onFocused.Copy();
+            normal = other.normal.Copy(); hover = other.hover.Copy();
+            onNormal = other.onNormal.Copy();
             margin = new RectOffset(other.margin.left, other.margin.right, other.margin.top, other.margin.bottom);
             padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
-            border = new RectOffset(other.border.left, other.border.right, other.border.top, other.border.bottom);
             fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment;
             wordWrap = other.wordWrap; richText = other.richText; clipping = other.clipping;
-            fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight;
-            stretchWidth = other.stretchWidth; stretchHeight = other.stretchHeight;
         }
 
         public static GUIStyle none => new GUIStyle { name = "none" };
@@ -214,25 +205,15 @@ namespace UnityEngine
         public string name { get; set; } = "";
         public GUIStyleState normal { get; set; } = new GUIStyleState();
         public GUIStyleState hover { get; set; } = new GUIStyleState();
-        public GUIStyleState active { get; set; } = new GUIStyleState();
-        public GUIStyleState focused { get; set; } = new GUIStyleState();
         public GUIStyleState onNormal { get; set; } = new GUIStyleState();
-        public GUIStyleState onHover { get; set; } = new GUIStyleState();
-        public GUIStyleState onActive { get; set; } = new GUIStyleState();
-        public GUIStyleState onFocused { get; set; } = new GUIStyleState();
         public RectOffset margin { get; set; } = new RectOffset();
         public RectOffset padding { get; set; } = new RectOffset();
-        public RectOffset border { get; set; } = new RectOffset();
         public int fontSize { get; set; }
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
         public bool wordWrap { get; set; }
         public bool richText { get; set; }
         public TextClipping clipping { get; set; }
-        public float fixedWidth { get; set; }
-        public float fixedHeight { get; set; }
-        public bool stretchWidth { get; set; }
-        public bool stretchHeight { get; set; }
         public float lineHeight => (fontSize > 0 ? fontSize : 13) + 3;
 
         // No font here: a fixed-pitch estimate (half the font size per character, one line height per line).
@@ -246,24 +227,16 @@ namespace UnityEngine
             return new Vector2(longest * size * 0.55f + padding.horizontal, lines.Length * lineHeight + padding.vertical);
         }
 
-        public float CalcHeight(GUIContent content, float width) => CalcSize(content).y;
-
         public override string ToString() => "GUIStyle '" + name + "'";
     }
 
     public class GUIContent
     {
-        public GUIContent() { }
         public GUIContent(string text) { this.text = text; }
-        public GUIContent(string text, string tooltip) { this.text = text; this.tooltip = tooltip; }
-        public GUIContent(Texture image) { this.image = image; }
-        public GUIContent(GUIContent src) { text = src.text; tooltip = src.tooltip; image = src.image; }
 
         public static GUIContent none => new GUIContent("");
 
         public string text { get; set; } = "";
-        public string tooltip { get; set; } = "";
-        public Texture image { get; set; }
     }
 
     public sealed class GUISkin : ScriptableObject
@@ -271,13 +244,7 @@ namespace UnityEngine
         public GUIStyle box { get; set; } = new GUIStyle { name = "box" };
         public GUIStyle label { get; set; } = new GUIStyle { name = "label", normal = new GUIStyleState { textColor = new Color(0.9f, 0.9f, 0.9f) } };
         public GUIStyle button { get; set; } = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter, padding = new RectOffset(6, 6, 3, 3), margin = new RectOffset(4, 4, 4, 4) };
-        public GUIStyle toggle { get; set; } = new GUIStyle { name = "toggle" };
-        public GUIStyle textField { get; set; } = new GUIStyle { name = "textfield" };
-        public GUIStyle textArea { get; set; } = new GUIStyle { name = "textarea" };
         public GUIStyle window { get; set; } = new GUIStyle { name = "window" };
-        public GUIStyle horizontalSlider { get; set; } = new GUIStyle { name = "horizontalslider" };
-        public GUIStyle horizontalSliderThumb { get; set; } = new GUIStyle { name = "horizontalsliderthumb" };
-        public GUIStyle scrollView { get; set; } = new GUIStyle { name = "scrollview" };
     }
 
     public sealed class GUILayoutOption
@@ -303,31 +270,19 @@ namespace UnityEngine
         public static bool changed { get; set; }
         public static Color color { get; set; } = Color.white;
         public static Color contentColor { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
-        public static int depth { get; set; }
-        public static string tooltip { get; set; } = "";
 
         internal static void ResetState()
         {
             enabled = true;
             changed = false;
-            color = contentColor = backgroundColor = Color.white;
+            color = contentColor = Color.white;
             matrix = Matrix4x4.identity;
         }
 
-        public static void Label(Rect position, string text) => IMGUI.Record(text, position.y);
         public static void Label(Rect position, string text, GUIStyle style) => IMGUI.Record(text, position.y);
-        public static void Label(Rect position, GUIContent content) => IMGUI.Record(content?.text, position.y);
         public static void Label(Rect position, GUIContent content, GUIStyle style) => IMGUI.Record(content?.text, position.y);
 
-        public static void Box(Rect position, string text) => IMGUI.Record(text, position.y);
-        public static void Box(Rect position, string text, GUIStyle style) => IMGUI.Record(text, position.y);
-        public static void Box(Rect position, GUIContent content, GUIStyle style) => IMGUI.Record(content?.text, position.y);
-
-        public static bool Button(Rect position, string text) => Button(position, new GUIContent(text), skin.button);
-        public static bool Button(Rect position, string text, GUIStyle style) => Button(position, new GUIContent(text), style);
-        public static bool Button(Rect position, GUIContent content) => Button(position, content, skin.button);
         public static bool Button(Rect position, GUIContent content, GUIStyle style)
         {
             IMGUI.Record(content?.text, position.y);
@@ -340,23 +295,10 @@ namespace UnityEngine
             return IMGUI.Clicked(content?.text);
         }
 
-        public static bool Toggle(Rect position, bool value, string text) => Toggle(position, value, text, skin.toggle);
-        public static bool Toggle(Rect position, bool value, string text, GUIStyle style)
-        {
-            IMGUI.Record((value ? "[x] " : "[ ] ") + text, position.y);
-            return IMGUI.Clicked(text) ? !value : value;
-        }
-
         internal static bool LayoutToggle(bool value, string text)
         {
             IMGUI.Record((value ? "[x] " : "[ ] ") + text);
             return IMGUI.Clicked(text) ? !value : value;
-        }
-
-        public static string TextField(Rect position, string text)
-        {
-            IMGUI.Record("[" + text + "]", position.y);
-            return text;
         }
 
         internal static string LayoutTextField(string text)
@@ -366,57 +308,34 @@ namespace UnityEngine
         }
 
         public static void DrawTexture(Rect position, Texture image) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
 
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text)
-            => GUILayout.Window(id, clientRect, func, text);
-
-        public static void DragWindow() { }
-        public static void DragWindow(Rect position) { }
-
-        public static void FocusControl(string name) { }
-        public static void SetNextControlName(string name) { }
+        public static void DragWindow() => DragWindow(default);
+        public static void DragWindow(Rect position)
+        {
+            if (IMGUI.dragThisPass is Vector2 d) IMGUI.dragged = d;
+            IMGUI.dragThisPass = null;
+        }
     }
-
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
 
     public static class GUILayout
     {
         public static GUILayoutOption Width(float width) => new GUILayoutOption("Width", width);
         public static GUILayoutOption Height(float height) => new GUILayoutOption("Height", height);
-        public static GUILayoutOption MinWidth(float minWidth) => new GUILayoutOption("MinWidth", minWidth);
-        public static GUILayoutOption MaxWidth(float maxWidth) => new GUILayoutOption("MaxWidth", maxWidth);
-        public static GUILayoutOption MinHeight(float minHeight) => new GUILayoutOption("MinHeight", minHeight);
-        public static GUILayoutOption MaxHeight(float maxHeight) => new GUILayoutOption("MaxHeight", maxHeight);
-        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption("ExpandWidth", expand ? 1 : 0);
-        public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption("ExpandHeight", expand ? 1 : 0);
 
-        public static void Label(string text, params GUILayoutOption[] options) => IMGUI.Record(text);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => IMGUI.Record(text);
-        public static void Label(GUIContent content, params GUILayoutOption[] options) => IMGUI.Record(content?.text);
-        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => IMGUI.Record(content?.text);
-        public static void Label(Texture image, params GUILayoutOption[] options) { }
-
-        public static void Box(string text, params GUILayoutOption[] options) => IMGUI.Record(text);
-        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => IMGUI.Record(text);
-        public static void Box(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => IMGUI.Record(content?.text);
 
         public static bool Button(string text, params GUILayoutOption[] options) => Button(new GUIContent(text), GUI.skin.button, options);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => Button(new GUIContent(text), style, options);
-        public static bool Button(GUIContent content, params GUILayoutOption[] options) => Button(content, GUI.skin.button, options);
         public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options)
             => GUI.LayoutButton(content);
 
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUI.LayoutToggle(value, text);
-        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => GUI.LayoutToggle(value, text);
 
-        public static string TextField(string text, params GUILayoutOption[] options) => GUI.LayoutTextField(text);
         public static string TextField(string text, int maxLength, params GUILayoutOption[] options)
         {
             if (text != null && maxLength > 0 && text.Length > maxLength) text = text.Substring(0, maxLength);
             return GUI.LayoutTextField(text);
         }
-        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.LayoutTextField(text);
 
         // Nobody drags it; the value shown is kept within the slider's ends.
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) =>
@@ -426,20 +345,13 @@ namespace UnityEngine
         public static void FlexibleSpace() { }
 
         public static void BeginHorizontal(params GUILayoutOption[] options) => IMGUI.BeginHorizontal();
-        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) => IMGUI.BeginHorizontal();
         public static void EndHorizontal() => IMGUI.EndHorizontal();
-        public static void BeginVertical(params GUILayoutOption[] options) { }
-        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }
-        public static void EndVertical() { }
 
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle style, params GUILayoutOption[] options) => scrollPosition;
         public static void EndScrollView() { }
 
-        public static void BeginArea(Rect screenRect) { }
-        public static void EndArea() { }
-
-        // The window function runs at once; its title is recorded first. A zero size is given a nominal one.
+        // The window function runs at once; its title is recorded first. A zero size is given a nominal
+        // one. It is moved by a GUI.DragWindow drag.
         public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, params GUILayoutOption[] options)
             => Window(id, screenRect, func, new GUIContent(text), GUI.skin.window, options);
 
@@ -455,10 +367,12 @@ namespace UnityEngine
             float y = IMGUI.layoutY;
             IMGUI.layoutY = 0;
             Matrix4x4 m = GUI.matrix;
+            IMGUI.dragged = default;
             try { func(id); }
             finally { GUI.matrix = m; }
             float used = IMGUI.layoutY;
             IMGUI.layoutY = y;
+            screenRect.position += IMGUI.dragged;
             if (screenRect.height <= 0) screenRect.height = Math.Max(20f, used);
             if (screenRect.width <= 0) screenRect.width = 100f;
             return screenRect;
@@ -474,9 +388,5 @@ namespace UnityEngine
             IMGUI.layoutY += height;
             return r;
         }
-
-        public static Rect GetRect(float width, float height, params GUILayoutOption[] options) => GetRect(width, height);
-
-        public static Rect GetLastRect() => new Rect(0, IMGUI.layoutY, 0, 0);
     }
 }

@@ -9,19 +9,12 @@ namespace UnityEngine
     public enum HideFlags
     {
         None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
         HideAndDontSave = 61
     }
 
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
-    public enum FindObjectsInactive { Exclude, Include }
+    public enum FindObjectsInactive { Exclude }
 
     public class Object
     {
@@ -85,10 +78,6 @@ namespace UnityEngine
 
         public static void Destroy(Object obj) => Destroy(obj, 0f);
 
-        public static void DestroyImmediate(Object obj) => Destroy(obj, 0f);
-
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Destroy(obj, 0f);
-
         internal virtual void DestroyNow()
         {
             MarkDestroyed();
@@ -108,26 +97,11 @@ namespace UnityEngine
             go.transform.root.gameObject.MoveToScene(SceneManagement.SceneManager.DontDestroyScene);
         }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
-
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-            => (T)Instantiate((Object)original, parent);
-
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
             => (T)Instantiate((Object)original, position, rotation);
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-            => (T)Instantiate((Object)original, position, rotation, parent);
-
-        public static Object Instantiate(Object original) => Clone(original, null, null, null);
-
-        public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, null, null);
-
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
             => Clone(original, null, position, rotation);
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
-            => Clone(original, parent, position, rotation);
 
         static Object Clone(Object original, Transform parent, Vector3? position, Quaternion? rotation)
         {
@@ -163,9 +137,6 @@ namespace UnityEngine
             return typed;
         }
 
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode)
-            => FindObjectsByType(type, FindObjectsInactive.Exclude, sortMode);
-
         // Scene objects only (GameObjects and their components), as in Unity; creation order is id order.
         public static Object[] FindObjectsByType(Type type, FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode)
         {
@@ -180,25 +151,5 @@ namespace UnityEngine
             }
             return found.ToArray();
         }
-
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
-
-        public static Object[] FindObjectsOfType(Type type) => FindObjectsByType(type, FindObjectsSortMode.None);
-
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            T[] all = FindObjectsOfType<T>();
-            return all.Length > 0 ? all[0] : null;
-        }
-
-        public static Object FindObjectOfType(Type type)
-        {
-            Object[] all = FindObjectsOfType(type);
-            return all.Length > 0 ? all[0] : null;
-        }
-
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
-
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
     }
 }

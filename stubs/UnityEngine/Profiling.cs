@@ -9,8 +9,6 @@ namespace UnityEngine.Profiling
 {
     public static class Profiler
     {
-        public static bool enabled { get; set; }
-
         // Managed memory in use.
         public static long GetMonoUsedSizeLong() => GC.GetTotalMemory(false);
 
@@ -34,8 +32,6 @@ namespace UnityEngine.Profiling
 
         // The stand-in engine allocates no native memory of its own: everything it holds is managed.
         public static long GetTotalAllocatedMemoryLong() => GC.GetTotalMemory(false);
-
-        public static long GetTotalReservedMemoryLong() => GetMonoHeapSizeLong();
     }
 }
 
@@ -50,23 +46,14 @@ namespace Unity.Profiling
         public string Name => categoryName ?? "";
 
         public static ProfilerCategory Render => new ProfilerCategory("Render");
-        public static ProfilerCategory Scripts => new ProfilerCategory("Scripts");
         public static ProfilerCategory Memory => new ProfilerCategory("Memory");
-        public static ProfilerCategory Internal => new ProfilerCategory("Internal");
-        public static ProfilerCategory Physics => new ProfilerCategory("Physics");
-        public static ProfilerCategory Loading => new ProfilerCategory("Loading");
     }
 
     [Flags]
     public enum ProfilerRecorderOptions
     {
-        None = 0,
-        StartImmediately = 1,
-        KeepAliveDuringDomainReload = 2,
-        CollectOnlyOnCurrentThread = 4,
         WrapAroundWhenCapacityReached = 8,
         SumAllSamplesInFrame = 16,
-        GpuRecorder = 64,
         Default = 24
     }
 
@@ -77,16 +64,9 @@ namespace Unity.Profiling
             ProfilerRecorderOptions options = ProfilerRecorderOptions.Default) => default;
 
         public bool Valid => false;
-        public bool IsRunning => false;
-        public int Count => 0;
         public long CurrentValue => 0;
-        public double CurrentValueAsDouble => 0;
         public long LastValue => 0;
-        public double LastValueAsDouble => 0;
 
-        public void Start() { }
-        public void Stop() { }
-        public void Reset() { }
         public void Dispose() { }
     }
 }
@@ -100,23 +80,12 @@ namespace UnityEngine
         public double cpuMainThreadPresentWaitTime;
         public double cpuRenderThreadFrameTime;
         public double gpuFrameTime;
-        public ulong frameStartTimestamp;
-        public ulong firstSubmitTimestamp;
-        public ulong cpuTimePresentCalled;
-        public ulong cpuTimeFrameComplete;
-        public float heightScale;
-        public float widthScale;
-        public uint syncInterval;
     }
 
     // No renderer or GPU here: frame timings are never available.
     public static class FrameTimingManager
     {
-        public static bool IsFeatureEnabled() => false;
         public static void CaptureFrameTimings() { }
         public static uint GetLatestTimings(uint numFrames, FrameTiming[] timings) => 0;
-        public static float GetVSyncsPerSecond() => 0f;
-        public static ulong GetCpuTimerFrequency() => 0;
-        public static ulong GetGpuTimerFrequency() => 0;
     }
 }

@@ -28,18 +28,14 @@ namespace UnityEngine
         internal static double Now => startOffset + clock.Elapsed.TotalSeconds;
 
         public static float realtimeSinceStartup => (float)Now;
-        public static double realtimeSinceStartupAsDouble => Now;
 
         // Set by EngineLoop at the start of each frame.
         public static float time { get; internal set; }
-        public static double timeAsDouble => time;
         public static float unscaledTime { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static float smoothDeltaTime => deltaTime;
         public static float fixedTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
@@ -48,15 +44,9 @@ namespace UnityEngine
 
     public enum RuntimePlatform
     {
-        OSXEditor = 0,
         OSXPlayer = 1,
         WindowsPlayer = 2,
-        WindowsEditor = 7,
-        IPhonePlayer = 8,
-        Android = 11,
         LinuxPlayer = 13,
-        LinuxEditor = 16,
-        WebGLPlayer = 17,
         WindowsServer = 43,
         LinuxServer = 44,
         OSXServer = 45
@@ -76,20 +66,12 @@ namespace UnityEngine
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
 
         public static event LogCallback logMessageReceived;
-        public static event LogCallback logMessageReceivedThreaded;
         public static event Action quitting;
 
         public static bool isBatchMode { get; internal set; }
-        public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isFocused => true;
-        public static bool runInBackground { get; set; } = true;
         public static int targetFrameRate { get; set; } = -1;
-        public static string unityVersion => "2022.3.50f1";
-        public static string version => "0.0.0";
         public static string productName => "Valheim";
         public static string companyName => "IronGate";
-        public static string dataPath => System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "valheim_Data");
         // Where a Unity player keeps its saves: <config>/unity3d/<company>/<product> on Linux,
         // AppData/LocalLow/<company>/<product> on Windows, Application Support on macOS.
         public static string persistentDataPath
@@ -124,13 +106,10 @@ namespace UnityEngine
         // Ends the run the way EngineLoop.Quit does (the host checks EngineLoop.QuitRequested).
         public static void Quit() => EngineLoop.QuitRequested = true;
 
-        public static void Quit(int exitCode) => Quit();
-
         internal static void RaiseQuitting() => quitting?.Invoke();
 
         internal static void RaiseLog(string condition, string stackTrace, LogType type)
         {
-            logMessageReceivedThreaded?.Invoke(condition, stackTrace, type);
             logMessageReceived?.Invoke(condition, stackTrace, type);
         }
     }
@@ -139,25 +118,15 @@ namespace UnityEngine
     // one frame a line, the caller first).
     public static class Debug
     {
-        public static bool isDebugBuild => false;
-
         public static void Log(object message) => Write(message, LogType.Log);
-        public static void Log(object message, Object context) => Write(message, LogType.Log);
         public static void LogWarning(object message) => Write(message, LogType.Warning);
-        public static void LogWarning(object message, Object context) => Write(message, LogType.Warning);
         public static void LogError(object message) => Write(message, LogType.Error);
-        public static void LogError(object message, Object context) => Write(message, LogType.Error);
-        public static void LogFormat(string format, params object[] args) => Write(string.Format(format, args), LogType.Log);
-        public static void LogWarningFormat(string format, params object[] args) => Write(string.Format(format, args), LogType.Warning);
-        public static void LogErrorFormat(string format, params object[] args) => Write(string.Format(format, args), LogType.Error);
 
         public static void LogException(Exception exception)
         {
             if (exception == null) return;
             Application.RaiseLog(exception.GetType().Name + ": " + exception.Message, Format(new StackTrace(exception, false)), LogType.Exception);
         }
-
-        public static void LogException(Exception exception, Object context) => LogException(exception);
 
         // Plain Debug.Log lines carry no stack trace (the player's Log stack trace type is None);
         // warnings, errors and exceptions do.
@@ -193,7 +162,5 @@ namespace UnityEngine
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static bool fullScreen { get; set; }
-        public static float dpi => 96f;
     }
 }

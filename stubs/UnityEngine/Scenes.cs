@@ -6,8 +6,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
-
     public struct Scene
     {
         internal Scene(int handle) { this.handle = handle; }
@@ -17,11 +15,8 @@ namespace UnityEngine.SceneManagement
         internal SceneManager.Entry Entry => SceneManager.Find(handle);
 
         public string name => Entry?.name;
-        public string path => Entry == null ? "" : "Assets/Scenes/" + Entry.name + ".unity";
-        public int buildIndex => Entry?.buildIndex ?? -1;
         public bool isLoaded => Entry != null && Entry.loaded;
         public bool IsValid() => Entry != null && Entry.loaded;
-        public int rootCount => GetRootGameObjects().Length;
 
         public GameObject[] GetRootGameObjects()
         {
@@ -41,21 +36,18 @@ namespace UnityEngine.SceneManagement
     {
         internal sealed class Entry
         {
-            public int handle, buildIndex;
+            public int handle;
             public string name;
             public bool loaded;
         }
 
         static readonly List<Entry> scenes = new List<Entry>();   // loaded scenes, DontDestroyOnLoad excluded
         static readonly Dictionary<int, Entry> known = new Dictionary<int, Entry>(); // unloaded ones keep their name
-        static readonly Entry dontDestroy = new Entry { handle = 1, name = "DontDestroyOnLoad", buildIndex = -1, loaded = true };
-        static readonly Dictionary<string, int> buildIndexes = new Dictionary<string, int>();
+        static readonly Entry dontDestroy = new Entry { handle = 1, name = "DontDestroyOnLoad", loaded = true };
         static int nextHandle = 2;
         static Entry active;
 
         public static event Action<Scene, Scene> activeSceneChanged;
-        public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
 
         static SceneManager()
         {
@@ -66,8 +58,7 @@ namespace UnityEngine.SceneManagement
 
         static Entry NewEntry(string name)
         {
-            if (!buildIndexes.TryGetValue(name, out int index)) buildIndexes[name] = index = buildIndexes.Count;
-            var e = new Entry { handle = nextHandle++, name = name, buildIndex = index, loaded = true };
+            var e = new Entry { handle = nextHandle++, name = name, loaded = true };
             known[e.handle] = e;
             return e;
         }
@@ -86,53 +77,16 @@ namespace UnityEngine.SceneManagement
 
         public static Scene GetActiveScene() => new Scene(active.handle);
 
-        public static Scene GetSceneByName(string name)
-        {
-            foreach (Entry e in scenes) if (e.name == name) return new Scene(e.handle);
-            return default;
-        }
-
-        public static bool SetActiveScene(Scene scene)
-        {
-            Entry e = Find(scene.handle);
-            if (e == null || e == dontDestroy || !e.loaded) return false;
-            Entry old = active;
-            active = e;
-            if (old != e) activeSceneChanged?.Invoke(new Scene(old.handle), scene);
-            return true;
-        }
-
-        // Single: the old scenes' root objects are destroyed (DontDestroyOnLoad ones stay) and the new
-        // scene becomes active. Additive: the scene is added beside them.
-        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-
-        public static void LoadScene(string sceneName, LoadSceneMode mode)
+        // The old scenes' root objects are destroyed (DontDestroyOnLoad ones stay) and the new scene
+        // becomes active.
+        public static void LoadScene(string sceneName)
         {
             Entry e = NewEntry(sceneName);
-            if (mode == LoadSceneMode.Single)
-            {
-                Entry old = active;
-                foreach (Entry s in scenes.ToArray()) Unload(s);
-                scenes.Add(e);
-                active = e;
-                sceneLoaded?.Invoke(new Scene(e.handle), mode);
-                activeSceneChanged?.Invoke(new Scene(old.handle), new Scene(e.handle));
-            }
-            else
-            {
-                scenes.Add(e);
-                sceneLoaded?.Invoke(new Scene(e.handle), mode);
-            }
-        }
-
-        // Loaded one frame later.
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
-            => new AsyncOperation(1, () => LoadScene(sceneName, mode));
-
-        public static AsyncOperation UnloadSceneAsync(string sceneName)
-        {
-            Scene s = GetSceneByName(sceneName);
-            return new AsyncOperation(1, () => { Entry e = Find(s.handle); if (e != null && e.loaded && e != active) Unload(e); });
+            Entry old = active;
+            foreach (Entry s in scenes.ToArray()) Unload(s);
+            scenes.Add(e);
+            active = e;
+            activeSceneChanged?.Invoke(new Scene(old.handle), new Scene(e.handle));
         }
 
         static void Unload(Entry e)
@@ -140,7 +94,6 @@ namespace UnityEngine.SceneManagement
             foreach (GameObject go in new Scene(e.handle).GetRootGameObjects()) Object.Destroy(go);
             e.loaded = false;
             scenes.Remove(e);
-            sceneUnloaded?.Invoke(new Scene(e.handle));
         }
     }
 }

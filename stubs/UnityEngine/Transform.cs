@@ -1,11 +1,10 @@
 // Stand-in for Unity's Transform: parent/children hierarchy, local and world position, rotation, scale.
 // World position = parent.position + parent.rotation * (parent.lossyScale-scaled localPosition).
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal readonly List<Transform> children = new List<Transform>();
         Transform parentTransform;
@@ -31,21 +30,7 @@ namespace UnityEngine
             get { return parentTransform == null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale); }
         }
 
-        public Vector3 eulerAngles
-        {
-            get { return rotation.eulerAngles; }
-            set { rotation = Quaternion.Euler(value); }
-        }
-
-        public Vector3 localEulerAngles
-        {
-            get { return localRotation.eulerAngles; }
-            set { localRotation = Quaternion.Euler(value); }
-        }
-
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
 
@@ -56,23 +41,7 @@ namespace UnityEngine
             return new Vector3(s.x != 0 ? local.x / s.x : 0, s.y != 0 ? local.y / s.y : 0, s.z != 0 ? local.z / s.z : 0);
         }
 
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
-        {
-            this.position = position;
-            this.rotation = rotation;
-        }
-
-        public void Translate(Vector3 translation) => position += translation;
-
-        public Transform parent
-        {
-            get { return parentTransform; }
-            set { SetParent(value, true); }
-        }
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
+        public Transform parent => parentTransform;
 
         // Re-parenting keeps the world position when worldPositionStays; active states follow the new parent.
         public void SetParent(Transform parent, bool worldPositionStays)
@@ -124,27 +93,6 @@ namespace UnityEngine
                 if (t == parent) return true;
             return false;
         }
-
-        public Transform Find(string n)
-        {
-            Transform t = this;
-            foreach (string part in n.Split('/'))
-            {
-                Transform next = null;
-                foreach (Transform c in t.children)
-                    if (c.name == part) { next = c; break; }
-                if (next == null) return null;
-                t = next;
-            }
-            return t;
-        }
-
-        public void DetachChildren()
-        {
-            foreach (Transform c in children.ToArray()) c.SetParent(null, true);
-        }
-
-        public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
     }
 }
 
@@ -153,8 +101,5 @@ namespace UnityEngine
     // Stand-in for Unity's RectTransform (a UI object's Transform): a rectangle in its parent.
     public sealed class RectTransform : Transform
     {
-        public Vector2 anchoredPosition { get; set; }
-        public Vector2 sizeDelta { get; set; }
-        public Rect rect => new Rect(-sizeDelta.x / 2, -sizeDelta.y / 2, sizeDelta.x, sizeDelta.y);
     }
 }

@@ -4,9 +4,7 @@ namespace Steamworks
 {
     public enum EResult
     {
-        k_EResultNone = 0,
         k_EResultOK = 1,
-        k_EResultFail = 2,
         k_EResultNoConnection = 3
     }
 
@@ -19,27 +17,15 @@ namespace Steamworks
 
     public struct SteamNetConnectionRealTimeStatus_t
     {
-        public int m_eState;
         public int m_nPing;
         public float m_flConnectionQualityLocal;
         public float m_flConnectionQualityRemote;
-        public float m_flOutPacketsPerSec;
         public float m_flOutBytesPerSec;
-        public float m_flInPacketsPerSec;
         public float m_flInBytesPerSec;
-        public int m_nSendRateBytesPerSecond;
-        public int m_cbPendingUnreliable;
-        public int m_cbPendingReliable;
-        public int m_cbSentUnackedReliable;
-        public long m_usecQueueTime;
     }
 
     public struct SteamNetConnectionRealTimeLaneStatus_t
     {
-        public int m_cbPendingUnreliable;
-        public int m_cbPendingReliable;
-        public int m_cbSentUnackedReliable;
-        public long m_usecQueueTime;
     }
 
     public static class SteamGameServerNetworkingSockets

@@ -4,13 +4,13 @@ using System.IO;
 
 public partial class ZDO
 {
-    /// <summary>The ZDO's state as bytes (the world file's form).</summary>
-    internal byte[] NetSerialize()
+    /// <summary>Packs the ZDO's state (the world file's form, as bytes) for a peer.</summary>
+    public void Serialize(ZPackage pkg)
     {
         using (var stream = new MemoryStream())
         {
             using (var writer = new BinaryWriter(stream, System.Text.Encoding.UTF8, true)) Save(writer);
-            return stream.ToArray();
+            pkg.Write(stream.ToArray());
         }
     }
 

@@ -28,6 +28,8 @@ public partial class ZDOMan
     private float m_statTimer;
     private int m_zdosSent, m_zdosRecv;
     private int m_zdosSentLastSec, m_zdosRecvLastSec;
+    /// <summary>Whether world data has come from a peer: a client places its player only then.</summary>
+    internal bool m_gotData;
     private readonly List<ZDO> m_tempSend = new List<ZDO>();
     private readonly List<ZDO> m_tempNearSend = new List<ZDO>();
 
@@ -170,7 +172,7 @@ public partial class ZDOMan
             pkg.Write(zdo.m_dataRevision);
             pkg.Write(zdo.GetOwner());
             pkg.Write(zdo.m_persistent);
-            pkg.Write(zdo.NetSerialize());
+            zdo.Serialize(pkg);
             peer.m_zdos[zdo.m_uid] = (zdo.m_ownerRevision, zdo.m_dataRevision);
             sent++;
         }
@@ -241,6 +243,7 @@ public partial class ZDOMan
             bool persistent = pkg.ReadBool();
             byte[] data = pkg.ReadByteArray();
             m_zdosRecv++;
+            m_gotData = true;
             ZDO zdo = GetZDO(id);
             if (zdo == null)
             {

@@ -1,7 +1,7 @@
 // Stand-in for Valheim's ZNet, its networking half: the peers and their join. A dedicated server
 // listens on 127.0.0.1 at its port (ZSocket2); a client connects to host:port. The join runs as in
 // the game: the client sends "ServerHandshake", the server answers "ClientHandshake", the client sends
-// its details ("PeerInfo": session id, version, position, player name, password), the server accepts
+// its details ("PeerInfo": session id, version, position, player name), the server accepts
 // it and sends its own ("PeerInfo": session id, world name and seed, time); both then add the peer to
 // ZDOMan (world objects) and ZRoutedRpc (routed calls). Everything runs in the frame: ZNet.Update calls
 // UpdateNetwork, which accepts connections, runs each peer's ZRpc (messages and pings), sends world
@@ -20,10 +20,7 @@ public partial class ZNet
         ErrorVersion,
         ErrorDisconnected,
         ErrorConnectFailed,
-        ErrorPassword,
-        ErrorAlreadyConnected,
-        ErrorBanned,
-        ErrorFull
+        ErrorAlreadyConnected
     }
 
     /// <summary>The network version both sides must have.</summary>
@@ -36,7 +33,6 @@ public partial class ZNet
     private static int m_serverHostPort;
     private static bool m_openServer;
     private static int m_hostPort = 2456;
-    private static string m_serverPassword = "";
 
     /// <summary>Seconds between the server's world saves on its timer.</summary>
     public static float m_saveInterval = 1800f;
@@ -70,11 +66,10 @@ public partial class ZNet
     public static bool HasServerHost() => !string.IsNullOrEmpty(m_serverHost);
 
     /// <summary>Whether the next server listens for peers, and on which port.</summary>
-    public static void SetServer(bool openServer, int port, string password = "")
+    public static void SetServer(bool openServer, int port)
     {
         m_openServer = openServer;
         m_hostPort = port;
-        m_serverPassword = password ?? "";
     }
 
     public static ConnectionStatus GetConnectionStatus()
@@ -259,18 +254,16 @@ public partial class ZNet
     {
         ZNetPeer peer = GetPeer(rpc);
         if (peer == null) return;
-        bool needPassword = m_serverPassword.Length > 0;
-        rpc.Invoke("ClientHandshake", needPassword, "");
+        rpc.Invoke("ClientHandshake", false, "");
     }
 
     private void RPC_ClientHandshake(ZRpc rpc, bool needPassword, string serverPasswordSalt)
     {
-        // No password dialog here: the password set for the join (if any) goes with the details.
-        SendPeerInfo(rpc, needPassword ? m_serverPassword : "");
+        SendPeerInfo(rpc);
     }
 
-    /// <summary>This side's details: a client's to the server (with the password), the server's answer.</summary>
-    private void SendPeerInfo(ZRpc rpc, string password = "")
+    /// <summary>This side's details: a client's to the server, the server's answer.</summary>
+    private void SendPeerInfo(ZRpc rpc)
     {
         var pkg = new ZPackage();
         pkg.Write(ZDOMan.GetSessionID());
@@ -287,7 +280,6 @@ public partial class ZNet
         {
             pkg.Write(GetReferencePosition());
             pkg.Write(LocalPlayerName());
-            pkg.Write(password ?? "");
         }
         rpc.Invoke("PeerInfo", pkg);
     }
@@ -302,9 +294,7 @@ public partial class ZNet
         string name = pkg.ReadString();
         if (IsServer())
         {
-            string password = pkg.ReadString();
             if (version != NetVersion) { RefusePeer(rpc, peer, ConnectionStatus.ErrorVersion, "version " + version); return; }
-            if (m_serverPassword.Length > 0 && password != m_serverPassword) { RefusePeer(rpc, peer, ConnectionStatus.ErrorPassword, "wrong password"); return; }
             foreach (ZNetPeer other in m_peers)
                 if (other != peer && other.m_uid == uid) { RefusePeer(rpc, peer, ConnectionStatus.ErrorAlreadyConnected, "already connected"); return; }
             peer.m_refPos = refPos;

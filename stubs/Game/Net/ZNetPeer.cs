@@ -25,8 +25,6 @@ public partial class ZNetPeer : IDisposable
     /// <summary>True once the server has accepted the peer (its session id is known).</summary>
     public bool IsReady() => m_uid != 0L;
 
-    public Vector3 GetRefPos() => m_refPos;
-
     public void Dispose()
     {
         m_socket?.Dispose();

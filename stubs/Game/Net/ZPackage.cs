@@ -1,6 +1,5 @@
 // Stand-in for Valheim's ZPackage: the byte buffer RPCs are packed into and read from
 // (little-endian values, length-prefixed strings and arrays, nested packages).
-using System;
 using System.IO;
 using System.Text;
 using UnityEngine;
@@ -71,11 +70,8 @@ public partial class ZPackage
     public void ReadPackage(ref ZPackage pkg) => pkg.Load(m_reader.ReadBytes(m_reader.ReadInt32()));
     public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
     public byte ReadByte() => m_reader.ReadByte();
-    public sbyte ReadSByte() => m_reader.ReadSByte();
-    public char ReadChar() => m_reader.ReadChar();
     public bool ReadBool() => m_reader.ReadBoolean();
     public short ReadShort() => m_reader.ReadInt16();
-    public ushort ReadUShort() => m_reader.ReadUInt16();
     public int ReadInt() => m_reader.ReadInt32();
     public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
@@ -106,6 +102,4 @@ public partial class ZPackage
     public int GetPos() => (int)m_stream.Position;
 
     public void SetPos(int pos) => m_stream.Position = pos;
-
-    public string GetBase64() => Convert.ToBase64String(GetArray());
 }

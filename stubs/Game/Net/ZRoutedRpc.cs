@@ -116,8 +116,6 @@ public partial class ZRoutedRpc
 
     public void SetUID(long uid) => m_id = uid;
 
-    public long GetUID() => m_id;
-
     public void AddPeer(ZNetPeer peer)
     {
         m_peers.Add(peer);

@@ -77,18 +77,14 @@ public partial class ZRpc : IDisposable
     public static float m_pingInterval = 1f;
     public static float m_timeout = 30f;
 
-    public enum ErrorCode { Success, Disconnected, IncompatibleVersion }
+    public enum ErrorCode { Success, Disconnected }
 
     public ZRpc(ISocket socket)
     {
         m_socket = socket;
     }
 
-    public ISocket GetSocket() => m_socket;
-
     public bool IsConnected() => m_socket != null && m_socket.IsConnected();
-
-    public float GetTimeSinceLastPing() => m_timeSinceLastPing;
 
     public void Dispose()
     {
@@ -102,8 +98,6 @@ public partial class ZRpc : IDisposable
     public void Register<T, U>(string name, Action<ZRpc, T, U> f) => m_functions[name.GetStableHashCode()] = new RpcMethod<T, U>(f);
     public void Register<T, U, V>(string name, Action<ZRpc, T, U, V> f) => m_functions[name.GetStableHashCode()] = new RpcMethod<T, U, V>(f);
     public void Register<T, U, V, B>(string name, Action<ZRpc, T, U, V, B> f) => m_functions[name.GetStableHashCode()] = new RpcMethod<T, U, V, B>(f);
-
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     // -------------------- Sending --------------------
 

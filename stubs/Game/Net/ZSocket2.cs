@@ -69,9 +69,6 @@ public partial class ZSocket2 : ISocket, IDisposable
     /// <summary>True when a connect attempt did not succeed.</summary>
     public bool Failed { get; private set; }
 
-    /// <summary>True while the connect attempt is still under way.</summary>
-    public bool IsConnecting() => !m_connected && !Failed && !m_closed && m_listner == null && m_stream == null;
-
     private void Attach(TcpClient client)
     {
         client.NoDelay = true;

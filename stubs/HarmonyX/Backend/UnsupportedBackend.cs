@@ -2,6 +2,7 @@
 // net10.0 build, whose Backend (LibHarmonyBackend.cs) hands the work to Lib.Harmony; here everything throws.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Reflection;
 
 namespace HarmonyLib
@@ -27,6 +28,8 @@ namespace HarmonyLib
         internal static Patches GetPatchInfo(MethodBase method) => throw No();
 
         internal static IEnumerable<MethodBase> GetAllPatchedMethods() => throw No();
+
+        internal static MethodBase GetOriginalMethodFromStackframe(StackFrame frame) => throw No();
 
         internal static MethodInfo Method(Type type, string name, Type[] parameters) => throw No();
 

@@ -1,6 +1,6 @@
 // Stand-in for HarmonyX's HarmonyLib.Public.Patching (PatchManager, MethodPatcher, ManagedMethodPatcher).
-// HarmonyX keeps one patcher per patched method holding its MonoMod hook; Lib.Harmony keeps no such object, so a
-// patcher here only names its method and holds no hook that could be disposed.
+// HarmonyX keeps one patcher per patched method holding its hook; here the backend hands a patcher, when Lib.Harmony
+// patches its method, a hook that takes Lib.Harmony's detour off that method when disposed.
 using System;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -9,15 +9,21 @@ namespace HarmonyLib.Public.Patching
 {
     public abstract class MethodPatcher
     {
-        protected MethodPatcher(MethodBase original) { Original = original; }
-
-        public MethodBase Original { get; }
     }
 
-    /// <summary>The patcher of a managed (IL) method. Lib.Harmony does the patching; there is no hook here.</summary>
+    /// <summary>The patcher of a managed (IL) method. Lib.Harmony does the patching.</summary>
     public class ManagedMethodPatcher : MethodPatcher
     {
-        public ManagedMethodPatcher(MethodBase original) : base(original) { }
+        // Disposing the hook takes the detour off (the method runs its own code again until it is patched afresh);
+        // the body is the copy the last Patch made.
+        private IDisposable ilHook;
+        private MethodInfo hookBody;
+
+        internal void Hooked(IDisposable hook, MethodInfo body)
+        {
+            ilHook = hook;
+            hookBody = body;
+        }
     }
 
     public static class PatchManager
@@ -29,7 +35,7 @@ namespace HarmonyLib.Public.Patching
         public static MethodPatcher GetMethodPatcher(MethodBase original)
         {
             if (original == null) throw new ArgumentNullException(nameof(original));
-            return Patchers.GetValue(original, m => new ManagedMethodPatcher(m));
+            return Patchers.GetValue(original, m => new ManagedMethodPatcher());
         }
     }
 }
