@@ -720,6 +720,7 @@ public sealed class Plugin : BaseUnityPlugin
                                       : $"The world is still settling; try again in {WorldReadyIn:0} s.", 8f);
             return;
         }
+        if (WorldReady) _autoStartPending = false;    // so the launch auto-start won't start over it
         // The previous capture is finished before probes change, so its report reflects its own
         // set of probes.
         FinishCapture();
