@@ -25,15 +25,13 @@ namespace ValPerfMonitor.Tests
         public void StartupSplitTimesTheNamedAndSlowestModsButNeverTheMonitor()
         {
             using var game = new Game();
-            string sampleCfg = Path.Combine(game.Dir, "BepInEx", "config", "example.SampleMod.cfg");
-            Directory.CreateDirectory(Path.GetDirectoryName(sampleCfg));
             // A first launch where the sample mod starts fast, so the monitor's two plug-ins are the slowest.
-            File.WriteAllText(sampleCfg, "[Parts]\nSlow start ms = 0\n");
+            game.SampleModCfg("Slow start ms = 0");
             game.Play("wait 3");
             var last = File.ReadAllLines(Path.Combine(game.Session, "startup_mods.csv")).Skip(1).Select(l => l.Split(',')[2]).ToList();
             Assert.Equal(new[] { "__valheimmods.ValPerfMonitor.Early", "valheimmods.ValPerfMonitor" }, last.Take(2).OrderBy(g => g, StringComparer.Ordinal));
 
-            File.WriteAllText(sampleCfg, "[Parts]\nSlow start ms = 300\n");
+            game.SampleModCfg("Slow start ms = 300");
             game.Cfg("[6 - Startup split]\nSplit startup of these mods = SampleMod, valheimmods.ValPerfMonitor\nSplit startup of the slowest mods = 2");
             var log = game.Play("wait 5");
 
