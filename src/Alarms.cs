@@ -249,12 +249,15 @@ namespace ValPerfMonitor
             // The branches are tried in order: while exploring it is only noted, without a
             // clean-up in between it is only noted as waiting, and only otherwise is it called a
             // leak.
-            if (matDelta > 1000 && matDelta > 0.30 * refSample.Materials && explored && now - _lastMatWarn > 1800)
+            if (matDelta > 1000 && matDelta > 0.30 * refSample.Materials && explored)
             {
                 // New locations bring their own materials: not a leak.
-                _lastMatWarn = now;
-                _p.Log.LogInfo($"Materials: {refSample.Materials:N0} -> {s.Materials:N0} in {span} min while exploring ({locDelta:N0} more game objects in locations): " +
-                               "new locations bring their own materials. Not counted as a leak.");
+                if (now - _lastMatWarn > 1800)
+                {
+                    _lastMatWarn = now;
+                    _p.Log.LogInfo($"Materials: {refSample.Materials:N0} -> {s.Materials:N0} in {span} min while exploring ({locDelta:N0} more game objects in locations): " +
+                                   "new locations bring their own materials. Not counted as a leak.");
+                }
             }
             else if (matDelta > 1000 && matDelta > 0.30 * refSample.Materials && !AssetCleanup.DoneAtSession.Any(t => t > refSample.SessionSeconds && t < s.SessionSeconds))
             {

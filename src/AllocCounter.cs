@@ -106,8 +106,8 @@ namespace ValPerfMonitor
             if (after - before < 204800) return false;
             if (!requireSmall) return true;
 
-            long smallBefore = read();
             var small = new object[2000];
+            long smallBefore = read();
             for (int i = 0; i < small.Length; i++)
                 small[i] = new object();
             long smallAfter = read();

@@ -38,14 +38,16 @@ namespace ValPerfMonitor
         const int Max = 5000;
         static readonly List<Ev> _all = new List<Ev>();
         static bool _headerWritten;
+        /// <summary>Entries trimmed so far; cursors count them too, so they stay valid after a trim.</summary>
+        static int _dropped;
 
-        public static int Count => _all.Count;
+        public static int Count => _dropped + _all.Count;
 
         public static void Mark(string kind, string detail)
         {
             var p = Plugin.Instance;
             var ev = new Ev { SessionSeconds = p != null ? p.SessionSeconds : 0, At = Time.realtimeSinceStartup, Kind = kind, Detail = detail ?? "" };
-            if (_all.Count >= Max) _all.RemoveRange(0, Max / 5);    // keep the most recent 4000
+            if (_all.Count >= Max) { _all.RemoveRange(0, Max / 5); _dropped += Max / 5; }    // keep the most recent 4000
             _all.Add(ev);
             if (p?.Writer != null && p.SessionFolder != null)
             {
@@ -68,15 +70,14 @@ namespace ValPerfMonitor
         // "something just changed" for the attribution in the statistics.
         public static string Since(ref int from)
         {
-            // A cursor past the end, for example after the list was trimmed, starts again from the
-            // first kept entry.
-            if (from > _all.Count) from = 0;
-            if (from == _all.Count) return "";
+            // A cursor on entries trimmed since starts from the first kept entry.
+            int i = Math.Max(0, from - _dropped);
+            if (i == _all.Count) return "";
             // At most ten labels are listed and the rest are counted. With from = 3 and 18 events,
             // entries 3 to 12 are listed, then "+5 more", and from becomes 18.
-            var sb = string.Join("; ", _all.Skip(from).Take(10).Select(Label).ToArray());
-            if (_all.Count - from > 10) sb += $"; +{_all.Count - from - 10} more";
-            from = _all.Count;
+            var sb = string.Join("; ", _all.Skip(i).Take(10).Select(Label).ToArray());
+            if (_all.Count - i > 10) sb += $"; +{_all.Count - i - 10} more";
+            from = Count;
             return sb;
         }
 

@@ -80,7 +80,8 @@ internal static class FirstOpens
             // so the timed call spans their work too.
             h.Patch(m,
                 prefix: new HarmonyMethod(typeof(FirstOpens), pre) { priority = 800 },
-                postfix: new HarmonyMethod(typeof(FirstOpens), post) { priority = 0 });
+                postfix: new HarmonyMethod(typeof(FirstOpens), post) { priority = 0 },
+                finalizer: new HarmonyMethod(typeof(FirstOpens), nameof(Thrown)));
             return 1;
         }
         catch (Exception e)
@@ -95,6 +96,12 @@ internal static class FirstOpens
     /// doesn't restart the timing.
     /// </summary>
     private static void Pre() { if (_callDepth++ == 0) _callStart = Stopwatch.GetTimestamp(); }
+
+    /// <summary>
+    /// A call that throws runs no postfix, so this ends it; otherwise no later open would start
+    /// the clock again.
+    /// </summary>
+    private static void Thrown(Exception __exception) { if (__exception != null) EndCall(); }
 
     private static double EndCall()
     {

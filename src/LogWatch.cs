@@ -483,7 +483,7 @@ namespace ValPerfMonitor
             // A colon separates type from method when present; otherwise the last dot does.
             int dot = colon >= 0 ? colon : f.LastIndexOf('.');
             if (dot <= 0) return null;
-            string tn = f.Substring(0, dot);
+            string tn = f.Substring(0, dot).TrimEnd('.');   // "Thing..ctor" -> "Thing"
             int lt = tn.IndexOfAny(new[] { '<', '/' });
             // A nested type without '<' or '/', such as "A.B+C", is kept whole.
             if (lt > 0) tn = tn.Substring(0, lt).TrimEnd('+', '.');

@@ -202,9 +202,9 @@ namespace ValPerfMonitor
         }
 
         /// <summary>
-        /// Runs once per IMGUI event. Data is refreshed only on Repaint, so the Layout and Repaint
-        /// passes of one frame see the same rows, and GUILayout gets the same controls in both
-        /// passes.
+        /// Runs once per IMGUI event. Data is refreshed only on Layout, the first pass of a frame,
+        /// so the Layout and Repaint passes of one frame see the same rows, and GUILayout gets the
+        /// same controls in both passes.
         /// </summary>
         public void OnGUI(bool timedTestRunning)
         {
@@ -212,7 +212,7 @@ namespace ValPerfMonitor
             if (_plugin.Instrumenter == null) return;
             EnsureStyles();
 
-            if (Event.current.type == EventType.Repaint && Time.unscaledTime >= _nextRefresh)
+            if (Event.current.type == EventType.Layout && Time.unscaledTime >= _nextRefresh)
             {
                 bool hud = _plugin.CfgOverlay.Value != OverlayMode.Off;
                 // The refresh rate is 0.5 s while panel or HUD is visible and 1 s otherwise.
@@ -931,6 +931,8 @@ namespace ValPerfMonitor
         private Texture2D bgTexture;
         private Texture2D cardBgTexture;
         private Texture2D cardOnTexture;
+        private Texture2D rowHoverTexture;
+        private Texture2D cardHoverTexture;
         private int _fontSize = -1;
         private GUIStyle _statusStyle, _statusShadow;
         private GUIStyle _box, _label, _bold, _right, _small, _row, _title, _tab, _tabOn, _h2, _card, _cardOn, _big, _wrap;
@@ -951,6 +953,8 @@ namespace ValPerfMonitor
                 bgTexture = MakeTex(new Color(0.07f, 0.07f, 0.09f, 0.94f));
                 cardBgTexture = MakeTex(new Color(1, 1, 1, 0.05f));
                 cardOnTexture = MakeTex(new Color(1.0f, 0.55f, 0.15f, 0.18f));
+                rowHoverTexture = MakeTex(new Color(1, 1, 1, 0.06f));
+                cardHoverTexture = MakeTex(new Color(1, 1, 1, 0.09f));
             }
             _box = new GUIStyle(GUI.skin.box) { padding = new RectOffset(12, 12, 10, 10) };
             _box.normal.background = bgTexture; _box.onNormal.background = bgTexture;
@@ -970,13 +974,13 @@ namespace ValPerfMonitor
             _wrap = new GUIStyle(_label) { wordWrap = true };
             _wrap.normal.textColor = new Color(0.85f, 0.85f, 0.9f);
             _row = new GUIStyle(GUIStyle.none);
-            _row.hover.background = MakeTex(new Color(1, 1, 1, 0.06f));
+            _row.hover.background = rowHoverTexture;
             _tab = new GUIStyle(GUI.skin.button) { fontSize = Math.Max(9, size - 1), richText = true };
             _tabOn = new GUIStyle(_tab) { fontStyle = FontStyle.Bold };
             _tabOn.normal.textColor = Orange; _tabOn.hover.textColor = Orange;
             _card = new GUIStyle(GUI.skin.button) { fontSize = size, richText = true, alignment = TextAnchor.MiddleLeft, wordWrap = true, padding = new RectOffset(12, 12, 8, 8) };
             _card.normal.background = cardBgTexture;
-            _card.hover.background = MakeTex(new Color(1, 1, 1, 0.09f));
+            _card.hover.background = cardHoverTexture;
             _card.normal.textColor = Color.white; _card.hover.textColor = Color.white;
             _cardOn = new GUIStyle(_card);
             _cardOn.normal.background = cardOnTexture;

@@ -424,7 +424,7 @@ ${D.probeBytesPerCall>8?`<p><b>Note:</b> on this runtime each probe call allocat
              .Append("<h2>Mods added or removed</h2><div class='panel note' id=diff></div><h2>Per mod / game system</h2><p class=note id=ownNote></p><div class=panel id=own></div>")
              .Append("<script id=data type=application/json>[").Append(string.Join(",", runJsonLines)).Append("]</script><script>")
              .Append(Js.Replace("const D=JSON.parse(document.getElementById('data').textContent);", "const RUNS=JSON.parse(document.getElementById('data').textContent);const D={points:[]};")).Append(@"
-RUNS.forEach((r,i)=>r.i=i);let A=RUNS.findIndex(r=>r.mode==='Baseline');if(A<0)A=0;let B=RUNS.length-1;
+RUNS.forEach((r,i)=>{r.i=i;r.n=r.plugins.length});let A=RUNS.findIndex(r=>r.mode==='Baseline');if(A<0)A=0;let B=RUNS.length-1;
 function draw(){table($('#runs'),[{t:'A',k:'i',f:x=>`<input type=radio name=a ${x.i===A?'checked':''} data-i=${x.i}>`},{t:'B',k:'i',f:x=>`<input type=radio name=b ${x.i===B?'checked':''} data-i=${x.i}>`},
 {t:'Started',k:'started',l:1},{t:'Mode',k:'mode',l:1},{t:'Label',k:'label',l:1},{t:'Secs',k:'measuredSeconds',f:x=>f(x.measuredSeconds,0)},{t:'FPS',k:'fps',f:x=>f(x.fps,1)},{t:'1% low',k:'fps1low',f:x=>f(x.fps1low,1)},
 {t:'p99 ms',k:'p99',f:x=>f(x.p99,1)},{t:'Mods',k:'mods',f:x=>x.mods==null?'–':f(x.mods,3)+' '+x.unit},{t:'Game',k:'game',f:x=>x.game==null?'–':f(x.game,3)+' '+x.unit},{t:'GC/min',k:'gcPerMin',f:x=>f(x.gcPerMin,1)},

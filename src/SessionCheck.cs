@@ -62,6 +62,7 @@ namespace ValPerfMonitor
             // What was running when it died.
             var stack = Section(lines, "Code running when it crashed");
             var likely = stack.Count > 0 ? LogWatch.FirstMod(stack, registry) : null;
+            bool fromStack = likely != null;
 
             // Without a stack, the most recent error from a mod is taken as the likely one.
             if (likely == null && detail.Contains("It crashed:"))
@@ -78,7 +79,7 @@ namespace ValPerfMonitor
             if (likely != null)
             {
                 detail += "\nMost likely involved: " + likely + " (the first mod in the "
-                    + (stack.Count > 0 ? "crash's code" : "last errors") + "). That is where it happened, not always the cause.\n";
+                    + (fromStack ? "crash's code" : "last errors") + "). That is where it happened, not always the cause.\n";
             }
             try { File.WriteAllText(Path.Combine(Root, CrashFile), detail); } catch { }
 

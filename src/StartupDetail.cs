@@ -230,8 +230,9 @@ namespace ValPerfMonitor
         {
             long t0 = Stopwatch.GetTimestamp();
             var res = new ModResult { Name = modName, Guid = guid };
-            // Prefix first and postfix last among all patches on the method, so other patches'
-            // prefixes and postfixes fall inside the measured time.
+            // Prefix first and finalizer last among all patches on the method, so other patches'
+            // prefixes and postfixes fall inside the measured time. The finalizer also runs when
+            // the method throws, so its frame leaves the stack.
             var pre = new HarmonyMethod(AccessTools.Method(typeof(StartupDetail), nameof(Enter))) { priority = Priority.First };
             var post = new HarmonyMethod(AccessTools.Method(typeof(StartupDetail), nameof(Leave))) { priority = Priority.Last };
             foreach (Type t in types)
@@ -266,7 +267,7 @@ namespace ValPerfMonitor
                         // Registered before patching and removed if patching throws, so _byMethod
                         // holds only patched methods, and Finish unpatches exactly those.
                         _byMethod[m] = new MethodStat { Mod = modName, Name = fn };
-                        try { _guard.Before('S', m); _harmony.Patch(m, prefix: pre, postfix: post); res.Methods++; }
+                        try { _guard.Before('S', m); _harmony.Patch(m, prefix: pre, finalizer: post); res.Methods++; }
                         catch (Exception pex) { _byMethod.Remove(m); res.Skipped++; _log.LogDebug("Startup split: could not time " + fn + ": " + pex.Message); }
                     }
                 }

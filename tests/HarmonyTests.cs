@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using BepInEx.Logging;
@@ -59,6 +60,43 @@ namespace ValPerfMonitor.Tests
                 stay.UnpatchSelf();
                 try { Directory.Delete(root, true); } catch (IOException) { }
             }
+        }
+
+        /// <summary>
+        /// J18: a split startup method that throws still leaves the timers' stack, so it and the mod method
+        /// that caught its exception are both recorded.
+        /// </summary>
+        [Fact]
+        public void StartupSplitRecordsAMethodThatThrowsAndItsCaller()
+        {
+            var root = Path.Combine(Path.GetTempPath(), "vpm-split-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            var log = new ManualLogSource("test");
+            void Set(string field, object value) => typeof(StartupDetail).GetField(field, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, value);
+            Set("_log", log);
+            Set("_harmony", new Harmony("test.startupsplit"));
+            Set("_guard", new SafetyGuard(root, log));
+            Set("_wanted", new HashSet<string>());
+            Set("_mainThread", Environment.CurrentManagedThreadId);
+            Set("_active", true);
+            try
+            {
+                typeof(StartupDetail).GetMethod("Hook", BindingFlags.Static | BindingFlags.NonPublic)
+                    .Invoke(null, new object[] { typeof(SplitTarget).Assembly, new[] { typeof(SplitTarget) }, "TestMod 1.0", "test.mod" });
+                SplitTarget.Load();
+                StartupDetail.Finish();
+                Assert.Equal(new[] { "SplitTarget.Load", "SplitTarget.Parse" }, StartupDetail.Results.Select(m => m.Name).OrderBy(n => n, StringComparer.Ordinal));
+                Assert.All(StartupDetail.Results, m => Assert.Equal(1, m.Calls));
+            }
+            finally { try { Directory.Delete(root, true); } catch (IOException) { } }
+        }
+
+        private static class SplitTarget
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            internal static void Load() { try { Parse(); } catch (FormatException) { } }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            internal static void Parse() => throw new FormatException("bad table");
         }
 
         private static class AbTarget

@@ -174,7 +174,7 @@ namespace ValPerfMonitor.Tests
         /// J16's leak rule: hidden game objects piling up while the loaded world stays about the same
         /// give the "Possible leak" warning and toast (once, until they grow a quarter more); the same
         /// growth inside locations, or at another spot, is no leak; a jump in materials is only called a
-        /// leak once the game's asset clean-up has run in between.
+        /// leak once the game's asset clean-up has run in between, and never while exploring.
         /// </summary>
         [Fact]
         public void LeakRuleWarnsOfHiddenObjectsAndMaterialsOnlyWhenNothingElseExplainsThem()
@@ -230,6 +230,15 @@ namespace ValPerfMonitor.Tests
                 alarms.CheckLeak(all[1], all);
                 Assert.StartsWith("Possible leak: Materials: 1,000 -> 3,000 in 10 min", Assert.Single(Warnings()));
                 Assert.StartsWith("Possible leak: Materials piling up: 1,000 -> 3,000.", plugin.Toast);
+
+                // While exploring, new locations' materials are only noted, at the next check too.
+                logs.Clear();
+                alarms = new Alarms(plugin);
+                all = new System.Collections.Generic.List<MemoryTracker.Sample> { At(60, 600, 1000), At(660, 600, 30000, inLocations: 29100, materials: 3000) };
+                alarms.CheckLeak(all[1], all);
+                alarms.CheckLeak(all[1], all);
+                Assert.Empty(Warnings());
+                Assert.Single(logs, l => l.Text.StartsWith("Materials: 1,000 -> 3,000 in 10 min while exploring"));
             }
             finally { AssetCleanup.DoneAtSession.Remove(300); }
         }
