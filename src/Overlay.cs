@@ -41,7 +41,7 @@ namespace ValPerfMonitor
         /// Unscaled time of the next Refresh. 0 means refresh on the next Repaint.
         /// </summary>
         private float _nextRefresh;
-        private string _header = "", _header2 = "", _status = "", _net = "";
+        private string _header = "", _captureLine = "", _status = "", _net = "";
 
         /// <summary>
         /// The Run tab indexes this for every selectable mode.
@@ -81,7 +81,7 @@ namespace ValPerfMonitor
         {
             _status = StatusText();
             Capture cap = Cap;
-            if (cap == null) { _rows.Clear(); _header = _header2 = ""; return; }
+            if (cap == null) { _rows.Clear(); _header = _captureLine = ""; return; }
 
             Stats s = cap.Stats;
             // The window must be recomputed before any Window* value below is read.
@@ -106,14 +106,14 @@ namespace ValPerfMonitor
             // unsorted, so it shows last.
             if (_expanded != null && !_rows.Contains(_expanded)) _rows.Add(_expanded);
 
-            float fr = s.WindowFrameAvg;
-            string line2 = cap.Mode == CaptureMode.Baseline ? ""
+            float frameMs = s.WindowFrameAvg;
+            string modsAndGame = cap.Mode == CaptureMode.Baseline ? ""
                 : string.Format("   <b>mods {0:0.00} {1}</b>   <color=#7fb4ff>game {2:0.00} {1}</color>",
                     s.WindowModsAvg, Unit, s.WindowGameAvg);
             _header = string.Format("<b>{0:0} FPS</b>   frame {1:0.0} ms (worst {2:0.0}){3}",
-                fr > 0 ? 1000f / fr : 0f, fr, s.WindowFrameMax, line2);
+                frameMs > 0 ? 1000f / frameMs : 0f, frameMs, s.WindowFrameMax, modsAndGame);
             _net = NetLine();
-            _header2 = string.Format("capture {0} · {1}{2} · {3:0}s counted · {4} frames excluded",
+            _captureLine = string.Format("capture {0} · {1}{2} · {3:0}s counted · {4} frames excluded",
                 cap.Number, cap.Mode, cap.Label.Length > 0 ? " · " + cap.Label : "", cap.MeasuredSeconds, cap.Stats.TotExcluded);
 
             _expandedRows.Clear();
@@ -138,8 +138,8 @@ namespace ValPerfMonitor
                     double avg = selfTicks * s.ValuePerRaw / frames;
                     // Game sources and sources with no targets get no suffix. One target shows "→
                     // A", and three targets show "→ A (+2)".
-                    var t = src.Kind == "Game" || src.Targets.Count == 0 ? "" : (src.Targets.Count == 1 ? " → " + src.Targets[0] : string.Format(" → {0} (+{1})", src.Targets[0], src.Targets.Count - 1));
-                    _expandedRows.Add((src.Kind + " " + src.Name + t,
+                    var targetSuffix = src.Kind == "Game" || src.Targets.Count == 0 ? "" : (src.Targets.Count == 1 ? " → " + src.Targets[0] : string.Format(" → {0} (+{1})", src.Targets[0], src.Targets.Count - 1));
+                    _expandedRows.Add((src.Kind + " " + src.Name + targetSuffix,
                         avg.ToString(Alloc ? "0.00" : "0.000"),
                         ((double)Probe.SourceCalls[src.Id] / frames).ToString("0.0"),
                         (Probe.SourceMax[src.Id] * freqMul).ToString("0")));
@@ -245,15 +245,15 @@ namespace ValPerfMonitor
             }
             else if (timedTestRunning)
             {
-                bool ol = _plugin.CfgOverlay.Value != OverlayMode.Off;
+                bool overlayOn = _plugin.CfgOverlay.Value != OverlayMode.Off;
                 // The GUIContent is rebuilt only when its inputs change, not on every event.
-                if (_status != _statusLineFrom || ol != _statusLineOverlay)
+                if (_status != _statusLineFrom || overlayOn != _statusLineOverlay)
                 {
                     _statusLineFrom = _status;
-                    _statusLineOverlay = ol;
+                    _statusLineOverlay = overlayOn;
                     // Tags are stripped because _statusStyle has rich text turned off and would
                     // print them literally.
-                    _statusLine = new GUIContent(StripTags(_status) + "    (F11: panel)" + (ol ? "    (live overlay hidden during tests: untick \"show only the status line\" in F11 to keep it)" : ""));
+                    _statusLine = new GUIContent(StripTags(_status) + "    (F11: panel)" + (overlayOn ? "    (live overlay hidden during tests: untick \"show only the status line\" in F11 to keep it)" : ""));
                 }
                 DrawStatusLine(_statusLine);
             }
@@ -519,7 +519,7 @@ namespace ValPerfMonitor
         {
             if (Cap == null) { GUILayout.Label("Not recording. Start a test in the Run tab.", _wrap); return; }
             GUILayout.Label(_header, _label);
-            GUILayout.Label(_header2, _small);
+            GUILayout.Label(_captureLine, _small);
             if (_net.Length > 0) GUILayout.Label(_net, _small);
             DrawGraph(GUILayoutUtility.GetRect(760, 80));
             if (Cap.Mode == CaptureMode.Baseline)
@@ -628,7 +628,7 @@ namespace ValPerfMonitor
             if (lt != null && lt.WorldLoads.Count > 0) Steps("Slowest steps of the last world load (each includes mods' patches on it)", lt.WorldLoads[lt.WorldLoads.Count - 1].Steps);
             if (lt != null && lt.Logouts.Count > 0)
             {
-                GUILayout.Label("Logouts: " + string.Join(", ", lt.Logouts.Select(x => x.Item1 + " " + Sec(x.Item2)).ToArray()), _small);
+                GUILayout.Label("Logouts: " + string.Join(", ", lt.Logouts.Select(x => x.When + " " + Sec(x.Seconds)).ToArray()), _small);
             }
 
             GUILayout.Label("Memory (leak check)", _h2);
@@ -675,13 +675,13 @@ namespace ValPerfMonitor
             GUILayout.EndHorizontal();
         }
 
-        private void Steps(string title, List<(string, int, double)> steps)
+        private void Steps(string title, List<(string Label, int Count, double Seconds)> steps)
         {
             // A null or empty list draws nothing, not even the title.
             if (steps == null || steps.Count == 0) return;
             GUILayout.Label(title, _bold);
             // At most 8 steps are listed. A repeat count is shown as "×n" only when it is above 1.
-            foreach (var s in steps.Take(8)) Pair("   " + s.Item1 + (s.Item2 > 1 ? string.Format(" ×{0}", s.Item2) : ""), s.Item3);
+            foreach (var s in steps.Take(8)) Pair("   " + s.Label + (s.Count > 1 ? string.Format(" ×{0}", s.Count) : ""), s.Seconds);
         }
 
         private static string Sec(double s)
@@ -725,17 +725,17 @@ namespace ValPerfMonitor
             bool full = _plugin.CfgOverlay.Value == OverlayMode.Full;
             // This is 24 less than the HUD window width (640 or 460), which matches the box
             // style's 12 + 12 horizontal padding.
-            float panelWidth = full ? 616f : 436f;
+            float contentWidth = full ? 616f : 436f;
             GUILayout.Label(_status, _small);
             GUILayout.Label(_header, _label);
             if (full)
             {
-                GUILayout.Label(_header2, _small);
+                GUILayout.Label(_captureLine, _small);
                 if (_net.Length > 0) GUILayout.Label(_net, _small);
-                DrawGraph(GUILayoutUtility.GetRect(panelWidth, 70));
+                DrawGraph(GUILayoutUtility.GetRect(contentWidth, 70));
             }
             // The compact HUD shows at most 6 rows, and the full HUD shows all of them.
-            if (Cap.Mode != CaptureMode.Baseline) DrawTable(interactive: false, width: panelWidth, maxRows: full ? int.MaxValue : 6);
+            if (Cap.Mode != CaptureMode.Baseline) DrawTable(interactive: false, width: contentWidth, maxRows: full ? int.MaxValue : 6);
             GUILayout.Label("<color=#888888>F11 test panel · Alt+F11 overlay size/off · overlay cost is removed from results</color>", _small);
             GUI.DragWindow();
         }
@@ -762,7 +762,7 @@ namespace ValPerfMonitor
             // Bars scale to the largest average, with a floor of 0.05 (0.8 KB in allocation mode).
             // This keeps a near-zero top row from filling the whole bar.
             float colScale = Math.Max(0.05f * HeatScale, _rows.Count > 0 ? _rows.Max(r => r.WindowAvg) : 0.05f);
-            string f2 = Alloc ? "0.0" : "0.000";
+            string avgFormat = Alloc ? "0.0" : "0.000";
 
             // drawn also serves as the rank number printed in the first column.
             int drawn = 0;
@@ -779,14 +779,14 @@ namespace ValPerfMonitor
                 float x = row.x;
                 GUI.Label(new Rect(x, row.y, 18f, row.height), drawn.ToString(), _small); x += 18f;
                 GUI.Label(new Rect(x + 3f, row.y, nameW - 3f, row.height), (interactive ? (_expanded == r ? "▼ " : "▶ ") : "") + r.Name, _label); x += nameW;
-                Col(ref x, row, 66, r.WindowAvg.ToString(f2), Heat(r.WindowAvg / HeatScale));
+                Col(ref x, row, 66, r.WindowAvg.ToString(avgFormat), Heat(r.WindowAvg / HeatScale));
                 Col(ref x, row, 50, Alloc || frame <= 0 ? "" : (100f * r.WindowAvg / frame).ToString("0.0"), Color.white);
                 // Peaks are divided by 4 before heat colouring, so they are judged more leniently
                 // than averages. A 2 ms peak counts as 0.5 and shows orange.
                 Col(ref x, row, 72, r.WindowMax.ToString(Alloc ? "0" : "0.00"), Heat(r.WindowMax / 4f / HeatScale));
                 Col(ref x, row, 62, r.WindowCallsPerFrame.ToString("0"), Color.white);
                 // Whole-capture average per frame, unlike the window columns.
-                Col(ref x, row, 66, (r.TotSum / frames).ToString(f2), Grey);
+                Col(ref x, row, 66, (r.TotSum / frames).ToString(avgFormat), Grey);
                 // The breakdown is laid out right after this row's rect, which puts it directly
                 // under the row.
                 if (interactive && _expanded == r) DrawExpanded();
@@ -861,8 +861,8 @@ namespace ValPerfMonitor
                     DrawRect(new Rect(r.x + c * colW, r.yMax - gameH - modH, colW - 0.5f, modH), Orange);
                 }
             }
-            GuideLine(r, 16.666666f, scaleY, Green, "16.7 ms = 60 fps");
-            GuideLine(r, 33.333332f, scaleY, Yellow, "33 ms = 30 fps");
+            GuideLine(r, 1000f / 60f, scaleY, Green, "16.7 ms = 60 fps");
+            GuideLine(r, 1000f / 30f, scaleY, Yellow, "33 ms = 30 fps");
             DrawRect(new Rect(r.x + 2, r.y + 2, split ? 400 : 230, 16), new Color(0, 0, 0, 0.75f));
             GUI.Label(new Rect(r.x + 4, r.y + 2, 420, 16), split
                 ? "<color=#bbbbbb>frame time (taller = slower)</color>  <color=#ff8c26>■ mods</color>  <color=#5aa7ea>■ game systems</color>"

@@ -487,7 +487,7 @@ public sealed class Plugin : BaseUnityPlugin
             _heavy = false;
 
             // asset cleanup: a cleanup pause marks the frame, so it doesn't get counted.
-            if (prevBoundary != 0 && AssetCleanup.Frame(rawMs, Time.frameCount, 0, 0))
+            if (prevBoundary != 0 && AssetCleanup.Frame(rawMs, Time.frameCount))
                 _heavy = true;
 
             // load times: menu, world spawn, logout.
@@ -886,11 +886,11 @@ public sealed class Plugin : BaseUnityPlugin
     /// <summary>Ends the running test or suite (and any A/B test) at the current frame.</summary>
     internal void StopTest(bool userStop = true)
     {
-        bool relogFailed = Play != null && Play.OwnsCensus;   // a census the full play recording started
-        // Evaluated before AbortAb clears these. When relogFailed is set, a running census does
+        bool playOwnsCensus = Play != null && Play.OwnsCensus;   // a census the full play recording started
+        // Evaluated before AbortAb clears these. When playOwnsCensus is set, a running census does
         // not count as a test, so a user stop ends the play recording instead.
         bool testRunning = Suite != null || Ab != null || ObjectCosts.Running != null
-            || (MemoryCensus.Running != null && !relogFailed);
+            || (MemoryCensus.Running != null && !playOwnsCensus);
         AbortAb();
         Suite = null;
         FinishCapture();
@@ -1054,8 +1054,8 @@ public sealed class Plugin : BaseUnityPlugin
                 "of main-thread time per minute (Unity's own cost for building errors comes on top).");
         if (c.BridgeLeftOut.Count > 0)
             Logger.LogInfo("  Frames left out because ValAgentBridge ran a command in them: " +
-                string.Join(", ", c.BridgeLeftOut.OrderByDescending(k => k.Value.Item2).Take(6)
-                    .Select(k => $"{k.Key} {k.Value.Item1}x (slowest {k.Value.Item2:0} ms)")));
+                string.Join(", ", c.BridgeLeftOut.OrderByDescending(k => k.Value.MaxMs).Take(6)
+                    .Select(k => $"{k.Key} {k.Value.Frames}x (slowest {k.Value.MaxMs:0} ms)")));
         if (c.Stats.SpikeCount > 0)
             Logger.LogInfo($"  Slow frames: {c.Stats.SpikeCount} ({string.Join(", ", c.Stats.CauseCounts.OrderByDescending(k => k.Value).Select(k => $"{k.Value} {k.Key}"))})");
         // The busiest network messages, by name and by the mod that sent them
@@ -1106,10 +1106,10 @@ public sealed class Plugin : BaseUnityPlugin
         List<(string Step, string Mod, int Calls, double Seconds)> mods = null)
     {
         // The ones worth looking at: enough time to be an actual cost
-        var lines = steps.Where(s => s.Seconds >= 0.05).Take(6).ToList();
-        if (lines.Count == 0) return;
+        var slowSteps = steps.Where(s => s.Seconds >= 0.05).Take(6).ToList();
+        if (slowSteps.Count == 0) return;
         log.LogInfo($"  {title} (slowest; each includes the mod patches on it):");
-        foreach (var s in lines)
+        foreach (var s in slowSteps)
         {
             log.LogInfo($"  {s.Seconds,7:0.00} s  {s.Name}" + (s.Calls > 1 ? $" ({s.Calls} times)" : ""));
             // Inside the patches: who patched it, how long, and the game's own code after theirs.
@@ -1117,11 +1117,11 @@ public sealed class Plugin : BaseUnityPlugin
             {
                 var split = mods.Where(m => m.Step == s.Name).ToList();
                 if (split.Count == 0) continue;
-                double on = split.Sum(m => m.Seconds);
+                double patchSeconds = split.Sum(m => m.Seconds);
                 var parts = string.Join(", ", split.Where(m => m.Seconds >= 0.01).Take(6).Select(m => $"{m.Mod} {m.Seconds:0.00} s"));
-                log.LogInfo($"             mods' patches {on:0.00} s" +
+                log.LogInfo($"             mods' patches {patchSeconds:0.00} s" +
                     (parts.Length > 0 ? $" ({parts}" + (split.Count(m => m.Seconds >= 0.01) > 6 ? ", ..." : "") + ")" : "") +
-                    $"; the game's own code {Math.Max(0, s.Seconds - on):0.00} s");
+                    $"; the game's own code {Math.Max(0, s.Seconds - patchSeconds):0.00} s");
             }
         }
     }
@@ -1135,11 +1135,11 @@ public sealed class Plugin : BaseUnityPlugin
         string stepRows = LoadTimes.StepsCsv(phase, when, steps, phaseSeconds);
         // The header goes in once per file and per session, since each session writes to a new
         // folder.
-        Writer.Append(stepPath, (_stepsHeader ? "" : "phase,time,step,calls,seconds\n") + stepRows);
+        Writer.Append(stepPath, (_stepsHeader ? "" : LoadTimes.StepsHeader) + stepRows);
         _stepsHeader = true;
         if (mods == null || mods.Count == 0) return;
         Writer.Append(Path.Combine(SessionFolder, "load_step_mods.csv"),
-            (_stepModsHeader ? "" : "phase,time,step,mod,calls,seconds\n") + LoadPatches.Csv(phase, when, mods));
+            (_stepModsHeader ? "" : LoadPatches.CsvHeader) + LoadPatches.Csv(phase, when, mods));
         _stepModsHeader = true;
     }
 
@@ -1149,7 +1149,7 @@ public sealed class Plugin : BaseUnityPlugin
     {
         _heavy = true;
         LoadTimes.AppendCsv(Writer, Path.Combine(RootFolder, "startup_times.csv"),
-            "session,date,launch_to_bepinex_s,bepinex_setup_s,mod_loading_s,mods_to_main_menu_s,main_menu_settle_s,total_to_menu_s,mods,slowest_mods\n",
+            LoadTimes.StartupHeader,
             l.StartupLine(SessionName));
         if (l.Mods.Count > 0) Writer.Write(Path.Combine(SessionFolder, "startup_mods.csv"), l.ModsCsv());
         Logger.LogInfo($"Startup: {Secs(l.TotalToMenu)} from launch to a settled main menu " +
@@ -1193,7 +1193,7 @@ public sealed class Plugin : BaseUnityPlugin
         string world = "";
         try { world = ZNet.World?.m_name ?? ""; } catch { /* ignore */ }
         LoadTimes.AppendCsv(Writer, Path.Combine(RootFolder, "world_load_times.csv"),
-            "session,time,world,scene_load_s,player_spawned_s,loading_screen_gone_s,hitches_stopped_s,hitches_over_100ms,still_hitching_after_120s,plugins\n",
+            LoadTimes.WorldHeader,
             LoadTimes.WorldLine(SessionName, w, world, Registry.Visible.Count(m => m.IsPlugin)));
         Logger.LogInfo($"World load: player in the world after {Secs(w.SpawnSeconds)}, loading screen gone after " +
             $"{Secs(w.ScreenSeconds)}, {(w.GaveUp ? "still hitching after " + Secs(w.SmoothSeconds) : "hitches stopped after " + Secs(w.SmoothSeconds))}" +
@@ -1206,7 +1206,7 @@ public sealed class Plugin : BaseUnityPlugin
     {
         _heavy = true;
         LoadTimes.AppendCsv(Writer, Path.Combine(RootFolder, "logout_times.csv"),
-            "session,time,logout_to_main_menu_s\n",
+            LoadTimes.LogoutHeader,
             SessionName + "," + DateTime.Now.ToString("HH:mm:ss", Csv.Inv) + "," + Csv.F(seconds, "0.0") + "\n");
         Logger.LogInfo($"Logout: back at the main menu after {Secs(seconds)}.");
         LogSteps("Logout steps", Loads.LastLogoutSteps, Loads.LastLogoutStepMods);
@@ -1279,7 +1279,7 @@ public sealed class Plugin : BaseUnityPlugin
         var oc = new ObjectCosts(seconds, Instrumenter, Registry, _guard, "valheimmods.ValPerfMonitor.objectcosts", Logger);
         if (oc.Error != null) return oc;
         // Object costs run under a Baseline capture: no other probes are attached meanwhile.
-        StartCapture(CaptureMode.Baseline, "object costs");
+        StartCapture(CaptureMode.Baseline, ObjectCosts.CaptureLabel);
         ObjectCosts.Running = ObjectCosts.Last = oc;
         Logger.LogInfo($"Object costs started: timing each object's per-frame code for {oc.Seconds:0} s.");
         return oc;
@@ -1354,7 +1354,7 @@ public sealed class Plugin : BaseUnityPlugin
     private void DropObjectCostsCapture()
     {
         // This matches on mode plus the "object costs" label set in StartObjectCosts.
-        if (Current != null && Current.Mode == CaptureMode.Baseline && Current.Label == "object costs")
+        if (Current != null && Current.Mode == CaptureMode.Baseline && Current.Label == ObjectCosts.CaptureLabel)
         {
             // Marked finished without a report, so a later FinishCapture returns at once.
             Current.Finished = true;
@@ -1399,8 +1399,8 @@ public sealed class Plugin : BaseUnityPlugin
             Logger.LogInfo($"  turn {(ph.On ? "normal" : "off   ")}: main-thread CPU {ph.CpuMainMs:0.000} ms, frame {ph.FrameMs:0.00} ms, garbage {ph.GarbageKbPerFrame:0.0} KB/frame, 1% low {ph.Fps1Low:0.0} FPS, {ph.GcPerMin:0.0} GC/min, {ph.SlowPerMin:0.0} slow frames/min; weather {ph.WeatherText}, moved {ph.MovedM:0} m, {ph.ObjectsMin}-{ph.ObjectsMax} objects loaded");
         foreach (var line in t.VerdictLines) Logger.LogInfo("  " + line);
         string path = Path.Combine(RootFolder, "ab_tests.csv");
-        RunStamp.UpgradeHeader(path, "session,time,what,seconds_per_turn,turns,cpu_ms_normal,cpu_ms_off,garbage_kb_per_frame_normal,garbage_kb_per_frame_off,frame_ms_normal,frame_ms_off,gc_per_min_normal,gc_per_min_off,verdict,rounds_used,rounds_left_out,game_version,mods_fingerprint\n");
-        Writer.Append(path, (File.Exists(path) ? "" : "session,time,what,seconds_per_turn,turns,cpu_ms_normal,cpu_ms_off,garbage_kb_per_frame_normal,garbage_kb_per_frame_off,frame_ms_normal,frame_ms_off,gc_per_min_normal,gc_per_min_off,verdict,rounds_used,rounds_left_out,game_version,mods_fingerprint\n") + t.CsvLine(SessionName, Registry));
+        RunStamp.UpgradeHeader(path, AbTest.CsvHeader);
+        Writer.Append(path, (File.Exists(path) ? "" : AbTest.CsvHeader) + t.CsvLine(SessionName, Registry));
         ShowToast("A/B test finished: " + t.Verdict, 20f);
     }
 
