@@ -211,7 +211,7 @@ namespace ValPerfMonitor
                 {
                     join.Server, finished = join != JoinWatch.Running,
                     totalSeconds = Round(join.TotalSeconds),
-                    steps = join.Steps.Select(s => new { step = s.Item1, atSeconds = Round(s.Item2) }).ToList()
+                    steps = join.Steps.Select(s => new { s.step, atSeconds = Round(s.at) }).ToList()
                 }
             };
         }
@@ -229,8 +229,8 @@ namespace ValPerfMonitor
                 modLoadingSeconds = Round(l.ModLoading),
                 modsToMenuSeconds = Round(l.ModsToMenu),
                 slowestMods = l.Mods.OrderByDescending(m => m.Seconds).Take(10).Select(m => new { m.Name, seconds = Round(m.Seconds) }).ToList(),
-                startupSteps = l.StartupSteps.Take(10).Select(s => new { step = s.Item1, calls = s.Item2, seconds = Round(s.Item3) }).ToList(),
-                startupModsInSteps = l.StartupStepMods.Take(20).Select(s => new { step = s.Item1, mod = s.Item2, calls = s.Item3, seconds = Round(s.Item4) }).ToList(),
+                startupSteps = l.StartupSteps.Take(10).Select(s => new { step = s.Label, calls = s.Count, seconds = Round(s.Seconds) }).ToList(),
+                startupModsInSteps = l.StartupStepMods.Take(20).Select(s => new { step = s.Step, mod = s.Mod, calls = s.Calls, seconds = Round(s.Seconds) }).ToList(),
                 startupSplit = StartupDetail.Mods.Select(m => new
                 {
                     mod = m.Name, timedMethods = m.Methods,
@@ -245,8 +245,8 @@ namespace ValPerfMonitor
                     screenGoneSeconds = Round(w.ScreenSeconds),
                     hitchesStoppedSeconds = Round(w.SmoothSeconds),
                     w.Hitches,
-                    steps = w.Steps.Take(10).Select(s => new { step = s.Item1, calls = s.Item2, seconds = Round(s.Item3) }).ToList(),
-                    modsInSteps = w.StepMods.Take(20).Select(s => new { step = s.Item1, mod = s.Item2, calls = s.Item3, seconds = Round(s.Item4) }).ToList()
+                    steps = w.Steps.Take(10).Select(s => new { step = s.Label, calls = s.Count, seconds = Round(s.Seconds) }).ToList(),
+                    modsInSteps = w.StepMods.Take(20).Select(s => new { step = s.Step, mod = s.Mod, calls = s.Calls, seconds = Round(s.Seconds) }).ToList()
                 }).ToList()
             };
         }
@@ -333,11 +333,11 @@ namespace ValPerfMonitor
             var wl = p.Loads?.WorldLoads.LastOrDefault();
             if (wl != null)
             {
-                // FirstOrDefault on a tuple list returns a default tuple whose Item1 is null. A
-                // null Item1 therefore means no step matched, and modSpawnMs stays NaN, which is
+                // FirstOrDefault on a tuple list returns a default tuple whose Label is null. A
+                // null Label therefore means no step matched, and modSpawnMs stays NaN, which is
                 // reported as null.
-                var step = wl.Steps.FirstOrDefault(s => s.Item1.StartsWith("Alternative biome check", StringComparison.Ordinal));
-                if (step.Item1 != null) modSpawnMs = step.Item3;
+                var step = wl.Steps.FirstOrDefault(s => s.Label.StartsWith("Alternative biome check", StringComparison.Ordinal));
+                if (step.Label != null) modSpawnMs = step.Seconds;
             }
             return new
             {
@@ -390,7 +390,7 @@ namespace ValPerfMonitor
                     avgMs = Math.Round(r.AvgMs, 3), maxMs = Math.Round(r.MaxMs, 2), r.Over5Ms,
                     splitSpawns = r.SplitSpawns,
                     unityAndOtherAvgMs = r.SplitSpawns == 0 ? (double?)null : Math.Round(r.OtherAvgMs, 3),
-                    parts = r.Parts.Take(8).Select(x => new { part = x.Item1, avgMs = Math.Round(x.Item2, 3) }).ToList()
+                    parts = r.Parts.Take(8).Select(x => new { part = x.Part, avgMs = Math.Round(x.MsPerSpawn, 3) }).ToList()
                 }).ToList(),
                 note = "parts: own time per spawn of each script's startup code and each mod patch on it, only for spawns after the object was first seen slow (splitSpawns). unityAndOtherAvgMs: the rest (Unity copying the object, game code not split out)."
             };
@@ -498,9 +498,9 @@ namespace ValPerfMonitor
                 }).ToList(),
                 messages = log.TopMessages(p.Registry, Math.Max(1, count), null).Select(x => new
                 {
-                    mod = x.Item3, logName = x.Item1.Source, x.Item1.Level, count = x.Item2,
-                    message = x.Item1.Message, perMinute = Math.Round(x.Item2 / minutes, 1),
-                    stack = x.Item1.Stack.Length == 0 ? null : x.Item1.Stack.Split('\n').Take(5).ToList()
+                    mod = x.owner, logName = x.entry.Source, x.entry.Level, count = x.inc,
+                    message = x.entry.Message, perMinute = Math.Round(x.inc / minutes, 1),
+                    stack = x.entry.Stack.Length == 0 ? null : x.entry.Stack.Split('\n').Take(5).ToList()
                 }).ToList(),
                 distinctMessagesNotKept = log.Dropped, logLines = log.Lines,
                 logWriteMsPerMinute = LogWatch.Timed ? (double?)Math.Round(LogWatch.TicksToMs(LogWatch.MainThreadTicks) / minutes, 1) : null,
@@ -561,12 +561,12 @@ namespace ValPerfMonitor
                 }).ToList(),
                 newErrorsAfterRelog = t.NewErrors(p.Registry).Take(n).Select(x => new
                 {
-                    mod = x.Item2, logName = x.Item1.Source, x.Item1.Level, message = x.Item1.Message,
-                    total = x.Item1.Count, perCycle = x.Item3, whenFirst = x.Item4,
-                    stack = x.Item1.Stack.Length == 0 ? null : x.Item1.Stack.Split('\n').Take(5).ToList()
+                    mod = x.owner, logName = x.entry.Source, x.entry.Level, message = x.entry.Message,
+                    total = x.entry.Count, perCycle = x.per, x.whenFirst,
+                    stack = x.entry.Stack.Length == 0 ? null : x.entry.Stack.Split('\n').Take(5).ToList()
                 }).ToList(),
-                staticsGrowingEveryCycle = statics.Take(n).Select(x => { var key = MemoryCensus.SplitKey(x.Item1); return new { owner = key.Item1, root = key.Item2, objectsPerCycle = x.Item2 }; }).ToList(),
-                unityGrowingEveryCycle = components.Take(n).Select(x => new { what = x.Item1, perCycle = x.Item2 }).ToList(),
+                staticsGrowingEveryCycle = statics.Take(n).Select(x => { var key = MemoryCensus.SplitKey(x.key); return new { key.owner, key.root, objectsPerCycle = x.values }; }).ToList(),
+                unityGrowingEveryCycle = components.Take(n).Select(x => new { what = x.key, perCycle = x.values }).ToList(),
                 summary = RelogSummary(t, statics),
                 note = "perCycle: how many times each message was logged from that cycle's login to the next (the last one up to now). whenFirst 'while playing' is the interesting kind; 'during logout or loading' is often normal. Growth needs cycle 0 and at least two relogs with a census."
             };
@@ -595,7 +595,7 @@ namespace ValPerfMonitor
             foreach (var s in statics.Take(5))
             {
                 var key = MemoryCensus.SplitKey(s.Item1);
-                lines.Add($"{key.Item1}: {key.Item2} grew every relog ({string.Join(" -> ", s.Item2.Select(x => x.ToString("N0", Csv.Inv)).ToArray())} objects).");
+                lines.Add($"{key.owner}: {key.root} grew every relog ({string.Join(" -> ", s.Item2.Select(x => x.ToString("N0", Csv.Inv)).ToArray())} objects).");
             }
             return lines;
         }
@@ -640,7 +640,7 @@ namespace ValPerfMonitor
                 pathfinding = a.Tiles < 0 ? null : new
                 {
                     tiles = a.Tiles, links = a.Links, linksWaitingRemoval = a.LinksQueued, tilesWaitingRemoval = a.TilesQueued,
-                    pctOfLimit = Math.Round(100.0 * (a.Links + a.LinksQueued) / 65535, 1), limit = 65535
+                    pctOfLimit = Math.Round(100.0 * (a.Links + a.LinksQueued) / Alarms.LinkLimit, 1), limit = Alarms.LinkLimit
                 },
                 memory = s == null ? null : new
                 {
@@ -650,7 +650,7 @@ namespace ValPerfMonitor
                 },
                 logWriteMsLastSecond = Math.Round(a.LastSecondLogMs, 1),
                 floods = LogWatch.Instance?.Floods().Take(10).Select(f => new { mod = LogWatch.FloodOwner(f, p.Registry), f.Message, f.PeakPerSecond, lines = f.Total }).ToList(),
-                events = Events.Last(Math.Max(1, events)).Select(e => new { e.Kind, e.Detail, secondsAgo = Math.Round(UnityEngine.Time.realtimeSinceStartup - e.At, 1) }).ToList(),
+                events = Events.Last(Math.Max(1, events)).Select(e => new { e.Kind, e.Detail, secondsAgo = Math.Round(Time.realtimeSinceStartup - e.At, 1) }).ToList(),
                 files = new[] { "events.csv", "pathfinding.csv", "memory.csv" }.Select(f => Path.Combine(p.SessionFolder, f)).ToList()
             };
         }
@@ -719,7 +719,7 @@ namespace ValPerfMonitor
                     s.SizeKb,
                     s.Errors,
                     s.Warnings,
-                    mostErrors = s.ErrorSources.Select(e => $"{e.Item1} ({e.Item2})").ToList()
+                    mostErrors = s.ErrorSources.Select(e => $"{e.Source} ({e.Count})").ToList()
                 }).ToList(),
                 search = found,
                 log = shown,
@@ -773,10 +773,10 @@ namespace ValPerfMonitor
                 byRoot = c.ByRoot.Take(n).Select(r => new
                 {
                     owner = r.Owner, root = r.Name, objects = r.Count, mb = MemoryCensus.MbNum(r.Bytes),
-                    topTypes = r.Types.Select(t => new { type = t.Item1, objects = t.Item3, mb = MemoryCensus.MbNum(t.Item2) }).ToList()
+                    topTypes = r.Types.Select(t => new { t.type, objects = t.count, mb = MemoryCensus.MbNum(t.bytes) }).ToList()
                 }).ToList(),
-                byType = c.ByType.Take(n).Select(t => new { type = t.Item1, objects = t.Item3, mb = MemoryCensus.MbNum(t.Item2) }).ToList(),
-                harmonyByMod = c.PatchedMethods == 0 ? null : new { patchedMethods = c.PatchedMethods, objects = c.PatchObjects, mb = MemoryCensus.MbNum(c.PatchBytes), mods = c.HarmonyByMod.Take(n).Select(x => new { mod = x.Item1, methods = x.Item4, objects = x.Item2, mb = MemoryCensus.MbNum(x.Item3) }).ToList(),
+                byType = c.ByType.Take(n).Select(t => new { t.type, objects = t.count, mb = MemoryCensus.MbNum(t.bytes) }).ToList(),
+                harmonyByMod = c.PatchedMethods == 0 ? null : new { patchedMethods = c.PatchedMethods, objects = c.PatchObjects, mb = MemoryCensus.MbNum(c.PatchBytes), mods = c.HarmonyByMod.Take(n).Select(x => new { mod = x.owner, x.methods, x.objects, mb = MemoryCensus.MbNum(x.bytes) }).ToList(),
                     note = "A method patched by several mods is shared out evenly between them. 'ValPerfMonitor probes (this monitor)' is the monitor's own cost and goes away without it." },
                 growth = !c.HasPrevious ? null : new
                 {
@@ -785,8 +785,8 @@ namespace ValPerfMonitor
                     liveMbChange = MemoryCensus.MbNum(c.MonoUsedAfterGc - c.PrevUsedAfterGc),
                     gcMsBefore = Math.Round(c.PrevGcMs, 1),
                     gcMsNow = Math.Round(c.GcMedianMs, 1),
-                    byOwner = c.OwnerGrowth.Take(n).Select(g => new { owner = g.Item1, objectsAdded = g.Item2, mbAdded = MemoryCensus.MbNum(g.Item3) }).ToList(),
-                    byRoot = c.RootGrowth.Take(n).Select(g => { var key = MemoryCensus.SplitKey(g.Item1); return new { owner = key.Item1, root = key.Item2, objectsAdded = g.Item2, mbAdded = MemoryCensus.MbNum(g.Item3) }; }).ToList(),
+                    byOwner = c.OwnerGrowth.Take(n).Select(g => new { g.owner, objectsAdded = g.objects, mbAdded = MemoryCensus.MbNum(g.bytes) }).ToList(),
+                    byRoot = c.RootGrowth.Take(n).Select(g => { var key = MemoryCensus.SplitKey(g.owner); return new { key.owner, key.root, objectsAdded = g.objects, mbAdded = MemoryCensus.MbNum(g.bytes) }; }).ToList(),
                     note = "Only what grew. A root never shows more than its owner grew (objects can move between roots of one owner between censuses). Growth in every census while standing in one place suggests a leak; one-off growth is usually objects loading as the player moves."
                 },
                 unity = c.Unity == null ? null : new
@@ -804,7 +804,7 @@ namespace ValPerfMonitor
                     },
                     note = "Unity's own objects (not in the managed counts above). Copies are grouped with their original ((Clone)/(Instance) left out). Growth while the world stays the same is a leak."
                 },
-                bigObjects = c.Big.Take(n).Select(b => new { totalMb = MemoryCensus.MbNum(b.Item2), what = b.Item1 }).ToList(),
+                bigObjects = c.Big.Take(n).Select(b => new { totalMb = MemoryCensus.MbNum(b.bytes), b.what }).ToList(),
                 census = new
                 {
                     staticsRead = c.StaticsRead,

@@ -37,7 +37,7 @@ namespace ValPerfMonitor
             public int Hitches;
             public bool GaveUp;
             public List<(string Label, int Count, double Seconds)> Steps = new List<(string, int, double)>();
-            public List<(string Guid, string Method, int Count, double Seconds)> StepMods = new List<(string, string, int, double)>();
+            public List<(string Step, string Mod, int Calls, double Seconds)> StepMods = new List<(string, string, int, double)>();
         }
 
         /// <summary>
@@ -59,7 +59,7 @@ namespace ValPerfMonitor
 
         // Where the start-up time was spent, per game step and per mod patch.
         public List<(string Label, int Count, double Seconds)> StartupSteps = new List<(string, int, double)>();
-        public List<(string Guid, string Method, int Count, double Seconds)> StartupStepMods = new List<(string, string, int, double)>();
+        public List<(string Step, string Mod, int Calls, double Seconds)> StartupStepMods = new List<(string, string, int, double)>();
 
         public readonly List<WorldLoad> WorldLoads = new List<WorldLoad>();
 
@@ -119,7 +119,7 @@ namespace ValPerfMonitor
         {
             // Left by the preloader in the shared AppDomain; a missing or differently typed entry
             // both count as absent.
-            var data = AppDomain.CurrentDomain.GetData("ValPerfMonitor.LoadEvents") as System.Collections.Generic.List<string>;
+            var data = AppDomain.CurrentDomain.GetData("ValPerfMonitor.LoadEvents") as List<string>;
             if (data == null)
             {
                 _log.LogInfo("Startup times per mod need ValPerfMonitor.Preloader.dll in BepInEx\\patchers (not found); only total startup and world load times are recorded.");
@@ -127,7 +127,7 @@ namespace ValPerfMonitor
             }
 
             // The preloader records tab-separated lines: timestamp ticks, UTC ticks and the event text.
-            var events = new System.Collections.Generic.List<(long Ticks, long Utc, string Text)>();
+            var events = new List<(long Ticks, long Utc, string Text)>();
             // The list is locked while it is enumerated, as it lives in shared state.
             lock (data)
             {
@@ -198,19 +198,19 @@ namespace ValPerfMonitor
             }
         }
 
-        private static string ModName(string t)
+        private static string ModName(string text)
         {
             // The name is everything between the first '[' and the last ']'. Without both, the
             // whole line is kept.
-            int a = t.IndexOf('['), b = t.LastIndexOf(']');
-            return a >= 0 && b > a ? t.Substring(a + 1, b - a - 1) : t;
+            int open = text.IndexOf('['), close = text.LastIndexOf(']');
+            return open >= 0 && close > open ? text.Substring(open + 1, close - open - 1) : text;
         }
 
-        private static string ModGuid(string t)
+        private static string ModGuid(string text)
         {
             // The guid is the last parenthesised part; an empty string means none.
-            int a = t.LastIndexOf('('), b = t.LastIndexOf(')');
-            return a >= 0 && b > a ? t.Substring(a + 1, b - a - 1) : "";
+            int open = text.LastIndexOf('('), close = text.LastIndexOf(')');
+            return open >= 0 && close > open ? text.Substring(open + 1, close - open - 1) : "";
         }
 
         public void OnSceneChanged(string scene, long lastFrameBoundary)
@@ -424,7 +424,7 @@ namespace ValPerfMonitor
         }
 
         public List<(string Label, int Count, double Seconds)> LastLogoutSteps = new List<(string, int, double)>();
-        public List<(string Guid, string Method, int Count, double Seconds)> LastLogoutStepMods = new List<(string, string, int, double)>();
+        public List<(string Step, string Mod, int Calls, double Seconds)> LastLogoutStepMods = new List<(string, string, int, double)>();
         public readonly List<(string When, double Seconds)> Logouts = new List<(string, double)>();
 
         public const string StartupHeader = "session,date,launch_to_bepinex_s,bepinex_setup_s,mod_loading_s,mods_to_main_menu_s,main_menu_settle_s,total_to_menu_s,mods,slowest_mods\n";

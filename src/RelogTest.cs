@@ -146,7 +146,7 @@ namespace ValPerfMonitor
             c.MonoUsedMb = mc.MonoUsedAfterGc / 1048576.0;
             c.GcMs = mc.GcMedianMs;
             c.CensusObjects = mc.Objects;
-            c.Roots = mc.RootTotals?.ToDictionary(kv => kv.Key, kv => kv.Value.Item1);
+            c.Roots = mc.RootTotals?.ToDictionary(kv => kv.Key, kv => kv.Value.objects);
             if (mc.Unity != null)
             {
                 c.UnityRoots = new Dictionary<string, int>();
@@ -162,9 +162,9 @@ namespace ValPerfMonitor
         /// with how often it happened in each cycle on its own. Those seen while playing come
         /// first, then errors, then by how often they happened.
         /// </summary>
-        public List<(LogWatch.Entry entry, string source, List<int> per, string setting)> NewErrors(ModRegistry registry)
+        public List<(LogWatch.Entry entry, string owner, List<int> per, string whenFirst)> NewErrors(ModRegistry registry)
         {
-            var result = new List<(LogWatch.Entry entry, string source, List<int> per, string setting)>();
+            var result = new List<(LogWatch.Entry entry, string owner, List<int> per, string whenFirst)>();
             LogWatch log = LogWatch.Instance;
             if (log == null || double.IsNaN(FirstLogoutAt)) return result;
             Dictionary<string, int> last = log.Snapshot();
@@ -179,9 +179,9 @@ namespace ValPerfMonitor
                 for (int i = 1; i <= Cycles.Count; i++)
                 {
                     Dictionary<string, int> before = Cycles[i - 1].LogCounts, after = i < Cycles.Count ? Cycles[i].LogCounts : last;
-                    int b = before != null && before.TryGetValue(key, out int n) ? n : 0;
-                    int a = after != null && after.TryGetValue(key, out int m) ? m : 0;
-                    per.Add(a - b);
+                    int countBefore = before != null && before.TryGetValue(key, out int n) ? n : 0;
+                    int countAfter = after != null && after.TryGetValue(key, out int m) ? m : 0;
+                    per.Add(countAfter - countBefore);
                 }
                 // An entry first seen while away, or within SettleSeconds of returning, counts as
                 // during logout. An interval still open covers all later times.
@@ -189,7 +189,7 @@ namespace ValPerfMonitor
                 result.Add((entry, log.Owner(entry, registry), per, atTransition ? "during logout or loading" : "while playing"));
             }
             return result
-                .OrderByDescending(x => x.setting == "while playing")
+                .OrderByDescending(x => x.whenFirst == "while playing")
                 .ThenByDescending(x => x.entry.Level == "error")
                 .ThenByDescending(x => x.entry.Count).ToList();
         }
@@ -211,12 +211,12 @@ namespace ValPerfMonitor
             foreach (string key in keys)
             {
                 List<long> v = cycles.Select(c => unity ? (c.UnityRoots.TryGetValue(key, out int count) ? (long)count : 0L)
-                                                        : (c.Roots.TryGetValue(key, out long bytes) ? bytes : 0L)).ToList();
-                bool everStep = true;
-                for (int i = 1; i < v.Count && everStep; i++)
-                    everStep = v[i] > v[i - 1];
-                if (!everStep) continue;
-                // For example, byte totals 1000, 1050, 1101 rise by 101 and are kept.
+                                                        : (c.Roots.TryGetValue(key, out long objects) ? objects : 0L)).ToList();
+                bool rising = true;
+                for (int i = 1; i < v.Count && rising; i++)
+                    rising = v[i] > v[i - 1];
+                if (!rising) continue;
+                // For example, object totals 1000, 1050, 1101 rise by 101 and are kept.
                 if (v[v.Count - 1] - v[0] >= (unity ? 20 : 100))
                     result.Add((key, v));
             }
