@@ -101,7 +101,7 @@ namespace ValPerfMonitor
             _skipHarmony = new Harmony(harmonyId);
             _crumbPath = Path.Combine(rootFolder, "ab-test-in-progress.txt");
 
-            Seconds = Math.Max(MaxMoveM, seconds);
+            Seconds = Math.Max(10f, seconds);
             // Clamped to 1…MaxRounds: 0 becomes 1, 10 becomes 6.
             rounds = Math.Max(1, Math.Min(MaxRounds, rounds));
             _requestedRounds = rounds;
@@ -138,10 +138,10 @@ namespace ValPerfMonitor
         // not a candidate.
         ModEntry FindMod(string name, ModRegistry registry)
         {
-            var names = registry.Visible.Where(m => !m.IsGame).ToList();
-            var matches = names.Where(m => string.Equals(m.Guid, name, StringComparison.OrdinalIgnoreCase)
+            var candidates = registry.Visible.Where(m => !m.IsGame).ToList();
+            var matches = candidates.Where(m => string.Equals(m.Guid, name, StringComparison.OrdinalIgnoreCase)
                 || string.Equals(m.Name, name, StringComparison.OrdinalIgnoreCase)).ToList();
-            if (matches.Count == 0) matches = names.Where(m => m.Name.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+            if (matches.Count == 0) matches = candidates.Where(m => m.Name.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
             if (matches.Count == 1) return matches[0];
             Error = matches.Count == 0 ? "no mod called '" + name + "'"
                 : "'" + name + "' matches several mods: " + string.Join(", ", matches.Take(8).Select(m => m.Name).ToArray());
@@ -195,9 +195,9 @@ namespace ValPerfMonitor
         void FindSkip(string spec, ModRegistry registry)
         {
             var game = typeof(ZNet).Assembly;
-            foreach (var name in ResolveMethods(spec).OfType<MethodInfo>())
+            foreach (var method in ResolveMethods(spec).OfType<MethodInfo>())
             {
-                var owner = name.DeclaringType?.Assembly;
+                var owner = method.DeclaringType?.Assembly;
                 // Assemblies named "assembly_…" or "UnityEngine…" count as the game's own, as does
                 // the one holding ZNet.
                 if (owner == null || owner == game || owner.GetName().Name.StartsWith("assembly_") || owner.GetName().Name.StartsWith("UnityEngine"))
@@ -207,14 +207,14 @@ namespace ValPerfMonitor
                 }
                 // Abstract methods, open generics and methods without a body cannot take a prefix,
                 // so they are passed over without an error.
-                if (name.IsAbstract || name.ContainsGenericParameters || name.GetMethodBody() == null) continue;
-                if (name.ReturnType == typeof(void))
-                    _skipped.Add(name);
-                else if (name.ReturnType == typeof(bool))
+                if (method.IsAbstract || method.ContainsGenericParameters || method.GetMethodBody() == null) continue;
+                if (method.ReturnType == typeof(void))
+                    _skipped.Add(method);
+                else if (method.ReturnType == typeof(bool))
                 {
                     // Other bool-returning methods are left out. Only for a prefix is true known
                     // to be a harmless answer.
-                    if (IsHarmonyPrefix(name)) _skipped.Add(name);
+                    if (IsHarmonyPrefix(method)) _skipped.Add(method);
                 }
             }
             if (_skipped.Count == 0 && Error == null)
@@ -258,12 +258,12 @@ namespace ValPerfMonitor
             {
                 // Leading and trailing slashes are trimmed, so "/A/B/" and "A/B" name the same
                 // path.
-                string path2 = path.Trim().Trim('/');
-                go = FindPath(path2, out string why);
+                string trimmedPath = path.Trim().Trim('/');
+                go = FindPath(trimmedPath, out string why);
                 if (go == null) { Error = why; return null; }
             }
-            string refused2 = Refuse(go);
-            if (refused2 != null) { Error = refused2; return null; }
+            string refusal = Refuse(go);
+            if (refusal != null) { Error = refusal; return null; }
             _objects.Add(go);
             return "object " + PathOf(go.transform);
         }
@@ -364,9 +364,9 @@ namespace ValPerfMonitor
         void AddRound()
         {
             // The two turns of a round, the normal one first on every other round.
-            bool swapped = (Plan.Count / 2) % 2 == 0;
-            Plan.Add(swapped);   // true: the normal turn comes first
-            Plan.Add(!swapped);
+            bool normalFirst = (Plan.Count / 2) % 2 == 0;
+            Plan.Add(normalFirst);   // true: the normal turn comes first
+            Plan.Add(!normalFirst);
         }
 
         public IEnumerable<string> Describe()
@@ -797,10 +797,10 @@ namespace ValPerfMonitor
                     VerdictLines.Add(Verdict);
                     return;
                 }
-                double ov = on.Average(metric);
+                double onAverage = on.Average(metric);
                 // The percentage is relative to the normal average. A 0.4 ms difference on 8 ms
                 // gives 5.0%.
-                string pct = ov > 0 ? " (" + (100 * Math.Abs(t.Diff) / ov).ToString("0.0") + "%)" : "";
+                string pct = onAverage > 0 ? " (" + (100 * Math.Abs(t.Diff) / onAverage).ToString("0.0") + "%)" : "";
                 string detail = "each normal turn vs the off turn next to it: "
                     + string.Join(", ", t.PairDiffs.Select(d => Signed(d)).ToArray()) + " ms";
                 if (t.Pairs < 2)
@@ -873,17 +873,17 @@ namespace ValPerfMonitor
         {
             var t = new Comparison();
             // Turns 2n and 2n+1 form round n+1. An odd last turn belongs to no round.
-            for (int g = 0; g + 1 < Phases.Count; g += 2)
+            for (int i = 0; i + 1 < Phases.Count; i += 2)
             {
-                var now = Phases[g];
-                var other = Phases[g + 1];
+                var first = Phases[i];
+                var second = Phases[i + 1];
                 // Only a normal turn against an off turn forms a round.
-                if (now.On == other.On) continue;
-                string problem = RoundProblem(now, other);
-                if (problem != null) { t.LeftOut++; t.Problems.Add("round " + (g / 2 + 1) + ": " + problem); continue; }
+                if (first.On == second.On) continue;
+                string problem = RoundProblem(first, second);
+                if (problem != null) { t.LeftOut++; t.Problems.Add("round " + (i / 2 + 1) + ": " + problem); continue; }
 
                 // How much more the game spends while the thing is NOT taken out: that is the cost of what is right there
-                t.PairDiffs.Add(now.On ? f(now) - f(other) : f(other) - f(now));
+                t.PairDiffs.Add(first.On ? f(first) - f(second) : f(second) - f(first));
             }
             t.Pairs = t.PairDiffs.Count;
             if (t.Pairs == 0) return t;
@@ -900,7 +900,7 @@ namespace ValPerfMonitor
         // verdict and how many rounds it used.
         public string CsvLine(string session, ModRegistry registry)
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             sb.Append(Csv.Q(session)).Append(',')
               .Append(DateTime.Now.ToString("HH:mm:ss", Csv.Inv)).Append(',')
               .Append(Csv.Q(What)).Append(',')

@@ -64,7 +64,7 @@ internal static class FirstOpens
         attached += Hook(harmony, AccessTools.Method(typeof(InventoryGui), nameof(InventoryGui.Show),
             new[] { typeof(Container), typeof(int) }), nameof(InventoryPost));
         attached += Hook(harmony, AccessTools.Method(typeof(Minimap), nameof(Minimap.SetMapMode)),
-            nameof(MapPost), "MapPre");
+            nameof(MapPost), nameof(MapPre));
         attached += Hook(harmony, AccessTools.Method(typeof(BuildUi), nameof(BuildUi.OpenBuildMenu)), nameof(BuildPost));
         Active = attached > 0;
         if (attached < 3)
@@ -79,8 +79,8 @@ internal static class FirstOpens
             // The prefix at 800 runs before most others' and the postfix at 0 after most of them,
             // so the timed call spans their work too.
             h.Patch(m,
-                prefix: new HarmonyMethod(typeof(FirstOpens), pre) { priority = 800 },
-                postfix: new HarmonyMethod(typeof(FirstOpens), post) { priority = 0 },
+                prefix: new HarmonyMethod(typeof(FirstOpens), pre) { priority = Priority.First },
+                postfix: new HarmonyMethod(typeof(FirstOpens), post) { priority = Priority.Last },
                 finalizer: new HarmonyMethod(typeof(FirstOpens), nameof(Thrown)));
             return 1;
         }

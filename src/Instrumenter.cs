@@ -32,7 +32,7 @@ namespace ValPerfMonitor
         public int LastPatchedMethodCount { get; private set; } = -1;
         public readonly double[] CallOverheadTicks = new double[4];
         public readonly double[] ChildOverhead = new double[4];
-        private int _calParentA = -1, _calParentB = -1; // the two parents compared to read the child overhead
+        private int _calParentProbedId = -1, _calParentPlainId = -1; // the two parents compared to read the child overhead
 
         public IEnumerable<SourceInfo> AllSources => _all;
 
@@ -55,7 +55,7 @@ namespace ValPerfMonitor
         private readonly HashSet<Type> _seenBehaviourTypes = new HashSet<Type>();
         private readonly List<string> _failedNames = new List<string>();
         private bool _calibrationHooked;
-        private readonly HarmonyLib.Harmony _harmony;
+        private readonly Harmony _harmony;
         private readonly ModRegistry _registry;
         private readonly ManualLogSource _log;
         private readonly Assembly _self;
@@ -77,7 +77,7 @@ namespace ValPerfMonitor
         private static readonly string[] GameLoopNames =
             { "Update", "LateUpdate", "FixedUpdate", "OnGUI", "CustomUpdate", "CustomFixedUpdate", "CustomLateUpdate", "UpdateAI" };
 
-        public Instrumenter(HarmonyLib.Harmony harmony, ModRegistry registry, ManualLogSource log, Assembly self,
+        public Instrumenter(Harmony harmony, ModRegistry registry, ManualLogSource log, Assembly self,
             IEnumerable<string> excludedGuids, SafetyGuard guard)
         {
             _guard = guard;
@@ -97,13 +97,13 @@ namespace ValPerfMonitor
             List<MethodBase> patched;
             // If the patches can't be listed, the whole scan is abandoned, including the game and
             // live scans below.
-            try { patched = HarmonyLib.Harmony.GetAllPatchedMethods().ToList(); }
+            try { patched = Harmony.GetAllPatchedMethods().ToList(); }
             catch (Exception e) { _log.LogError("Could not list Harmony patches: " + e.Message); return 0; }
 
             foreach(var target in patched)
             {
                 Patches info;
-                try { info = HarmonyLib.Harmony.GetPatchInfo(target); }
+                try { info = Harmony.GetPatchInfo(target); }
                 catch { continue; }
                 if(info == null) continue;
 
@@ -142,7 +142,7 @@ namespace ValPerfMonitor
 
         public bool PatchSetChanged()
         {
-            try { return HarmonyLib.Harmony.GetAllPatchedMethods().Count() != LastPatchedMethodCount; }
+            try { return Harmony.GetAllPatchedMethods().Count() != LastPatchedMethodCount; }
             catch { return false; }
         }
 
@@ -296,22 +296,22 @@ namespace ValPerfMonitor
 
         private static string CoroutineName(Type t)
         {
-            var g = t.Name;
+            var generated = t.Name;
             string name;
-            if (g.StartsWith("<<"))
+            if (generated.StartsWith("<<"))
             {
-                int close = g.IndexOf('>'), g0 = g.IndexOf("g__", StringComparison.Ordinal), bar = g.IndexOf('|');
+                int close = generated.IndexOf('>'), local = generated.IndexOf("g__", StringComparison.Ordinal), bar = generated.IndexOf('|');
                 // If the second '>' comes too early to enclose a name, the whole generated name is
                 // used.
-                string outer = close > 2 ? g.Substring(2, close - 2) : g;
+                string outer = close > 2 ? generated.Substring(2, close - 2) : generated;
                 // Example: "<<Outer>g__Inner|3_0>d" gives "Outer/Inner". A plain "<Spawn>d__5"
                 // takes the branch below and gives "Spawn".
-                name = g0 > 0 && bar > g0 ? outer + "/" + g.Substring(g0 + 3, bar - g0 - 3) : outer; // a local function's own code
+                name = local > 0 && bar > local ? outer + "/" + generated.Substring(local + 3, bar - local - 3) : outer; // a local function's own code
             }
             else
             {
-                int end = g.IndexOf('>');
-                name = end > 1 ? g.Substring(1, end - 1) : g;
+                int end = generated.IndexOf('>');
+                name = end > 1 ? generated.Substring(1, end - 1) : generated;
             }
             return t.DeclaringType?.Name + "." + name;
         }
@@ -341,14 +341,14 @@ namespace ValPerfMonitor
             var gameAsm = typeof(ZNet).Assembly;
             foreach (var raw in ExtraMethods.Split(','))
             {
-                var t = raw.Trim();
-                int colon = t.LastIndexOf(':');
+                var entry = raw.Trim();
+                int colon = entry.LastIndexOf(':');
                 // Splits at the last colon. An empty entry, for instance from a trailing comma,
                 // has no colon and is reported here.
-                if (colon <= 0 || colon == t.Length - 1) { _log.LogWarning("Extra method '" + t + "': expected Type:Method"); continue; }
+                if (colon <= 0 || colon == entry.Length - 1) { _log.LogWarning("Extra method '" + entry + "': expected Type:Method"); continue; }
                 Type type = null;
-                try { type = AccessTools.TypeByName(t.Substring(0, colon)); } catch { }
-                if (type == null) { _log.LogWarning("Extra method '" + t + "': type not found"); continue; }
+                try { type = AccessTools.TypeByName(entry.Substring(0, colon)); } catch { }
+                if (type == null) { _log.LogWarning("Extra method '" + entry + "': type not found"); continue; }
                 var isGame = type.Assembly == gameAsm;
                 // A type outside the plugin assemblies is still filed under a mod resolved from
                 // its assembly alone.
@@ -356,7 +356,7 @@ namespace ValPerfMonitor
                     : (_registry.ForPluginAssembly(type.Assembly) ?? _registry.Resolve(type.Assembly, null));
                 // The exclusion list applies only to non-game methods.
                 if (mod == null || !isGame && _excludedGuids.Contains(mod.Guid)) continue;
-                var name = t.Substring(colon + 1);
+                var name = entry.Substring(colon + 1);
                 int queued = 0;
                 foreach (var m in type.GetMethods(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                 {
@@ -366,8 +366,8 @@ namespace ValPerfMonitor
                     Queue(new SourceInfo { Mod = mod, Method = m, Kind = isGame ? "Game" : "Extra", Name = Describe(m), LiveClass = isGame });
                     queued++;
                 }
-                // Also reached when every overload was already known or can't be patched.
-                if (queued == 0) _log.LogWarning("Extra method '" + t + "': no measurable method by that name");
+                // Also reached when every overload was already known or can'entry be patched.
+                if (queued == 0) _log.LogWarning("Extra method '" + entry + "': no measurable method by that name");
             }
         }
 
@@ -705,8 +705,8 @@ namespace ValPerfMonitor
                 // The leaf's id isn't needed later; only the two parents' ids are read back in
                 // MeasureChildOverhead.
                 Probe.Register(leafProbedM, _registry.Calibration.Index);
-                _calParentA = Probe.Register(parentProbedM, _registry.Calibration.Index);
-                _calParentB = Probe.Register(parentPlainM, _registry.Calibration.Index);
+                _calParentProbedId = Probe.Register(parentProbedM, _registry.Calibration.Index);
+                _calParentPlainId = Probe.Register(parentPlainM, _registry.Calibration.Index);
                 RehookCalibration();
 
                 // Recording is switched on for the measurement, and it and the mode are put back the way they were found.
@@ -745,7 +745,7 @@ namespace ValPerfMonitor
             // Warm-up calls so both loops are already compiled and the probe is set up before
             // timing starts.
             for (int i = 0; i < 2000; i++) { sink += CalLeafProbed(i); sink += CalLeafPlain(i); }
-            var probed = new List<long>();
+            var extraTicks = new List<long>();
             for (int spin = 0; spin < 7; spin++)
             {
                 Probe.TraceCount = 0;
@@ -756,15 +756,15 @@ namespace ValPerfMonitor
                 long t2 = Stopwatch.GetTimestamp();
                 // The probed and plain loops run back to back in each pass, so both see the same
                 // conditions, and the loop cost cancels in the difference.
-                probed.Add((t1 - t0) - (t2 - t1));
+                extraTicks.Add((t1 - t0) - (t2 - t1));
             }
             Probe.TraceCount = 0;
             GC.KeepAlive(sink);
-            probed.Sort();
+            extraTicks.Sort();
             // Median of the seven passes, index 3. Example: a 40,000-tick difference over 20,000
             // calls is 2 ticks per call. Clamped at zero because noise can make the probed loop
             // the faster one.
-            return Math.Max(0, probed[probed.Count / 2] / 20000.0);
+            return Math.Max(0, extraTicks[extraTicks.Count / 2] / 20000.0);
         }
 
         // Per child, how much more own time a parent with probed children records than one with plain children. Median of several passes.
@@ -781,11 +781,11 @@ namespace ValPerfMonitor
                 GC.KeepAlive(sink);
                 Probe.CommitSources(true);
                 // Max(1, …) avoids dividing by zero if a parent recorded no calls.
-                double aSelf = (double)Probe.SourceSelf[_calParentA] / Math.Max(1, Probe.SourceCalls[_calParentA]);
-                double bSelf = (double)Probe.SourceSelf[_calParentB] / Math.Max(1, Probe.SourceCalls[_calParentB]);
+                double probedSelf = (double)Probe.SourceSelf[_calParentProbedId] / Math.Max(1, Probe.SourceCalls[_calParentProbedId]);
+                double plainSelf = (double)Probe.SourceSelf[_calParentPlainId] / Math.Max(1, Probe.SourceCalls[_calParentPlainId]);
                 // Example: 300 ticks of own time with probed children against 140 with plain ones
                 // gives (300 − 140) / 32 = 5 ticks per child.
-                reps.Add((aSelf - bSelf) / ChildrenPerParent);
+                reps.Add((probedSelf - plainSelf) / ChildrenPerParent);
             }
             Probe.TraceCount = 0;
             reps.Sort();

@@ -23,7 +23,7 @@ namespace ValPerfMonitor {
         private static readonly HashSet<MethodBase> Seen = new HashSet<MethodBase>();
         // One per timed patch execution, appended on the main thread only.
         private static readonly List<Event> Events = new List<Event>();
-        private static HarmonyLib.Harmony _harmony;
+        private static Harmony _harmony;
         private static ModRegistry _registry;
         private static SafetyGuard _guard;
         private static ManualLogSource _log;
@@ -45,7 +45,7 @@ namespace ValPerfMonitor {
         public static int Timed => ModOf.Count;
 
         public static void Init(string harmonyId, string monitorGuid, ModRegistry registry, SafetyGuard guard, ManualLogSource log) {
-            _harmony = new HarmonyLib.Harmony(harmonyId);
+            _harmony = new Harmony(harmonyId);
             _monitorPrefix = monitorGuid;
             _registry = registry;
             _guard = guard;
@@ -68,8 +68,8 @@ namespace ValPerfMonitor {
                 var original = step.Key;
                 // The main menu's own step methods are left alone.
                 if (original.DeclaringType == typeof(FejdStartup)) continue;
-                HarmonyLib.Patches info;
-                try { info = HarmonyLib.Harmony.GetPatchInfo(original); } catch { continue; }
+                Patches info;
+                try { info = Harmony.GetPatchInfo(original); } catch { continue; }
                 if (info == null) continue;
                 foreach (var patch in info.Prefixes.Concat(info.Postfixes).Concat(info.Finalizers)) {
                     var method = patch.PatchMethod;
@@ -108,8 +108,8 @@ namespace ValPerfMonitor {
             if (_harmony == null) return;
             var removed = new List<MethodBase>();
             foreach (var original in originals) {
-                HarmonyLib.Patches info;
-                try { info = HarmonyLib.Harmony.GetPatchInfo(original); } catch { continue; }
+                Patches info;
+                try { info = Harmony.GetPatchInfo(original); } catch { continue; }
                 if (info == null) continue;
                 foreach (var patch in info.Prefixes.Concat(info.Postfixes).Concat(info.Finalizers)) {
                     var method = patch.PatchMethod;
@@ -129,8 +129,8 @@ namespace ValPerfMonitor {
         private static HashSet<MethodBase> MainMenuPatches() {
             var menu = new HashSet<MethodBase>();
             try {
-                foreach (var method in HarmonyLib.Harmony.GetAllPatchedMethods().Where(m => m.DeclaringType == typeof(FejdStartup))) {
-                    var info = HarmonyLib.Harmony.GetPatchInfo(method);
+                foreach (var method in Harmony.GetAllPatchedMethods().Where(m => m.DeclaringType == typeof(FejdStartup))) {
+                    var info = Harmony.GetPatchInfo(method);
                     if (info == null) continue;
                     foreach (var patch in info.Prefixes.Concat(info.Postfixes).Concat(info.Finalizers).Concat(info.Transpilers))
                         if (patch.PatchMethod != null) menu.Add(patch.PatchMethod);
@@ -162,9 +162,9 @@ namespace ValPerfMonitor {
             long end = Stopwatch.GetTimestamp();
             // Time in timed steps that finished inside this call is not this
             // patch's own.
-            long sampled = LoadSteps.DoneAtDepth[PStepDepth[i]] - PNested[i];
+            long nestedStepTicks = LoadSteps.DoneAtDepth[PStepDepth[i]] - PNested[i];
             // This can come out slightly negative, so it is clamped to zero when stored.
-            double selfMs = (end - PStart[i] - sampled) * MsPerTick;
+            double selfMs = (end - PStart[i] - nestedStepTicks) * MsPerTick;
             if (selfMs < 0.5 && LoadSteps.InFrameStep) return;   // the per-frame steps run thousands of patches
             // After 20,000 events, further ones are dropped, but the depth has already been
             // restored.

@@ -29,7 +29,7 @@ namespace ValPerfMonitor
         /// Entries are type name, method name and the label shown in the summary. Types or methods
         /// this game build lacks are skipped at attach time, not treated as errors.
         /// </summary>
-        private static readonly ValueTuple<string, string, string>[] Targets = new[]
+        private static readonly (string, string, string)[] Targets = new[]
         {
             ("FejdStartup", "Awake", "Main menu setup (FejdStartup.Awake)"),
             ("FejdStartup", "Start", "Main menu start (FejdStartup.Start)"),
@@ -118,8 +118,8 @@ namespace ValPerfMonitor
                     // prefixes and finalizers on the same method, so their work counts toward this
                     // step.
                     harmony.Patch(method,
-                        prefix: new HarmonyMethod(typeof(LoadSteps), nameof(Prefix)) { priority = 800 },
-                        finalizer: new HarmonyMethod(typeof(LoadSteps), nameof(Finalizer)) { priority = 0 });
+                        prefix: new HarmonyMethod(typeof(LoadSteps), nameof(Prefix)) { priority = Priority.First },
+                        finalizer: new HarmonyMethod(typeof(LoadSteps), nameof(Finalizer)) { priority = Priority.Last });
                     attached++;
                 }
                 catch (Exception ex)
@@ -137,7 +137,7 @@ namespace ValPerfMonitor
         }
 
         // Worth timing when they run on the main thread in a frame, and cost next to nothing otherwise.
-        private static readonly ValueTuple<string, string, string>[] FrameTargets = new[]
+        private static readonly (string, string, string)[] FrameTargets = new[]
         {
             ("ZNet", "Update", "Network update (ZNet.Update)"),
             ("ZDOMan", "Update", "World objects update (ZDOMan.Update)"),
@@ -148,7 +148,7 @@ namespace ValPerfMonitor
 
         // Their patches are only applied while the world is loading, so that the rest of the game keeps
         // running them directly.
-        private static HarmonyLib.Harmony _frameHarmony;
+        private static Harmony _frameHarmony;
         private static readonly HashSet<MethodBase> FrameSteps = new HashSet<MethodBase>();
 
         /// <summary>
@@ -161,7 +161,7 @@ namespace ValPerfMonitor
 
         public static void AttachFrameSteps(string harmonyId, ManualLogSource log)
         {
-            _frameHarmony = new HarmonyLib.Harmony(harmonyId);
+            _frameHarmony = new Harmony(harmonyId);
             foreach (var (typeName, methodName, label) in FrameTargets)
             {
                 var type = AccessTools.TypeByName(typeName);
@@ -181,8 +181,8 @@ namespace ValPerfMonitor
                     // known as a frame step; removed again if patching fails.
                     FrameSteps.Add(method);
                     _frameHarmony.Patch(method,
-                        prefix: new HarmonyMethod(typeof(LoadSteps), nameof(Prefix)) { priority = 800 },
-                        finalizer: new HarmonyMethod(typeof(LoadSteps), nameof(Finalizer)) { priority = 0 });
+                        prefix: new HarmonyMethod(typeof(LoadSteps), nameof(Prefix)) { priority = Priority.First },
+                        finalizer: new HarmonyMethod(typeof(LoadSteps), nameof(Finalizer)) { priority = Priority.Last });
                 }
                 catch (Exception ex)
                 {
@@ -253,7 +253,7 @@ namespace ValPerfMonitor
                 var method = StackMethod[_depth - 1];
                 string label;
                 // Methods without a label fall back to their bare name.
-                return method != null && Labels.TryGetValue(method, out label) ? label : (method == null ? null : method.Name);
+                return method != null && Labels.TryGetValue(method, out label) ? label : method?.Name;
             }
         }
 

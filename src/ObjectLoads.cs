@@ -67,13 +67,10 @@ namespace ValPerfMonitor
                 // Prefix priority 900 runs early and finalizer priority -100 runs late, so the
                 // timed span also covers other patches on CreateObject.
                 h.Patch(create,
-                  new HarmonyMethod(typeof(ObjectLoads).GetMethod(nameof(Prefix),
+                  prefix: new HarmonyMethod(typeof(ObjectLoads).GetMethod(nameof(Prefix),
                                       BindingFlags.Static | BindingFlags.NonPublic)) { priority = 900 },
-                  null,
-                  null,
-                  new HarmonyMethod(typeof(ObjectLoads).GetMethod(nameof(Finalizer),
-                                      BindingFlags.Static | BindingFlags.NonPublic)) { priority = -100 },
-                  null);
+                  finalizer: new HarmonyMethod(typeof(ObjectLoads).GetMethod(nameof(Finalizer),
+                                      BindingFlags.Static | BindingFlags.NonPublic)) { priority = -100 });
             }
             catch (Exception e)
             {
@@ -93,13 +90,10 @@ namespace ValPerfMonitor
             {
                 var h = new Harmony(harmonyId);
                 h.Patch(loc,
-                  new HarmonyMethod(typeof(ObjectLoads).GetMethod(nameof(LocationPrefix),
+                  prefix: new HarmonyMethod(typeof(ObjectLoads).GetMethod(nameof(LocationPrefix),
                                       BindingFlags.Static | BindingFlags.NonPublic)) { priority = 900 },
-                  new HarmonyMethod(typeof(ObjectLoads).GetMethod(nameof(LocationPostfix),
-                                      BindingFlags.Static | BindingFlags.NonPublic)) { priority = -100 },
-                  null,
-                  null,
-                  null);
+                  postfix: new HarmonyMethod(typeof(ObjectLoads).GetMethod(nameof(LocationPostfix),
+                                      BindingFlags.Static | BindingFlags.NonPublic)) { priority = -100 });
             }
             catch (Exception e)
             {
@@ -181,7 +175,7 @@ namespace ValPerfMonitor
             Objects = 0;
         }
 
-        // rank: "max": worst single spawn; "total": most time overall.
+        // byMax: worst single spawn first; otherwise most time overall.
         public static List<Row> Top(int n, bool byMax = false)
         {
             // Object and location hashes are concatenated, not merged, so a hash present in both

@@ -153,7 +153,7 @@ namespace ValPerfMonitor {
 
                 // Run the declaring type's class constructor, so a throwing one surfaces here.
                 if (runClassConstructor)
-                    System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(ty.TypeHandle);
+                    RuntimeHelpers.RunClassConstructor(ty.TypeHandle);
 
                 // Load the parameter and return types.
                 foreach (var pi in m.GetParameters()) { var _ = pi.ParameterType; }

@@ -40,8 +40,8 @@ namespace ValPerfMonitor
         private static int _touchedCount;
 
         // Start of each timed call in progress, and the time its nested timed calls took.
-        private static readonly long[] StackStart = new long[64];
-        private static readonly long[] StackChild = new long[64];
+        private static readonly long[] StackStart = new long[MaxDepth];
+        private static readonly long[] StackChild = new long[MaxDepth];
         private const int MaxDepth = 64;
         private static int _depth;
         internal static int SpawnDepth;                 // above zero while a spawn runs
@@ -138,11 +138,11 @@ namespace ValPerfMonitor
             s.SplitQueued = true;
             Waiting.Add(s);
 
-            MonoBehaviour[] coms;
-            try { coms = go.GetComponentsInChildren<MonoBehaviour>(true); }
+            MonoBehaviour[] components;
+            try { components = go.GetComponentsInChildren<MonoBehaviour>(true); }
             catch { return; }
 
-            foreach (var c in coms)
+            foreach (var c in components)
             {
                 if (c == null) continue;
                 // Walks base types up to MonoBehaviour so that Awake or OnEnable declared on a
@@ -154,8 +154,8 @@ namespace ValPerfMonitor
                     if (!SeenTypes.Add(t) || t.ContainsGenericParameters) continue;
                     var assembly = t.Assembly;
                     if (assembly == _self) continue;                                  // these patches are ours
-                    var an = assembly.GetName().Name;
-                    if (an.StartsWith("UnityEngine") || an.StartsWith("Unity.")) continue;   // engine code
+                    var assemblyName = assembly.GetName().Name;
+                    if (assemblyName.StartsWith("UnityEngine") || assemblyName.StartsWith("Unity.")) continue;   // engine code
 
                     foreach (var name in StartupMethods)
                     {
@@ -168,7 +168,7 @@ namespace ValPerfMonitor
 
                         // Patches that have already been added to it are timed too.
                         Patches pi = null;
-                        try { pi = HarmonyLib.Harmony.GetPatchInfo(m); }
+                        try { pi = Harmony.GetPatchInfo(m); }
                         catch { }
                         if (pi != null)
                             foreach (var p in pi.Prefixes.Concat(pi.Postfixes).Concat(pi.Finalizers))
@@ -218,12 +218,12 @@ namespace ValPerfMonitor
         private static int _hooked, _failed;
         private static Assembly _game, _self;
 
-        private static void Hook(MethodBase m, bool patchMethod, string name)
+        private static void Hook(MethodBase m, bool isPatch, string name)
         {
             if (_guard != null)
             {
                 // Skipped methods, and patch methods that do not pass validation, are not timed.
-                if (_guard.IsSkipped(m) || (patchMethod && !_guard.Validate(m, true))) return;
+                if (_guard.IsSkipped(m) || (isPatch && !_guard.Validate(m, true))) return;
             }
 
             // The id and name are kept even if patching fails below. Its prefix never runs, so it

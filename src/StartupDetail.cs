@@ -82,7 +82,7 @@ namespace ValPerfMonitor
             public double HookSeconds;      // time spent attaching timers
         }
 
-        // --- plan: read the config and watch assembly loads ----------------------------------------
+        // --- read the config and watch assembly loads ----------------------------------------
 
         public static void Begin(ManualLogSource log)
         {
@@ -167,12 +167,12 @@ namespace ValPerfMonitor
         {
             var fields = new List<string>();
             var sb = new StringBuilder();
-            bool q = false;
+            bool inQuotes = false;
             for (int i = 0; i < line.Length; i++)
             {
                 char c = line[i];
-                if (q) { if (c == '"' && i + 1 < line.Length && line[i + 1] == '"') { sb.Append('"'); i++; } else if (c == '"') q = false; else sb.Append(c); }
-                else if (c == '"') q = true;
+                if (inQuotes) { if (c == '"' && i + 1 < line.Length && line[i + 1] == '"') { sb.Append('"'); i++; } else if (c == '"') inQuotes = false; else sb.Append(c); }
+                else if (c == '"') inQuotes = true;
                 else if (c == ',') { fields.Add(sb.ToString()); sb.Length = 0; }
                 else sb.Append(c);
             }
@@ -234,7 +234,7 @@ namespace ValPerfMonitor
             // prefixes and postfixes fall inside the measured time. The finalizer also runs when
             // the method throws, so its frame leaves the stack.
             var pre = new HarmonyMethod(AccessTools.Method(typeof(StartupDetail), nameof(Enter))) { priority = Priority.First };
-            var post = new HarmonyMethod(AccessTools.Method(typeof(StartupDetail), nameof(Leave))) { priority = Priority.Last };
+            var finalizer = new HarmonyMethod(AccessTools.Method(typeof(StartupDetail), nameof(Leave))) { priority = Priority.Last };
             foreach (Type t in types)
             {
                 try
@@ -267,7 +267,7 @@ namespace ValPerfMonitor
                         // Registered before patching and removed if patching throws, so _byMethod
                         // holds only patched methods, and Finish unpatches exactly those.
                         _byMethod[m] = new MethodStat { Mod = modName, Name = fn };
-                        try { _guard.Before('S', m); _harmony.Patch(m, prefix: pre, finalizer: post); res.Methods++; }
+                        try { _guard.Before('S', m); _harmony.Patch(m, prefix: pre, finalizer: finalizer); res.Methods++; }
                         catch (Exception pex) { _byMethod.Remove(m); res.Skipped++; _log.LogDebug("Startup split: could not time " + fn + ": " + pex.Message); }
                     }
                 }
@@ -284,8 +284,8 @@ namespace ValPerfMonitor
         {
             // "<FnName>d__3" -> "Owner.FnName (coroutine)"
             string n = t.Name;
-            int lt = n.IndexOf('>');
-            string fn = lt > 1 ? n.Substring(1, lt - 1) : n;
+            int close = n.IndexOf('>');
+            string fn = close > 1 ? n.Substring(1, close - 1) : n;
             // Example: "<Load>d__3" nested in "Spawner" gives "Spawner.Load (coroutine)"; with no
             // '>' after the first character the whole type name is used.
             return t.DeclaringType?.Name + "." + fn + " (coroutine)";
