@@ -293,8 +293,8 @@ namespace ValPerfMonitor
                 if (liveDelta > 500 && liveDelta > 0.4 * refLive.LiveAfterGcMb && (now - _lastLiveWarn > 1800 || s.LiveAfterGcMb > _liveWarnedAt * 1.2))
                 {
                     _lastLiveWarn = now; _liveWarnedAt = s.LiveAfterGcMb;
-                    string span2 = ((s.SessionSeconds - refLive.SessionSeconds) / 60).ToString("0", Csv.Inv);
-                    Warn($"Mod and game memory (lowest point after garbage collection): {refLive.LiveAfterGcMb:0} -> {s.LiveAfterGcMb:0} MB in {span2} min, " +
+                    string liveSpan = ((s.SessionSeconds - refLive.SessionSeconds) / 60).ToString("0", Csv.Inv);
+                    Warn($"Mod and game memory (lowest point after garbage collection): {refLive.LiveAfterGcMb:0} -> {s.LiveAfterGcMb:0} MB in {liveSpan} min, " +
                          $"while loaded world objects stayed about the same ({refLive.Instances:N0} -> {s.Instances:N0}). More live memory also makes every garbage-collection stutter longer.",
                          $"Memory piling up: {refLive.LiveAfterGcMb:0} -> {s.LiveAfterGcMb:0} MB.");
                 }

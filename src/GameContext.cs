@@ -39,11 +39,11 @@ internal sealed class GameContext
     /// These are refs to private game fields. Safe yields null if a field can't be bound, and every
     /// use checks for null and reports -1.
     /// </summary>
-    private static readonly AccessTools.FieldRef<ZNetScene, Dictionary<ZDO, ZNetView>> Instances_ =
+    private static readonly AccessTools.FieldRef<ZNetScene, Dictionary<ZDO, ZNetView>> SceneInstances =
         Safe(() => AccessTools.FieldRefAccess<ZNetScene, Dictionary<ZDO, ZNetView>>("m_instances"));
-    private static readonly AccessTools.FieldRef<ZDOMan, Dictionary<ZDOID, ZDO>> Objects_ =
+    private static readonly AccessTools.FieldRef<ZDOMan, Dictionary<ZDOID, ZDO>> ZdosById =
         Safe(() => AccessTools.FieldRefAccess<ZDOMan, Dictionary<ZDOID, ZDO>>("m_objectsByID"));
-    private static readonly AccessTools.FieldRef<List<WearNTear>> AllWnt_ =
+    private static readonly AccessTools.FieldRef<List<WearNTear>> AllWearNTear =
         Safe(() => AccessTools.StaticFieldRefAccess<List<WearNTear>>(AccessTools.Field(typeof(WearNTear), "s_allInstances")));
 
     /// <summary>
@@ -57,8 +57,8 @@ internal sealed class GameContext
     public static int LoadedObjects()
     {
         var zns = ZNetScene.instance;
-        if (zns == null || Instances_ == null) return -1;
-        try { return Instances_(zns).Count; } catch { return -1; }
+        if (zns == null || SceneInstances == null) return -1;
+        try { return SceneInstances(zns).Count; } catch { return -1; }
     }
 
     /// <summary>
@@ -68,10 +68,10 @@ internal sealed class GameContext
     {
         var list = new List<GameObject>();
         var zns = ZNetScene.instance;
-        if (zns == null || Instances_ == null) return list;
+        if (zns == null || SceneInstances == null) return list;
         // The Unity null check also skips views that were destroyed but are still in the
         // dictionary.
-        foreach (var kv in Instances_(zns))
+        foreach (var kv in SceneInstances(zns))
             if (kv.Key != null && kv.Value != null && kv.Key.GetPrefab() == hash)
                 list.Add(kv.Value.gameObject);
         return list;
@@ -116,12 +116,12 @@ internal sealed class GameContext
         catch { }
 
         // Loaded ZDOs: the world's size as the game sees it. Only Sample(true) walks the nearby pieces.
-        try { Instances = ZNetScene.instance != null && Instances_ != null ? Instances_(ZNetScene.instance).Count : -1; }
+        try { Instances = ZNetScene.instance != null && SceneInstances != null ? SceneInstances(ZNetScene.instance).Count : -1; }
         catch { Instances = -1; }
-        try { Zdos = ZDOMan.instance != null && Objects_ != null ? Objects_(ZDOMan.instance).Count : -1; }
+        try { Zdos = ZDOMan.instance != null && ZdosById != null ? ZdosById(ZDOMan.instance).Count : -1; }
         catch { Zdos = -1; }
         try { Characters = Character.GetAllCharacters().Count; } catch { Characters = -1; }
-        try { WearNTear = AllWnt_ != null ? AllWnt_().Count : -1; } catch { WearNTear = -1; }
+        try { WearNTear = AllWearNTear != null ? AllWearNTear().Count : -1; } catch { WearNTear = -1; }
 
         // PiecesNearby changes only on full samples and keeps its last value between them. With no
         // player it goes back to -1.
@@ -225,16 +225,16 @@ internal static class GarbageConfidence
     /// </summary>
     public static void Frame(bool use, float rawMs)
     {
-        long now;
-        try { now = GC.GetTotalMemory(false); } catch { return; }
+        long heap;
+        try { heap = GC.GetTotalMemory(false); } catch { return; }
         // The first frame after a reset only sets the baseline. Frames with use false still move
         // the baseline, so they are left out without adding a jump.
-        if (use && _prevHeap >= 0 && now >= _prevHeap)
+        if (use && _prevHeap >= 0 && heap >= _prevHeap)
         {
-            _bytes += now - _prevHeap;
+            _bytes += heap - _prevHeap;
             _ms += rawMs;
         }
-        _prevHeap = now;
+        _prevHeap = heap;
     }
 
     /// <summary>What that much garbage was likely to have picked up by chance while it ran.</summary>

@@ -118,7 +118,7 @@ internal sealed class MemoryCensus
     private Dictionary<Assembly, string> _ownerNames = new();
     private Bucket _curRoot, _curOwner;
     private Dictionary<Type, Bucket> _curRootTypes;
-    private string _curRootName;
+    private string _curRootKey;
 
     // Harmony's copies of patched methods, one bucket per patched method, later
     // shared out among the mods that patched it.
@@ -248,8 +248,7 @@ internal sealed class MemoryCensus
             long d = kv.Value.objects - was.objects;
             if (d > 0) all.Add((kv.Key, d, kv.Value.bytes - was.bytes));
         }
-        return all.OrderByDescending(x => x.objects).Take(n)
-            .Select(x => (x.owner, x.objects, x.bytes)).ToList();
+        return all.OrderByDescending(x => x.objects).Take(n).ToList();
     }
 
     // Drops the walk's tables once the totals are taken, or when the run stops early.
@@ -298,9 +297,9 @@ internal sealed class MemoryCensus
     {
         // The key is "owner | root". Summarize strips owner.Length + 3 characters from it, and
         // SplitKey splits it at the first separator.
-        _curRootName = owner + " | " + root;
-        if (!_roots.TryGetValue(_curRootName, out var entry))
-            _roots[_curRootName] = entry = (owner, new Bucket(), new Dictionary<Type, Bucket>());
+        _curRootKey = owner + " | " + root;
+        if (!_roots.TryGetValue(_curRootKey, out var entry))
+            _roots[_curRootKey] = entry = (owner, new Bucket(), new Dictionary<Type, Bucket>());
         _curRoot = entry.bucket;
         _curRootTypes = entry.types;
         if (!_owners.TryGetValue(owner, out _curOwner)) _owners[owner] = _curOwner = new Bucket();
@@ -353,7 +352,7 @@ internal sealed class MemoryCensus
         if (!_curRootTypes.TryGetValue(t, out var rt)) _curRootTypes[t] = rt = new Bucket();
         rt.Bytes += bytes; rt.Count++;
         // The limit is 4 MiB, 4,194,304 bytes.
-        if (bytes >= 4L << 20) Big.Add((TypeName(t) + " in " + _curRootName, bytes));
+        if (bytes >= 4L << 20) Big.Add((TypeName(t) + " in " + _curRootKey, bytes));
     }
 
     // Visit one object: count it, queue its references.
@@ -462,7 +461,7 @@ internal sealed class MemoryCensus
             }
             catch (Exception ex) { t = "type unknown: " + ex.GetType().Name; }
             string where = (e.StackTrace ?? "").Split('\n').FirstOrDefault()?.Trim() ?? "";
-            ErrorSamples.Add($"{_curRootName}: {t}: {e.GetType().Name} {e.Message} at {where}");
+            ErrorSamples.Add($"{_curRootKey}: {t}: {e.GetType().Name} {e.Message} at {where}");
         }
     }
 
@@ -583,7 +582,7 @@ internal sealed class MemoryCensus
         if (StaticsRead)
         {
             Status = "listing static fields";
-            var fields = new List<(int local, string key, Type type, FieldInfo f)>();
+            var fields = new List<(int order, string key, Type type, FieldInfo f)>();
             var assemblies = AppDomain.CurrentDomain.GetAssemblies();
             for (int a = 0; a < assemblies.Length; a++)
             {
@@ -594,7 +593,7 @@ internal sealed class MemoryCensus
                 try { types = asm.GetTypes(); }
                 catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
                 catch { continue; }
-                int local = OrderOf(asm);
+                int order = OrderOf(asm);
                 string an = asm.GetName().Name;
                 foreach (var t in types)
                 {
@@ -620,7 +619,7 @@ internal sealed class MemoryCensus
                         if (thread) { ThreadStaticsSkipped++; continue; }
                         // MonoMod's ILHook map goes first, so Harmony's copies of patched
                         // methods are credited to the mods that patched them.
-                        fields.Add((f.Name == "_Map" && t.FullName == "MonoMod.RuntimeDetour.ILHook" ? -1 : local,
+                        fields.Add((f.Name == "_Map" && t.FullName == "MonoMod.RuntimeDetour.ILHook" ? -1 : order,
                             an + "|" + t.FullName + "|" + f.Name, t, f));
                     }
                 }
@@ -630,10 +629,10 @@ internal sealed class MemoryCensus
             }
             // The walk order is by owner order, then ordinal by key. That keeps attribution the
             // same from run to run, which the growth comparison depends on.
-            fields.Sort((a, b) => a.local != b.local ? a.local.CompareTo(b.local) : string.CompareOrdinal(a.key, b.key));
+            fields.Sort((a, b) => a.order != b.order ? a.order.CompareTo(b.order) : string.CompareOrdinal(a.key, b.key));
             StaticRoots = fields.Count;
 
-            var setUpNot = new HashSet<Type>();
+            var notSetUp = new HashSet<Type>();
             for (int n = 0; n < fields.Count; n++)
             {
                 var (_, _, t, f) = fields[n];
@@ -641,7 +640,7 @@ internal sealed class MemoryCensus
                 MonoStatics.Result r = MonoStatics.Read(t, f, out o);
                 // A type that is not set up has its statics read as empty and nothing run; it is
                 // noted once per type.
-                if (r == MonoStatics.Result.NotSetUp) { setUpNot.Add(t); continue; }
+                if (r == MonoStatics.Result.NotSetUp) { notSetUp.Add(t); continue; }
                 if (o == null) continue;
 
                 SetRoot(OwnerOf(t.Assembly), "static " + TypeName(t) + "." + f.Name);
@@ -698,7 +697,7 @@ internal sealed class MemoryCensus
                     yield return null;
                 }
             }
-            TypesNotSetUp = setUpNot.Count;
+            TypesNotSetUp = notSetUp.Count;
         }
 
         // Every MonoBehaviour and ScriptableObject, each walked as a root of its own.
@@ -716,8 +715,8 @@ internal sealed class MemoryCensus
         foreach (var c in found)
         {
             Assembly a = c.GetType().Assembly;
-            if (!byAsm.TryGetValue(a, out int o)) { byAsm[a] = o = OrderOf(a); }
-            var g = groups[o]; if (g == null) groups[o] = g = new List<UnityEngine.Object>();
+            if (!byAsm.TryGetValue(a, out int order)) { byAsm[a] = order = OrderOf(a); }
+            var g = groups[order]; if (g == null) groups[order] = g = new List<UnityEngine.Object>();
             g.Add(c);
         }
         found = null;
@@ -904,13 +903,13 @@ internal sealed class MemoryCensus
     internal static string Millions(long n) => n < 1000000 ? N(n) : (n / 1e6).ToString("0.0", Inv) + " million";
     internal static string TypeName(Type t) => TypeName(t, true);
 
-    private static string TypeName(Type t, bool ns)
+    private static string TypeName(Type t, bool withNamespace)
     {
         if (t == null) return "?";
         try
         {
             // The rank becomes commas, so a two-dimensional int array is written int[,].
-            if (t.IsArray) return TypeName(t.GetElementType(), ns) + "[" + new string(',', t.GetArrayRank() - 1) + "]";
+            if (t.IsArray) return TypeName(t.GetElementType(), withNamespace) + "[" + new string(',', t.GetArrayRank() - 1) + "]";
             if (t.IsGenericParameter) return t.Name;
             string name = t.Name;
             int tick = name.IndexOf('`');
@@ -929,9 +928,9 @@ internal sealed class MemoryCensus
                     try { decl = decl.MakeGenericType(args.Take(nparams).ToArray()); } catch { }
                 }
                 args = args.Skip(Math.Min(nparams, args.Length)).ToArray();
-                prefix = TypeName(decl, ns) + ".";
+                prefix = TypeName(decl, withNamespace) + ".";
             }
-            else prefix = ns && !string.IsNullOrEmpty(t.Namespace) ? t.Namespace + "." : "";
+            else prefix = withNamespace && !string.IsNullOrEmpty(t.Namespace) ? t.Namespace + "." : "";
 
             if (args.Length > 0) name += "<" + string.Join(", ", args.Select(a => TypeName(a, false))) + ">";
             return prefix + name;
@@ -1014,7 +1013,7 @@ internal sealed class MemoryCensus
         var sb = new StringBuilder();
         void add(string s = "") => sb.AppendLine(s);
         static string row(long count, long bytes, string name) =>
-            count.ToString("N0", Inv).PadLeft(12) + " " + MemoryCensus.Mb(bytes).PadLeft(9) + "  " + name;
+            count.ToString("N0", Inv).PadLeft(12) + " " + Mb(bytes).PadLeft(9) + "  " + name;
         static string growRow(long count, long bytes, string name) =>
             string.Format("{0,12} {1,9}  {2}", Signed(count), SignedMb(bytes), name);
 

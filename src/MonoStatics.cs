@@ -140,7 +140,7 @@ namespace ValPerfMonitor
         /// <summary>
         /// Every sample is kept for the whole session, and the trend methods scan all of them.
         /// </summary>
-        public readonly System.Collections.Generic.List<Sample> Samples = new System.Collections.Generic.List<Sample>();
+        public readonly List<Sample> Samples = new List<Sample>();
 
         private readonly ModRegistry _registry;
         private bool _headerWritten;
@@ -158,9 +158,9 @@ namespace ValPerfMonitor
         /// Null is cached too, for assemblies owned by neither the game nor a registered plugin.
         /// Those lookups are not repeated.
         /// </summary>
-        private readonly System.Collections.Generic.Dictionary<Assembly, string> _ownerByAssembly = new System.Collections.Generic.Dictionary<Assembly, string>();
-        private readonly System.Collections.Generic.Dictionary<int, int> _objectsInLocation = new System.Collections.Generic.Dictionary<int, int>();
-        private readonly System.Collections.Generic.HashSet<int> _seenLocations = new System.Collections.Generic.HashSet<int>();
+        private readonly Dictionary<Assembly, string> _ownerByAssembly = new Dictionary<Assembly, string>();
+        private readonly Dictionary<int, int> _objectsInLocation = new Dictionary<int, int>();
+        private readonly HashSet<int> _seenLocations = new HashSet<int>();
 
         public MemoryTracker(ModRegistry registry) { _registry = registry; }
 
@@ -169,33 +169,33 @@ namespace ValPerfMonitor
         /// </summary>
         public Sample Take(UnityEngine.Object[] behaviours, double sessionSeconds, GameContext ctx, UnityCounters counters)
         {
-            Sample k = new Sample
+            Sample sample = new Sample
             {
                 SessionSeconds = sessionSeconds,
-                Time = DateTime.Now.ToString("HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture),
+                Time = DateTime.Now.ToString("HH:mm:ss", CultureInfo.InvariantCulture),
                 InWorld = ctx.InWorld,
                 Where = ctx.InWorld ? ctx.Biome : (!string.IsNullOrEmpty(ctx.Scene) ? ctx.Scene : "loading"),
                 Instances = ctx.Instances,
                 Zdos = ctx.Zdos,
-                GameObjects = Count(typeof(UnityEngine.GameObject)),
-                Textures = Count(typeof(UnityEngine.Texture)),
+                GameObjects = Count(typeof(GameObject)),
+                Textures = Count(typeof(Texture)),
                 Meshes = Count(typeof(Mesh)),
-                Materials = Count(typeof(UnityEngine.Material)),
+                Materials = Count(typeof(Material)),
                 Audio = Count(typeof(AudioClip)),
                 Components = behaviours != null ? behaviours.Length : 0,
-                HeapMb = System.GC.GetTotalMemory(false) / (1024.0 * 1024.0),
+                HeapMb = GC.GetTotalMemory(false) / (1024.0 * 1024.0),
                 TotalUsedMb = counters.Last("total_used_mb"),
                 MonoUsedMb = counters.Last("gc_used_mb"),
                 GfxUsedMb = counters.Last("gfx_used_mb"),
             };
             // NaN or -1 when the plugin or its alarms are not available.
-            k.LiveAfterGcMb = Plugin.Instance?.Alarms?.LiveAfterGcMb ?? double.NaN;
-            k.WorldSeconds = Plugin.Instance?.WorldSeconds ?? -1f;
-            k.LocationObjects = CountLocationObjects(behaviours);
+            sample.LiveAfterGcMb = Plugin.Instance?.Alarms?.LiveAfterGcMb ?? double.NaN;
+            sample.WorldSeconds = Plugin.Instance?.WorldSeconds ?? -1f;
+            sample.LocationObjects = CountLocationObjects(behaviours);
             Player p = Player.m_localPlayer;
             // X and Z stay NaN when there is no local player.
-            if (p != null) { Vector3 pos = p.transform.position; k.X = pos.x; k.Z = pos.z; }
-            k.ByMod = new System.Collections.Generic.Dictionary<string, int>();
+            if (p != null) { Vector3 pos = p.transform.position; sample.X = pos.x; sample.Z = pos.z; }
+            sample.ByMod = new Dictionary<string, int>();
             if (behaviours != null)
                 foreach (UnityEngine.Object o in behaviours)
                 {
@@ -205,15 +205,15 @@ namespace ValPerfMonitor
                     // Components without a known owner are left out of ByMod.
                     if (owner == null) continue;
                     // TryGetValue leaves c at 0 for a new owner, so the first hit stores 1.
-                    int c; k.ByMod.TryGetValue(owner, out c); k.ByMod[owner] = c + 1;
+                    int c; sample.ByMod.TryGetValue(owner, out c); sample.ByMod[owner] = c + 1;
                 }
-            Samples.Add(k);
-            return k;
+            Samples.Add(sample);
+            return sample;
         }
 
         private static int Count(Type t)
         {
-            try { return UnityEngine.Resources.FindObjectsOfTypeAll(t).Length; }
+            try { return Resources.FindObjectsOfTypeAll(t).Length; }
             catch { return -1; }
         }
 

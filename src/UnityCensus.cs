@@ -39,8 +39,7 @@ namespace ValPerfMonitor
 
         /// <summary>A census per call, spread over frames: Resources.FindObjectsOfTypeAll
         /// returns thousands of objects, so every 256 objects the walk checks its time budget
-        /// and yields a progress line when it has run out.</summary>
-        /// <summary>
+        /// and yields a progress line when it has run out.
         /// ownerOf maps an assembly to the name of its owner, so a menu is named by the mod
         /// whose script is among its components; without it menu objects are not counted.
         /// </summary>
@@ -56,15 +55,14 @@ namespace ValPerfMonitor
             yield return string.Format("game objects 0/{0:N0}", gos.Length);
 
             var scenes = new Dictionary<string, int>();
-            var roots2 = new Dictionary<string, int>();
+            var byRoot = new Dictionary<string, int>();
             var screens = new Dictionary<string, int>();
             for (var i = 0; i < gos.Length; i++)
             {
                 var go = gos[i];
                 // The walk pauses over frames, so objects can be destroyed between the find and
                 // this point. Unity's null comparison skips them.
-                if (go == null) { }
-                else
+                if (go != null)
                 {
                     var sc = go.scene;
                     var scName = sc.IsValid() ? sc.name : NoScene;
@@ -80,11 +78,11 @@ namespace ValPerfMonitor
                         roots[root] = rootName = Clean(root.name, "(Clone)");
                     // Names repeat across the root objects too; the scene keeps the same
                     // name apart.
-                    Add(roots2, (sc.IsValid() ? scName : "no scene") + ": " + rootName);
+                    Add(byRoot, (sc.IsValid() ? scName : "no scene") + ": " + rootName);
                     // Menus, with the mod or screen each one belongs to: a menu object is
                     // named by the nearest object above it whose components include a mod's
                     // script, else by the first five names of its path.
-                    if (t is RectTransform r && ownerOf != null)
+                    if (t is RectTransform && ownerOf != null)
                     {
                         UiObjects++;
                         Add(screens, (sc.IsValid() ? "" : "no scene: ") + ScreenOf(t));
@@ -110,8 +108,7 @@ namespace ValPerfMonitor
             for (var i = 0; i < mats.Length; i++)
             {
                 var m = mats[i];
-                if (m == null) { }
-                else
+                if (m != null)
                 {
                     var nm = m.name ?? "";
                     // Any name containing "(Instance)" counts as a copy, wherever the marker sits.
@@ -123,14 +120,14 @@ namespace ValPerfMonitor
             }
 
             ByScene = Top(scenes, 20);
-            ByRoot = Top(roots2, 40);
+            ByRoot = Top(byRoot, 40);
             ByMaterial = Top(byName, 40);
             ByScreen = Top(screens, 30);
 
             _scenes = scenes;
             // RootCounts and MaterialCounts are the same dictionaries that growth is taken from,
             // not copies.
-            RootCounts = _roots = roots2; MaterialCounts = _materials = byName; _screens = screens;
+            RootCounts = _roots = byRoot; MaterialCounts = _materials = byName; _screens = screens;
             if (_previous != null)
             {
                 HasPrevious = true;
@@ -255,14 +252,14 @@ namespace ValPerfMonitor
             if (mats.Length > 0) o.Add("Most common materials: " + string.Join("; ", mats) + ".");
             if (HasPrevious)
             {
-                var g = RootGrowth.Take(3).Select(x => string.Format("{0} +{1:N0}", x.Item1, x.Item2))
+                var grown = RootGrowth.Take(3).Select(x => string.Format("{0} +{1:N0}", x.Item1, x.Item2))
                     .Concat(MaterialGrowth.Take(2).Select(x => string.Format("material {0} +{1:N0}", x.Item1, x.Item2))).ToArray();
-                if (g.Length > 0) o.Add("Unity objects that grew since the last census: " + string.Join("; ", g) + ".");
+                if (grown.Length > 0) o.Add("Unity objects that grew since the last census: " + string.Join("; ", grown) + ".");
                 // The summary lists only menus that grew by 500 or more, while Text lists all of
                 // their growth.
-                var s = (ScreenGrowth ?? new List<(string, int)>()).Where(x => x.Item2 >= 500).Take(3)
+                var screens = (ScreenGrowth ?? new List<(string, int)>()).Where(x => x.Item2 >= 500).Take(3)
                     .Select(x => string.Format("{0} +{1:N0}", x.Item1, x.Item2)).ToArray();
-                if (s.Length > 0) o.Add("Menu (UI) objects that grew, by the mod or screen they belong to: " + string.Join("; ", s) + ". A menu that grows every time it opens is a leak.");
+                if (screens.Length > 0) o.Add("Menu (UI) objects that grew, by the mod or screen they belong to: " + string.Join("; ", screens) + ". A menu that grows every time it opens is a leak.");
             }
             return o;
         }
