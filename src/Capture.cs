@@ -49,7 +49,7 @@ namespace ValPerfMonitor
         /// <summary>True while this capture's play script owns the player.</summary>
         public bool PlayBlock;
 
-        /// <summary>ValAgentBridge counters when this capture started.</summary>
+        /// <summary>Log message counts when this capture started.</summary>
         public Dictionary<string, int> LogBefore;
 
         readonly ModRegistry _registry;
@@ -139,7 +139,7 @@ namespace ValPerfMonitor
                 writer.Write(Path.Combine(Folder, "timeline.csv"),
                     "time,session_s,kind,owner,guid,avg_" + unit + "_per_frame,max_" + unit + "_in_a_frame,pct_of_frame,calls_per_frame,frames_over_owner_spike\n");
 
-            writer.Write(Path.Combine(Folder, "network.csv"), "time,session_s,kind,name,owner,sent_per_s,sent_kb_per_s,handled_per_s,received_kb_per_s\n");
+            writer.Write(Path.Combine(Folder, "network.csv"), NetworkStats.IntervalHeader);
 
             writer.Write(Path.Combine(Folder, "spikes.csv"),
                 "session_s,frame_ms,raw_frame_ms,gc_in_frame,likely_cause,mods_" + unit + ",game_" + unit + ",top_owner,top_" + unit +
@@ -228,16 +228,16 @@ namespace ValPerfMonitor
               .Append(',').Append(ctx.ToCsv());
 
             var lines = LogWatch.Instance?.Lines ?? 0;
-            var lt = LogWatch.MainThreadTicks;
+            var logTicks = LogWatch.MainThreadTicks;
             // Log lines and log write time are deltas since the previous row. Write time is left
             // blank when LogWatch is not timing. Events.Since advances _eventsFrom.
             sb.Append(',').Append(lines - _logLines)
-              .Append(',').Append(LogWatch.Timed ? Csv.F(LogWatch.TicksToMs(lt - _logTicks), "0.0") : "")
+              .Append(',').Append(LogWatch.Timed ? Csv.F(LogWatch.TicksToMs(logTicks - _logTicks), "0.0") : "")
               .Append(',').Append(Csv.Q(Events.Since(ref _eventsFrom)))
               .Append('\n');
             // Updated only after the row is built, so the next row again holds a delta.
             _logLines = lines;
-            _logTicks = lt;
+            _logTicks = logTicks;
             _writer.Append(Path.Combine(Folder, "frames.csv"), sb.ToString());
 
             if (Mode != CaptureMode.Baseline)
@@ -429,7 +429,7 @@ namespace ValPerfMonitor
         /// always covers the whole frame instead of stopping at the last clean return.</summary>
         internal static string BuildSpeedscope(int count, bool overflow, long start, long end, string[] names, string title)
         {
-            double toMs = 1000.0 / System.Diagnostics.Stopwatch.Frequency;
+            double toMs = 1000.0 / Stopwatch.Frequency;
             var frameIndex = new Dictionary<int, int>();
             // Frame 0 is the root that spans the whole frame, holding time not inside any probe.
             var frames = new List<string>
@@ -497,7 +497,7 @@ namespace ValPerfMonitor
         /// Fixed at 400000 entries: Probe.TraceCount must not exceed this. Shared by all captures
         /// and valid only while _traceBusy is set.
         /// </summary>
-        internal static readonly int[] TraceSourceCopy = new int[400000];
-        internal static readonly long[] TraceTicksCopy = new long[400000];
+        internal static readonly int[] TraceSourceCopy = new int[Probe.TraceCapacity];
+        internal static readonly long[] TraceTicksCopy = new long[Probe.TraceCapacity];
     }
 }

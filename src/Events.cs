@@ -75,10 +75,10 @@ namespace ValPerfMonitor
             if (i == _all.Count) return "";
             // At most ten labels are listed and the rest are counted. With from = 3 and 18 events,
             // entries 3 to 12 are listed, then "+5 more", and from becomes 18.
-            var sb = string.Join("; ", _all.Skip(i).Take(10).Select(Label).ToArray());
-            if (_all.Count - i > 10) sb += $"; +{_all.Count - i - 10} more";
+            var text = string.Join("; ", _all.Skip(i).Take(10).Select(Label).ToArray());
+            if (_all.Count - i > 10) text += $"; +{_all.Count - i - 10} more";
             from = Count;
-            return sb;
+            return text;
         }
 
         /// <summary>
@@ -208,7 +208,7 @@ namespace ValPerfMonitor
         static float _nextSeasonPoll;
         // Seasonality is read by name over reflection; no hard dependency (it may not be installed).
         static ConfigEntryBase _season;
-        static FieldInfo _seasonNow;
+        static FieldInfo _seasonField;
         static bool _seasonLooked;
         static string _seasonValue;
 
@@ -250,18 +250,18 @@ namespace ValPerfMonitor
                     if (Chainloader.PluginInfos.TryGetValue("RustyMods.Seasonality", out var info) && info.Instance != null)
                     {
                         // The running season is a static field of the class; preferred over the configuration when present.
-                        _seasonNow = info.Instance.GetType().Assembly.GetType("Seasonality.SeasonTime", false)?.GetField("m_currentSeason", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+                        _seasonField = info.Instance.GetType().Assembly.GetType("Seasonality.SeasonTime", false)?.GetField("m_currentSeason", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
                         // Find the entry through its config definition.
                         _season = info.Instance.Config.FirstOrDefault(kv => kv.Key.Section == "1 - Settings" && kv.Key.Key == "Season").Value;
                     }
                 }
                 catch { }
             }
-            if (_season == null && _seasonNow == null) return;
+            if (_season == null && _seasonField == null) return;
             // The static field wins over the configuration entry. A failed read drops both, and
             // seasons are no longer watched.
-            try { value = (_seasonNow != null ? _seasonNow.GetValue(null) : _season.BoxedValue)?.ToString(); }
-            catch { _season = null; _seasonNow = null; return; }
+            try { value = (_seasonField != null ? _seasonField.GetValue(null) : _season.BoxedValue)?.ToString(); }
+            catch { _season = null; _seasonField = null; return; }
             // The first reading only sets the baseline and makes no event.
             if (_seasonValue != null && value != _seasonValue) Mark("season", "change to " + value + " (Seasonality)");
             _seasonValue = value;

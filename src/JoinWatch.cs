@@ -168,7 +168,7 @@ namespace ValPerfMonitor {
             if (plugin == null || plugin.Writer == null || plugin.SessionFolder == null) return;
 
             var when = _when.ToString("HH:mm:ss", Csv.Inv);
-            var sb = new StringBuilder(JoinWatch.StepsHeader);
+            var sb = new StringBuilder(StepsHeader);
             // seconds_for_step is the gap from the previous step. Steps at 1.20 and 3.50 give 3.50
             // and 2.30.
             double prev = 0;
@@ -204,9 +204,9 @@ namespace ValPerfMonitor {
                 Csv.Q(top == null ? "" : $"{Label(top)} {top.RecvBytes / 1024.0:0} KB"),
                 Csv.Q(outcome) }) + "\n";
             var path = Path.Combine(plugin.RootFolder, "join_times.csv");
-            RunStamp.UpgradeHeader(path, JoinWatch.TimesHeader);
+            RunStamp.UpgradeHeader(path, TimesHeader);
             // The header is written only when the file is new.
-            plugin.Writer.Append(path, (File.Exists(path) ? "" : JoinWatch.TimesHeader) + line);
+            plugin.Writer.Append(path, (File.Exists(path) ? "" : TimesHeader) + line);
 
             _log.LogInfo($"Joining {(Server.Length > 0 ? Server : "the server")}: {outcome} after {TotalSeconds:0.0} s; {received:0} KB received from the server meanwhile.");
             // The log lists each step's own duration, counted from zero again.

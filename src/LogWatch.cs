@@ -35,7 +35,7 @@ namespace ValPerfMonitor
             // records the calling thread as the one whose log writes are timed.
             if (Instance != null) return;
             Instance = new LogWatch();
-            BepInEx.Logging.Logger.Listeners.Add(Instance);
+            Logger.Listeners.Add(Instance);
             TimeLogWrites();
         }
 
@@ -136,7 +136,7 @@ namespace ValPerfMonitor
                 LogLevel wanted = LogLevel.None;
                 try
                 {
-                    foreach (var disk in BepInEx.Logging.Logger.Listeners.OfType<DiskLogListener>())
+                    foreach (var disk in Logger.Listeners.OfType<DiskLogListener>())
                         wanted |= disk.DisplayedLogLevel;
                 }
                 catch {}
@@ -221,15 +221,15 @@ namespace ValPerfMonitor
         {
             lock (_lock)
             {
-                var out_ = new List<Flood>();
+                var taken = new List<Flood>();
                 while (_newFloods.Count > 0)
                 {
                     var f = _newFloods.Dequeue();
                     // A flood may be queued once per flooded second. Contains compares references,
                     // so each appears only once per call.
-                    if (!out_.Contains(f)) out_.Add(f);
+                    if (!taken.Contains(f)) taken.Add(f);
                 }
-                return out_;
+                return taken;
             }
         }
 
@@ -270,13 +270,13 @@ namespace ValPerfMonitor
             try
             {
                 _mainThread = Thread.CurrentThread.ManagedThreadId;
-                var collection = AccessTools.Inner(typeof(BepInEx.Logging.Logger), "LogListenerCollection");
+                var collection = AccessTools.Inner(typeof(Logger), "LogListenerCollection");
                 // The internal type and method are looked up by name. If they are missing, timing
                 // is skipped and a note is logged.
-                var send = collection == null ? null : AccessTools.Method(collection, "SendLogEvent", new[] { typeof(object), typeof(BepInEx.Logging.LogEventArgs) });
+                var send = collection == null ? null : AccessTools.Method(collection, "SendLogEvent", new[] { typeof(object), typeof(LogEventArgs) });
                 if (send == null)
                 {
-                    BepInEx.Logging.Logger.CreateLogSource("ValPerfMonitor").LogInfo("BepInEx's log code is not as expected: time spent writing log lines is not measured.");
+                    Logger.CreateLogSource("ValPerfMonitor").LogInfo("BepInEx's log code is not as expected: time spent writing log lines is not measured.");
                     return;
                 }
                 new Harmony("braterix.ValPerfMonitor.logtime")
@@ -287,7 +287,7 @@ namespace ValPerfMonitor
             }
             catch (Exception ex)
             {
-                BepInEx.Logging.Logger.CreateLogSource("ValPerfMonitor").LogInfo("Time spent writing log lines is not measured: " + ex.Message);
+                Logger.CreateLogSource("ValPerfMonitor").LogInfo("Time spent writing log lines is not measured: " + ex.Message);
             }
         }
 
@@ -358,7 +358,7 @@ namespace ValPerfMonitor
             var rows = new Dictionary<string, ModRow>();
             foreach (var x in Since(since))
             {
-                var e = x.Item1; int inc = x.Item2;
+                var e = x.e; int inc = x.inc;
                 string owner = Owner(e, registry);
                 ModRow r;
                 if (!rows.TryGetValue(owner, out r)) rows[owner] = r = new ModRow { Mod = owner };
@@ -377,8 +377,8 @@ namespace ValPerfMonitor
         public List<(Entry entry, int inc, string owner)> TopMessages(ModRegistry registry, int n, Dictionary<string, int> since = null)
         {
             // Ordering descending on a bool puts errors (true) first, then larger increments.
-            return Since(since).OrderByDescending(x => x.Item1.Level == "error").ThenByDescending(x => x.Item2)
-                               .Take(n).Select(x => (x.Item1, x.Item2, Owner(x.Item1, registry))).ToList();
+            return Since(since).OrderByDescending(x => x.e.Level == "error").ThenByDescending(x => x.inc)
+                               .Take(n).Select(x => (x.e, x.inc, Owner(x.e, registry))).ToList();
         }
 
         // The plugin whose log source wrote the message; otherwise the first frame in its

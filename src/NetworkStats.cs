@@ -136,9 +136,9 @@ internal sealed class NetworkStats
         {
             try
             {
-                var (named, cut, first) = ScanCode(files, wanted);
+                var (named, unreadable, firstError) = ScanCode(files, wanted);
                 log.LogInfo($"Network message names: {named} of {looking} unnamed or ownerless messages found in the code of {files.Count} DLLs"
-                    + (cut > 0 ? $"; {cut} DLLs could not be read ({first})." : "."));
+                    + (unreadable > 0 ? $"; {unreadable} DLLs could not be read ({firstError})." : "."));
             }
             catch (Exception e)
             {
@@ -182,11 +182,11 @@ internal sealed class NetworkStats
     /// <summary>A background thread. No Unity, no shared state but <see cref="_codeNames"/>;
     /// every method body is walked for its string literals, and a match is filed under the
     /// owner of the DLL it was found in.</summary>
-    private static (int named, int cut, string first) ScanCode(List<(string file, string owner)> files, HashSet<int> wanted)
+    private static (int named, int unreadable, string firstError) ScanCode(List<(string file, string owner)> files, HashSet<int> wanted)
     {
         var named = 0;
-        var cut = 0;
-        var first = "";
+        var unreadable = 0;
+        var firstError = "";
         foreach (var (file, owner) in files)
         {
             // Stops reading DLLs once every wanted hash has been named.
@@ -215,10 +215,10 @@ internal sealed class NetworkStats
             catch (Exception e)
             {
                 // Every unreadable DLL is counted, but only the first one's error is reported.
-                if (cut++ == 0) first = Path.GetFileName(file) + ": " + e.GetType().Name + ": " + e.Message;
+                if (unreadable++ == 0) firstError = Path.GetFileName(file) + ": " + e.GetType().Name + ": " + e.Message;
             }
         }
-        return (named, cut, first);
+        return (named, unreadable, firstError);
     }
 
     /// <summary>Call once per process (the methods must not be patched twice).</summary>
@@ -355,7 +355,6 @@ internal sealed class NetworkStats
     }
     private void CountPeerHandled(ZRpc rpc, ZPackage package)
     {
-        long bytes;
         int hash;
         // The hash is read and the position is put back in the finally block, which runs before
         // the early return too, so HandlePackage still reads from where it started. A package too
@@ -366,7 +365,7 @@ internal sealed class NetworkStats
         finally { package.SetPos(start); }
         var e = Peer(hash);
         // This is the whole package, hash included, not just the arguments.
-        bytes = package.Size();
+        long bytes = package.Size();
         e.RecvCalls++; e.IvRecvCalls++;
         e.RecvBytes += bytes; e.IvRecvBytes += bytes;
         if (!e.OwnerTried) ResolvePeer(e, rpc);

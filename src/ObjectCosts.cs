@@ -333,7 +333,7 @@ namespace ValPerfMonitor
                 Acc acc = _stack[_depth - 1];
                 if (acc == null || (object)acc.Owner != __instance || acc.Method != __originalMethod)
                     return;             // an exception unwound past a deeper Leave; do not steal its frame's time
-                int d = _depth = _depth - 1;
+                int d = --_depth;
                 long total = Stopwatch.GetTimestamp() - _start[d];
                 // Self time only. Example: 10 ticks in total with 4 ticks spent in nested timed
                 // calls books 6 ticks here.
@@ -384,7 +384,7 @@ namespace ValPerfMonitor
                     // Distance is given only for networked objects while a local player exists. It
                     // is rounded to whole metres, otherwise NaN.
                     row.DistanceM = playerPos.HasValue && view != null
-                        ? Math.Round((double)Vector3.Distance(playerPos.Value, go.transform.position), 0)
+                        ? Math.Round(Vector3.Distance(playerPos.Value, go.transform.position), 0)
                         : double.NaN;
                     rows[go] = row;
                     parts[go] = new Dictionary<string, double>();
@@ -437,25 +437,25 @@ namespace ValPerfMonitor
             foreach (PrefabRow p in Prefabs)
             {
                 // Prefab rows leave the calls, distance, ID, path and parts columns empty.
-                sb.Append("prefab,").Append(global::ValPerfMonitor.Csv.Q(p.Prefab))
+                sb.Append("prefab,").Append(ValPerfMonitor.Csv.Q(p.Prefab))
                     .Append(',').Append(p.Objects.ToString(inv))
-                    .Append(',').Append(global::ValPerfMonitor.Csv.F(p.Ms, "0.0000"))
-                    .Append(',').Append(global::ValPerfMonitor.Csv.F(p.MaxMs, "0.0000"))
-                    .Append(",,,,,,").Append(global::ValPerfMonitor.Csv.Q(string.Join("; ", p.Mods.ToArray())))
+                    .Append(',').Append(ValPerfMonitor.Csv.F(p.Ms, "0.0000"))
+                    .Append(',').Append(ValPerfMonitor.Csv.F(p.MaxMs, "0.0000"))
+                    .Append(",,,,,,").Append(ValPerfMonitor.Csv.Q(string.Join("; ", p.Mods.ToArray())))
                     .Append('\n');
             }
             foreach (ObjectRow o in Objects)
             {
                 string partText = string.Join("; ", o.Parts.Select(x => string.Format("{0} {1:0.0000}", x.Item1, x.Item2)).ToArray());
                 // Object rows always report 1 object and leave the max column empty.
-                sb.Append("object,").Append(global::ValPerfMonitor.Csv.Q(o.Name))
-                    .Append(",1,").Append(global::ValPerfMonitor.Csv.F(o.Ms, "0.0000"))
-                    .Append(",,").Append(global::ValPerfMonitor.Csv.F(o.CallsPerFrame, "0.0"))
-                    .Append(',').Append(global::ValPerfMonitor.Csv.F(o.DistanceM, "0"))
+                sb.Append("object,").Append(ValPerfMonitor.Csv.Q(o.Name))
+                    .Append(",1,").Append(ValPerfMonitor.Csv.F(o.Ms, "0.0000"))
+                    .Append(",,").Append(ValPerfMonitor.Csv.F(o.CallsPerFrame, "0.0"))
+                    .Append(',').Append(ValPerfMonitor.Csv.F(o.DistanceM, "0"))
                     .Append(',').Append(o.InstanceId.ToString(inv))
-                    .Append(',').Append(global::ValPerfMonitor.Csv.Q(o.Path))
-                    .Append(',').Append(global::ValPerfMonitor.Csv.Q(partText))
-                    .Append(',').Append(global::ValPerfMonitor.Csv.Q(string.Join("; ", o.Mods.ToArray())))
+                    .Append(',').Append(ValPerfMonitor.Csv.Q(o.Path))
+                    .Append(',').Append(ValPerfMonitor.Csv.Q(partText))
+                    .Append(',').Append(ValPerfMonitor.Csv.Q(string.Join("; ", o.Mods.ToArray())))
                     .Append('\n');
             }
             return sb.ToString();

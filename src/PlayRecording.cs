@@ -39,7 +39,7 @@ namespace ValPerfMonitor
         private readonly Dictionary<CaptureMode, Dictionary<string, OwnerSum>> _owners = new Dictionary<CaptureMode, Dictionary<string, OwnerSum>>();
         private readonly Dictionary<string, PlaceSum> _places = new Dictionary<string, PlaceSum>();
         private readonly Dictionary<string, int> _causes = new Dictionary<string, int>();
-        private readonly List<(DateTime When, int Block, CaptureMode Mode, SpikeRecord S, string Folder)> _worst =
+        private readonly List<(DateTime When, int Block, CaptureMode Mode, SpikeRecord Spike, string Folder)> _worst =
             new List<(DateTime, int, CaptureMode, SpikeRecord, string)>();
         private readonly List<string> _censusLines = new List<string>();
         private int _slowFrames, _errors;
@@ -178,14 +178,14 @@ namespace ValPerfMonitor
             _slowFrames += c.Stats.SpikeCount;
             var now = DateTime.Now;
             string folder = Path.GetFileName(c.Folder);
-            foreach (var s2 in c.AllSpikes.OrderByDescending(x => x.CorrectedMs).Take(20))
-                _worst.Add((now.AddSeconds(s2.SessionSeconds - p.SessionSeconds), Blocks, mode, s2, folder));
+            foreach (var spike in c.AllSpikes.OrderByDescending(x => x.CorrectedMs).Take(20))
+                _worst.Add((now.AddSeconds(spike.SessionSeconds - p.SessionSeconds), Blocks, mode, spike, folder));
             // Each block adds at most 20 spikes. Sorting and trimming keeps _worst as the 20
             // slowest frames across all blocks.
-            _worst.Sort((a, b) => b.S.CorrectedMs.CompareTo(a.S.CorrectedMs));
+            _worst.Sort((a, b) => b.Spike.CorrectedMs.CompareTo(a.Spike.CorrectedMs));
             if (_worst.Count > 20) _worst.RemoveRange(20, _worst.Count - 20);
             var logErrors = LogWatch.ForCapture(c, p.Registry);
-            _errors += logErrors.Item1;
+            _errors += logErrors.errors;
 
             string unit = c.Stats.Unit;
             // Trace blocks leave top_mods empty. The other modes list up to three non-game owners
@@ -196,7 +196,7 @@ namespace ValPerfMonitor
                  .Append(Csv.F(c.MeasuredSeconds / 60d, "0.0")).Append(',')
                  .Append(Csv.F(s.Fps, "0.0")).Append(',').Append(Csv.F(s.Fps1Low, "0.0")).Append(',').Append(Csv.F(s.P99, "0.0")).Append(',')
                  .Append(Csv.F(s.Mods, "0.000")).Append(',').Append(Csv.F(s.Game, "0.000")).Append(',').Append(unit).Append(',')
-                 .Append(Csv.F(s.GcPerMin, "0.0")).Append(',').Append(c.Stats.SpikeCount).Append(',').Append(logErrors.Item1).Append(',')
+                 .Append(Csv.F(s.GcPerMin, "0.0")).Append(',').Append(c.Stats.SpikeCount).Append(',').Append(logErrors.errors).Append(',')
                  .Append(Csv.Q(string.Join("; ", places.ToArray()))).Append(',').Append(Csv.Q(top)).Append(',').Append(Csv.Q(folder)).Append('\n');
             // Both files are rewritten in full after every block, so they always cover every
             // finished block.
@@ -225,7 +225,7 @@ namespace ValPerfMonitor
 
         public void Write(Plugin p)
         {
-            p.Writer.Write(_blocksPath, BlocksHeader + _rows?.ToString());
+            p.Writer.Write(_blocksPath, BlocksHeader + _rows.ToString());
             p.Writer.Write(_summaryPath, string.Join("\n", Summary(p).ToArray()) + "\n");
         }
 
@@ -267,7 +267,7 @@ namespace ValPerfMonitor
                 // _worst holds up to 20 frames, and the summary prints the first 12.
                 foreach (var w in _worst.Take(12))
                 {
-                    var s = w.S;
+                    var s = w.Spike;
                     string detail = string.IsNullOrEmpty(s.Owner1) ? "" : string.Format(", {0} {1:0.0}", s.Owner1, s.Value1);
                     l.Add(string.Format("  {0:HH:mm:ss}  block {1} {2,-11} {3,6:0} ms  {4}{5}; {6}", w.When, w.Block, w.Mode, s.CorrectedMs, s.Cause, detail, s.Context)
                           + (string.IsNullOrEmpty(s.TraceFile) ? "" : "  [" + w.Folder + "/" + s.TraceFile + "]"));

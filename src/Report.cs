@@ -106,9 +106,9 @@ namespace ValPerfMonitor
             // The page adds a limiter note for any value other than "uncapped".
             P(j, "limiter", Plugin.FrameLimiter());
             var log = LogWatch.ForCapture(c, reg);
-            P(j, "logErrors", log.Item1);
-            P(j, "logWarnings", log.Item2);
-            P(j, "logTop", log.Item4);
+            P(j, "logErrors", log.errors);
+            P(j, "logWarnings", log.warnings);
+            P(j, "logTop", log.worst);
             // Unity rendering counters and frame timings; empty values are skipped.
             j.Append("\"counters\":{");
             // One flag covers both loops, so a comma goes between counters and timings and the
@@ -145,7 +145,7 @@ namespace ValPerfMonitor
                 if (i > 0) j.Append(',');
                 j.Append('[').Append(Csv.JNum(p.T, "0.0")).Append(',').Append(Csv.JNum(p.Fps, "0.0")).Append(',').Append(Csv.JNum(p.FrameAvg, "0.00"))
                  .Append(',').Append(Csv.JNum(p.P99, "0.00")).Append(',').Append(Csv.JNum(p.Mods, "0.000")).Append(',').Append(Csv.JNum(p.Game, "0.000"))
-                 .Append(',').Append(p.Gc).Append(',').Append(Csv.JNum(p.HeapMb, "0")).Append(',').Append(Csv.Json(p.Draw)).Append(',').Append(Csv.Json(p.Gpu).ToString()).Append(',').Append(Csv.Json(p.Context)).Append(']');
+                 .Append(',').Append(p.Gc).Append(',').Append(Csv.JNum(p.HeapMb, "0")).Append(',').Append(Csv.Json(p.Draw)).Append(',').Append(Csv.Json(p.Gpu)).Append(',').Append(Csv.Json(p.Context)).Append(']');
             }
             j.Append("],");
             // Owners
@@ -175,7 +175,7 @@ namespace ValPerfMonitor
             first = true;
             if (c.Mode != CaptureMode.Baseline)
             {
-                long nF = Math.Max(1, s.TotFrames);
+                long frames = Math.Max(1, s.TotFrames);
                 // Allocations mode counts bytes, so it uses no scale. Other modes turn ticks into
                 // µs, for example 0.1 µs per tick at 10 MHz. Per-frame averages use ValuePerRaw
                 // instead.
@@ -194,11 +194,11 @@ namespace ValPerfMonitor
                     j.Append("{\"o\":").Append(Csv.Json(src.Mod.Name)).Append(",\"k\":").Append(Csv.Json(src.Mod.Kind))
                      .Append(",\"h\":").Append(Csv.Json(src.Kind)).Append(",\"m\":").Append(Csv.Json(src.Name))
                      .Append(",\"t\":").Append(Csv.Json(src.Targets.Count == 0 ? "" : src.Targets[0] + (src.Targets.Count > 1 ? $" (+{src.Targets.Count - 1})" : "")))
-                     .Append(",\"calls\":").Append(Csv.JNum(calls / (double)nF, "0.00"))
-                     .Append(",\"avg\":").Append(Csv.JNum(self * s.ValuePerRaw / nF, "0.####"))
-                     .Append(",\"per\":").Append(Csv.JNum(self * scale / (double)calls, "0.00"))
+                     .Append(",\"calls\":").Append(Csv.JNum(calls / (double)frames, "0.00"))
+                     .Append(",\"avg\":").Append(Csv.JNum(self * s.ValuePerRaw / frames, "0.####"))
+                     .Append(",\"per\":").Append(Csv.JNum(self * scale / calls, "0.00"))
                      .Append(",\"max\":").Append(Csv.JNum(Probe.SourceMax[src.Id] * scale, "0.0"))
-                     .Append(",\"sure\":").Append(Csv.Json(GarbageConfidence.ForSource(c.Mode, src.Id, self * s.ValuePerRaw / nF))).Append('}');
+                     .Append(",\"sure\":").Append(Csv.Json(GarbageConfidence.ForSource(c.Mode, src.Id, self * s.ValuePerRaw / frames))).Append('}');
                 }
             }
             j.Append("],");
@@ -206,16 +206,16 @@ namespace ValPerfMonitor
             j.Append("\"spikes\":[");
             for (int i = 0; i < c.AllSpikes.Count; i++)
             {
-                var k = c.AllSpikes[i];
+                var spike = c.AllSpikes[i];
                 if (i > 0) j.Append(',');
                 // This makes a 12-element array whose positions match s[0] to s[11] in the spikes
                 // mapping of the page script.
-                j.Append('[').Append(Csv.JNum(k.SessionSeconds, "0.00")).Append(',').Append(Csv.JNum(k.CorrectedMs, "0.0")).Append(',').Append(k.Gc ? 1 : 0)
-                 .Append(',').Append(Csv.Json(k.Owner1)).Append(',').Append(Csv.JNum(k.Value1, "0.00"))
-                 .Append(',').Append(Csv.Json(k.Owner2)).Append(',').Append(Csv.JNum(k.Value2, "0.00"))
-                 .Append(',').Append(Csv.Json(k.Owner3)).Append(',').Append(Csv.JNum(k.Value3, "0.00"))
-                 .Append(',').Append(Csv.Json(k.Context))
-                 .Append(',').Append(Csv.Json(k.TraceFile ?? "")).Append(',').Append(Csv.Json(k.Cause ?? "")).Append(']');
+                j.Append('[').Append(Csv.JNum(spike.SessionSeconds, "0.00")).Append(',').Append(Csv.JNum(spike.CorrectedMs, "0.0")).Append(',').Append(spike.Gc ? 1 : 0)
+                 .Append(',').Append(Csv.Json(spike.Owner1)).Append(',').Append(Csv.JNum(spike.Value1, "0.00"))
+                 .Append(',').Append(Csv.Json(spike.Owner2)).Append(',').Append(Csv.JNum(spike.Value2, "0.00"))
+                 .Append(',').Append(Csv.Json(spike.Owner3)).Append(',').Append(Csv.JNum(spike.Value3, "0.00"))
+                 .Append(',').Append(Csv.Json(spike.Context))
+                 .Append(',').Append(Csv.Json(spike.TraceFile ?? "")).Append(',').Append(Csv.Json(spike.Cause ?? "")).Append(']');
             }
             j.Append("],");
             // Spike causes (whole capture)
@@ -464,9 +464,9 @@ draw();</script></main></body></html>");
             P(j, "gcPerMin", sum.GcPerMin);
             var log = LogWatch.ForCapture(c, reg);
             // This is written as the per-minute error rate the compare page shows, while
-            // CaptureJson writes the counts from Item1 and Item2.
-            P(j, "logErrorsPerMin", log.Item3);
-            P(j, "logTop", log.Item4);
+            // CaptureJson writes the error and warning counts.
+            P(j, "logErrorsPerMin", log.perMinute);
+            P(j, "logTop", log.worst);
             P(j, "mods", baseline ? double.NaN : sum.Mods);
             P(j, "game", baseline ? double.NaN : sum.Game);
             P(j, "context", ctx.Short);

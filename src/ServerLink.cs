@@ -309,17 +309,17 @@ namespace ValPerfMonitor
                     // loaded.
                     if (total > 0) { _ownerSamples++; _sumMinePct += 100.0 * mine / total; }
                 }
-                int n = 0, m = 0;
+                int creatures = 0, creaturesMine = 0;
                 foreach (Character c in Character.GetAllCharacters())
                 {
                     // Players are not counted as creatures.
                     if (c == null || c.IsPlayer()) continue;
-                    n++;
-                    if (c.IsOwner()) m++;
+                    creatures++;
+                    if (c.IsOwner()) creaturesMine++;
                 }
-                Creatures = n;
-                CreaturesMine = m;
-                if (n > 0) { _creatureSamples++; _sumCreaturesMinePct += 100.0 * m / n; }
+                Creatures = creatures;
+                CreaturesMine = creaturesMine;
+                if (creatures > 0) { _creatureSamples++; _sumCreaturesMinePct += 100.0 * creaturesMine / creatures; }
             }
             catch { }
         }
@@ -388,8 +388,7 @@ namespace ValPerfMonitor
             Upload = null;
             if (up != null) { up.Stop(); p.Writer.Write(Path.Combine(p.SessionFolder, "upload.csv"), up.Csv()); }
 
-            TimeSpan s = DateTime.Now - Joined;
-            double minutes = s.TotalMinutes;
+            double minutes = (DateTime.Now - Joined).TotalMinutes;
             // Visits shorter than 10 sampled seconds write no summary row or log lines, though
             // rows and the upload file are still flushed.
             if (_seconds < 10) return;
@@ -448,7 +447,7 @@ namespace ValPerfMonitor
             // The divisor is floored at 1 so that a visit with no sampled seconds does not divide
             // by zero.
             double n = Math.Max(1, _seconds);
-            lines.Add($"Server {(Server.Length > 0 ? Server : "")}: {minutes:0} min, {(_sumPlayers / n):0.0} players on average.");
+            lines.Add($"Server {Server}: {minutes:0} min, {(_sumPlayers / n):0.0} players on average.");
             lines.Add($"  Ping: network {Avg(_netPings):0} ms (95% under {Pct(_netPings, 95):0}), through the game {Avg(_gamePings):0} ms (95% under {Pct(_gamePings, 95):0}); "
                 + $"the server took {Avg(_delays):0} ms on average to answer (95% under {Pct(_delays, 95):0}).");
             lines.Add(Hitches == 0

@@ -11,7 +11,6 @@ using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Rendering;
-using Debug = System.Diagnostics.Debug;
 
 namespace ValPerfMonitor
 {
@@ -92,7 +91,7 @@ namespace ValPerfMonitor
             }
         }
 
-        private readonly Plugin _p;
+        private readonly Plugin _plugin;
         private readonly ManualLogSource _log;
         private readonly ConfigEntry<bool> _on;
         private readonly ConfigEntry<bool> _network;
@@ -133,8 +132,8 @@ namespace ValPerfMonitor
             /// </summary>
             public float FirstSeen = Time.realtimeSinceStartup;
         }
-        private readonly System.Text.StringBuilder _rows = new System.Text.StringBuilder();
-        private readonly System.Text.StringBuilder _players = new System.Text.StringBuilder();
+        private readonly StringBuilder _rows = new StringBuilder();
+        private readonly StringBuilder _players = new StringBuilder();
         private readonly List<ZNetPeer> _peers = new List<ZNetPeer>();
         /// <summary>
         /// These are -1 until the first frame has read the counts.
@@ -194,7 +193,7 @@ namespace ValPerfMonitor
         /// AccessTools.Field gives null when there is no such field; Steam peers then use the
         /// socket's own details.
         /// </summary>
-        private static readonly System.Reflection.FieldInfo SteamCon =
+        private static readonly FieldInfo SteamCon =
             AccessTools.Field(typeof(ZSteamSocket), "m_con");
 
         private bool _steamReported;
@@ -202,16 +201,16 @@ namespace ValPerfMonitor
         /// <summary>The watch for a peer's connection, created on first sight with its current ping counters.</summary>
         private PeerWatch Watch(ZRpc rpc)
         {
-            PeerWatch a;
+            PeerWatch w;
             // The watch is seeded with the current counters so the first comparison sees no drop.
             // A drop is only counted between two reads of the same connection.
-            if (!_watch.TryGetValue(rpc, out a))
+            if (!_watch.TryGetValue(rpc, out w))
             {
-                _watch[rpc] = a = new PeerWatch();
-                if (PingTimer != null) a.LastTimer = PingTimer(rpc);
-                if (SinceAnswer != null) a.LastSince = SinceAnswer(rpc);
+                _watch[rpc] = w = new PeerWatch();
+                if (PingTimer != null) w.LastTimer = PingTimer(rpc);
+                if (SinceAnswer != null) w.LastSince = SinceAnswer(rpc);
             }
-            return a;
+            return w;
         }
 
         /// <summary>
@@ -359,7 +358,7 @@ namespace ValPerfMonitor
 
         public ServerMode(Plugin p, ConfigFile cfg, ManualLogSource log)
         {
-            _p = p;
+            _plugin = p;
             _log = log;
             _on = cfg.Bind("7 - Dedicated server", "Server logging", true,
                 "On a dedicated server, write down frame rate, players' pings and traffic, slow frames and world saves once a second. Nothing else of this monitor runs on a server, apart from the startup timing below.");
@@ -389,7 +388,7 @@ namespace ValPerfMonitor
         {
             if (!_on.Value) { _log.LogInfo("Dedicated server: server logging is off (setting \"Server logging\")."); return; }
             // Each run gets a new folder, named by the local start time to the second.
-            _folder = Path.Combine(BepInEx.Paths.BepInExRootPath, "ValPerfMonitor",
+            _folder = Path.Combine(Paths.BepInExRootPath, "ValPerfMonitor",
                 "server_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss", Csv.Inv));
             SessionCheck.RememberFolder(_folder);
             _writer = new BackgroundWriter(_log);
@@ -409,7 +408,7 @@ namespace ValPerfMonitor
             {
                 try
                 {
-                    SafetyGuard guard = new SafetyGuard(Path.Combine(BepInEx.Paths.BepInExRootPath, "ValPerfMonitor"), _log);
+                    SafetyGuard guard = new SafetyGuard(Path.Combine(Paths.BepInExRootPath, "ValPerfMonitor"), _log);
                     guard.Prime();
                     LoadSteps.AttachFrameSteps("valheimmods.ValPerfMonitor.serverframes", _log);
                     LoadPatches.Init("valheimmods.ValPerfMonitor.loadpatches", "valheimmods.ValPerfMonitor", _registry, guard, _log);
@@ -530,12 +529,11 @@ namespace ValPerfMonitor
                 if (gcHitch) _sHitchGc++;
                 if (cleanup.Length > 0) _sHitchCleanup++;
                 if (joinLeave.Length > 0) _sHitchJoin++;
-                int players2 = players;
                 // This is -1 when there is no object manager.
                 int objects = ZDOMan.instance != null ? ZDOMan.instance.NrOfObjects() : -1;
                 // The hitch file is created with the first slow frame, header included.
                 _writer.Append(Path.Combine(_folder, "server_hitches.csv"), (_hitchHeader ? "" : HitchHeader) +
-                    string.Format("{0},{1},{2},{3},{4},{5},{6},{7},{8}\n", DateTime.Now.ToString("HH:mm:ss", Csv.Inv), Csv.F(now - _started, "0.0"), Csv.F(msFrame, "0"), players2,
+                    string.Format("{0},{1},{2},{3},{4},{5},{6},{7},{8}\n", DateTime.Now.ToString("HH:mm:ss", Csv.Inv), Csv.F(now - _started, "0.0"), Csv.F(msFrame, "0"), players,
                         duringSave ? "yes" : "", objects, gcHitch ? "yes" : "", cleanup, joinLeave));
                 _hitchHeader = true;
 
@@ -549,7 +547,7 @@ namespace ValPerfMonitor
                     if (cleanup.Length > 0) causes.Add("the game's asset clean-up");
                     if (gcHitch) causes.Add("a garbage collection ran in it");
                     if (joinLeave.Length > 0) causes.Add("a player " + joinLeave);
-                    _log.LogInfo($"Server froze for {msFrame / 1000:0.0} s" + (causes.Count > 0 ? " (" + string.Join(", ", causes.ToArray()) + ")" : "") + $" with {players2} players on.");
+                    _log.LogInfo($"Server froze for {msFrame / 1000:0.0} s" + (causes.Count > 0 ? " (" + string.Join(", ", causes.ToArray()) + ")" : "") + $" with {players} players on.");
                 }
                 if (_inStartup)
                 {
@@ -596,22 +594,22 @@ namespace ValPerfMonitor
                     up += w.ToKbs * 1024f;
                     down += w.FromKbs * 1024f;
                     float ping = w.Ping;        // the game's own number
-                    int serverPing; float ql, qr, sb, ib;
+                    int serverPing; float ql, qr, outB, inB;
                     // The socket's ping is used only when the game has no reading yet. A 0 from
                     // the socket counts as no reading.
-                    if (float.IsNaN(ping) && Quality(peer.m_socket, out ql, out qr, out serverPing, out sb, out ib) && serverPing > 0)
+                    if (float.IsNaN(ping) && Quality(peer.m_socket, out ql, out qr, out serverPing, out outB, out inB) && serverPing > 0)
                         ping = serverPing;      // no game reading yet: the socket's
                     // Peers still joining stay out of the worst ping; see JoinGraceSeconds.
                     if (!float.IsNaN(ping) && ping > worstPing && !Joining(peer, w, now)) { worstPing = ping; worstPlayer = peer.m_playerName ?? ""; }
                     worstBacklog = Math.Max(worstBacklog, Backlog(peer.m_socket));
                 }
             }
-            ZDOMan znet_zdo = ZDOMan.instance;
-            if (znet_zdo != null)
+            ZDOMan zdoMan = ZDOMan.instance;
+            if (zdoMan != null)
             {
-                objects = znet_zdo.NrOfObjects();
-                sentZdos = znet_zdo.GetSentZDOs();
-                recvZdos = znet_zdo.GetRecvZDOs();
+                objects = zdoMan.NrOfObjects();
+                sentZdos = zdoMan.GetSentZDOs();
+                recvZdos = zdoMan.GetRecvZDOs();
             }
             int gc = GC.CollectionCount(0);
 
@@ -707,7 +705,7 @@ namespace ValPerfMonitor
             if (rows.Length > 0)
             {
                 _writer.Append(Path.Combine(_folder, "server_network.csv"), (_networkHeader ? "" :
-                    "time,session_s,kind,name,owner,sent_per_s,sent_kb_per_s,handled_per_s,received_kb_per_s\n".Replace("session_s", "uptime_s")) + rows);
+                    NetworkStats.IntervalHeader.Replace("session_s", "uptime_s")) + rows);
                 _networkHeader = true;
             }
             // Rewritten whole: its columns mirror the mod registry, which on a server only fills as

@@ -28,13 +28,13 @@ namespace ValPerfMonitor
             {
                 string marker = Path.Combine(Root, MarkerFile);
                 Directory.CreateDirectory(Root);
-                string folder = File.Exists(marker) ? File.ReadAllText(marker) : "";
+                string contents = File.Exists(marker) ? File.ReadAllText(marker) : "";
                 // The preloader phase line is dropped and the plugin one appended. For example,
                 // "started=X\nphase=preloader\n" becomes "started=X\nphase=plugin\n", so the
                 // marker always ends with the phase that wrote it last.
-                if (!folder.StartsWith("started="))                    // keep what the preloader wrote, else start afresh
-                    folder = "started=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "\n";
-                File.WriteAllText(marker, folder.Replace("phase=preloader", "").TrimEnd() + "\nphase=plugin\n");
+                if (!contents.StartsWith("started="))                    // keep what the preloader wrote, else start afresh
+                    contents = "started=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "\n";
+                File.WriteAllText(marker, contents.Replace("phase=preloader", "").TrimEnd() + "\nphase=plugin\n");
             }
             catch { }
         }

@@ -21,11 +21,11 @@ namespace ValPerfMonitor
             Single = single;
             // Only hours and minutes, so two runs with the same label started in the same minute
             // get the same name.
-            string date = DateTime.Now.ToString("HHmm", Csv.Inv);
+            string time = DateTime.Now.ToString("HHmm", Csv.Inv);
             // A blank label gives just the kind and time, e.g. "suite 1432"; otherwise the trimmed
             // label comes first, e.g. "cpu test 1432".
             Label = (string.IsNullOrWhiteSpace(label) ? "" : label.Trim() + " ") +
-                    (single ? "test " : "suite ") + date;
+                    (single ? "test " : "suite ") + time;
         }
 
         public string Status(Plugin p)

@@ -173,7 +173,7 @@ namespace ValPerfMonitor
         {
             var scene = ZNetScene.instance;
             if (scene == null || Instances == null) return;
-            var now = new Dictionary<int, int[]>();
+            var counts = new Dictionary<int, int[]>();
             try
             {
                 foreach (var kv in Instances(scene))
@@ -181,13 +181,13 @@ namespace ValPerfMonitor
                     ZDO z = kv.Key;
                     if (z == null) continue;
                     int hash = z.GetPrefab();
-                    if (!now.TryGetValue(hash, out var c)) now[hash] = c = new int[2];
+                    if (!counts.TryGetValue(hash, out var c)) counts[hash] = c = new int[2];
                     c[0]++;
                     if (z.IsOwner()) c[1]++;
                 }
             }
             catch { return; }
-            foreach (var kv in now)
+            foreach (var kv in counts)
             {
                 var r = RowFor(kv.Key);
                 r.Loaded = Math.Max(r.Loaded, kv.Value[0]);
