@@ -366,7 +366,7 @@ namespace ValPerfMonitor
                     Queue(new SourceInfo { Mod = mod, Method = m, Kind = isGame ? "Game" : "Extra", Name = Describe(m), LiveClass = isGame });
                     queued++;
                 }
-                // Also reached when every overload was already known or can'entry be patched.
+                // Also reached when every overload was already known or can't be patched.
                 if (queued == 0) _log.LogWarning("Extra method '" + entry + "': no measurable method by that name");
             }
         }
